@@ -1,0 +1,329 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using RestSharp;
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
+using System.Web.Mvc;
+
+namespace QuameNia.Controllers
+{
+    public partial class CRUDController : Controller
+    {
+        [HttpPost]
+        [ValidateInput(false)]
+        public string C_Web_Trans(string data, string field, string dataurl, string ket, string TB, string TBTrans, string t, string Con, string del, string upd, string drop, string key, string fieldcreate, string afterins)
+        {
+            //0        
+            string referer = Request.Headers.Get("Referer");
+
+            //01-01
+            string url_hittoken = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + t + "&referer=" + referer;
+
+            //01-02
+            string resetoken = new WebClient().DownloadString(url_hittoken);
+
+            //04
+            if (resetoken == "OK")
+            {
+                //04-01
+                data = data.Replace("'", string.Empty);
+                dynamic json = JsonConvert.DeserializeObject(data);
+
+                //04-02
+                string FDATETIME_TRANS = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                string FDATETIME_C = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                string CABANG = _main.GetParFromToken(t, "z");
+
+                //04-03
+                string[] fieldcolumntype = field.Trim().TrimEnd(',').Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string fietyp = "";
+                foreach (string tfi in fieldcolumntype)
+                {
+                    fietyp += tfi.Trim() + " nvarchar(max),";
+                }
+
+                //05-01-02
+                //History all traffic
+                string historydata = "";
+                try
+                {
+                    var requestedDomain = HttpContext.Current.Request.Url.Host;
+                    int portNumber = HttpContext.Current.Request.Url.Port;
+                    var port = portNumber.ToString();
+                    var hostpart = requestedDomain + (port == null || port == "80" ? "" : (":" + port));
+                    var refererpart = new Uri(referer).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "");
+
+                    if (json.Count > 0 && dataurl != refererpart)
+                    {
+                        historydata = CreatePostTrafficLog(dataurl, TB, "", "1", "R", FDATETIME_TRANS, FDATETIME_C, CABANG);
+                    }
+                }
+                catch (Exception ex1)
+                {
+                    return "GAGAL!! MEMBUAT HISTORY... " + ex1;
+                }
+
+                //05-01-03
+                //DELETE & INSERT DI TABEL AGENT
+                if (_main.GetApiPostLog() == "1")
+                {
+                    try
+                    {
+                        string createObf = "IF OBJECT_ID('" + TB + "', 'U') IS NULL";
+                        string drCreObf = " CREATE TABLE " + TB + " ( " + "" + fietyp + "IDLOG char(20))";
+
+                        _mdal.SelactAll
+                        (
+                        createObf + drCreObf
+                        );
+                    }
+                    catch (Exception ex1)
+                    {
+                        return "GAGAL!! DROP & CREATE TABEL AGENT..." + ex1;
+                    }
+
+                    string InsObfAfterDel = "";
+                    for (int j1 = 0; j1 < json.Count; j1++)
+                    {
+                        string jValAfterDel = "";
+
+                        foreach (string f in fieldcolumntype)
+                        {
+                            string fig = f.Replace("[", string.Empty).Replace("]", string.Empty);
+                            jValAfterDel += string.Format("'{0}',", json[j1][fig.Trim()]);
+                        }
+
+                        InsObfAfterDel += " INSERT INTO " + TB
+                        + "(" + field.Trim() + "IDLOG)"
+                        + " VALUES "
+                        + "(" + jValAfterDel + "'" + historydata + "')";
+                    }
+
+                    try
+                    {
+                        _mdal.SelactAll(InsObfAfterDel);
+                    }
+                    catch (Exception ex2)
+                    {
+                        return "GAGAL!! DELETE & INSERT KE TABEL AGENT..." + InsObfAfterDel + ex2;
+                    }
+                }
+
+                //05-02-01
+                //DROP & CREATE
+                if (drop == "1")
+                {
+                    try
+                    {
+                        string dropOb = "IF OBJECT_ID('" + TB + "', 'U') IS NOT NULL DROP TABLE " + TB + ";";
+                        string drCre = " CREATE TABLE " + TB + " ( " + fietyp.TrimEnd(new Char[] { ',' }) + " ) ";
+
+                        _mdal.SelactAllByCon
+                        (
+                         dropOb + drCre, Con
+                        );
+                    }
+                    catch (Exception ex3)
+                    {
+                        return "GAGAL!! DROP CREATE KE TABEL TRANSAKSI..." + ex3;
+                    }
+                }
+
+                //05-02-06
+                string BeginM = "BEGIN TRY   \n       BEGIN TRAN   \n";
+                string EndM = "\n       COMMIT TRAN   \nEND TRY   \nBEGIN CATCH   \n       ROLLBACK TRAN   \nEND CATCH ";
+                string final_exec = "";
+                //05-02-02
+                //DELETE & INSERT
+                if (del == "1" && string.IsNullOrEmpty(upd))
+                {
+                    string Truncat = " DELETE FROM " + TB + ";";
+                    string InsOb = "";
+
+                    for (int j = 0; j < json.Count; j++)
+                    {
+                        string jVal = "";
+
+                        foreach (string ff in fieldcolumntype)
+                        {
+                            string f = ff.Replace("[", string.Empty).Replace("]", string.Empty);
+                            jVal += string.Format("'{0}',", json[j][f.Trim()]);
+                        }
+
+                        InsOb += " INSERT INTO " + TB + "(" + field.Trim().TrimEnd(new Char[] { ',' }) + ")"
+                        + " VALUES "
+                        + "(" + jVal.TrimEnd(new Char[] { ',' }) + ")";
+                    }
+
+
+                    try
+                    {
+                        final_exec = Truncat + BeginM + InsOb + EndM;
+
+                        _mdal.SelactAllByCon
+                        (
+                        final_exec, Con
+                        );
+                    }
+                    catch (SqlException ex4)
+                    {
+                        return "GAGAL!! DELETE & INSERT KE TABEL TRANSAKSI..." + ex4.Message;
+                    }
+                }
+
+                //05-02-03
+                //MERGE
+                if (upd == "1" && string.IsNullOrEmpty(del))
+                {
+                    string Truncat = "IF OBJECT_ID('" + TB + "', 'U') IS NULL ";
+                    string TableCreate = " CREATE TABLE " + TB + " ( " + fietyp.TrimEnd(new Char[] { ',' }) + " ) ";
+
+                    string trimKey = key.Trim().TrimEnd(new Char[] { ',' });
+                    string[] keyArray = key.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+
+                    string MergeArea = "";
+
+                    for (int j = 0; j < json.Count; j++)
+                    {
+                        string jVal = "";
+                        string tkey_1 = "";
+                        string SKey_1 = "";
+                        string qu_jval = "";
+
+                        foreach (string ff in fieldcolumntype)
+                        {
+                            foreach (string tKeyF in keyArray)
+                            {
+                                if (ff.Trim() == tKeyF.Trim())
+                                {
+                                    string f = ff.Trim();
+
+                                    jVal += string.Format("'{0}' {1},", json[j][f], tKeyF.Trim());
+
+                                    tkey_1 += "T." + tKeyF.Trim() + "=S." + tKeyF.Trim() + " AND ";
+                                }
+                            }
+
+                            SKey_1 += "T." + ff.Trim() + "='" + json[j][ff.Trim()] + "',";
+
+                            qu_jval += "'" + json[j][ff.Trim()] + "',";
+
+                        }
+                        MergeArea += " MERGE " + TB + " AS T USING"
+                        + "("
+                        + "SELECT " + jVal.TrimEnd(new Char[] { ',' })
+                        + ")"
+                        + " AS S"
+                        + " ON " + tkey_1.Remove(tkey_1.Length - 4)
+                        + " WHEN MATCHED THEN"
+                        + " UPDATE"
+                        + " SET " + SKey_1.TrimEnd(new Char[] { ',' })
+                        + " WHEN NOT MATCHED THEN"
+                        + " INSERT(" + field.Trim().TrimEnd(new Char[] { ',' }) + ")VALUES(" + qu_jval.TrimEnd(new Char[] { ',' })
+                        + ") ;";
+                    }
+
+
+                    try
+                    {
+                        final_exec = Truncat + TableCreate + MergeArea;
+
+                        _mdal.SelactAllByCon
+                        (
+                        final_exec, Con
+                        );
+                    }
+                    catch (Exception ex5)
+                    {
+                        return "GAGAL!! UPDATE INSERT KE TABEL TRANSAKSI..." + ex5;
+                    }
+                }
+
+                //05-02-04
+                //AFTER INSERT
+                if (!string.IsNullOrEmpty(afterins))
+                {
+                    string CrTypProc = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + afterins + "&referer=" + referer;
+                    string CreTypeProc = new WebClient().DownloadString(CrTypProc);
+
+                    string DropObProc = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + afterins + "]') AND type in (N'P', N'PC'))"
+                    + " DROP PROCEDURE[dbo].[" + afterins + "] ";
+
+                    string ExecOb = "  EXEC " + afterins + " ";
+
+                    try
+                    {
+                        _mdal.SelactAllByCon
+                        (
+                        DropObProc, Con
+                        );
+
+                        _mdal.SelactAllByCon
+                        (
+                        CreTypeProc, Con
+                        );
+
+                        _mdal.SelactAllByCon
+                        (
+                        ExecOb, Con
+                        );
+                    }
+                    catch (Exception ex6)
+                    {
+                        return "GAGAL!! AFTER INSERT DI DB TRANSAKSI..." + ex6;
+                    }
+                }
+
+                //05-02-05
+                //HAS CALLBACK
+                string CheckCBack = GenClientScriptVendor_callback(TB, t);
+                if (CheckCBack != "[]")
+                {
+                    dynamic jObj = JsonConvert.DeserializeObject(CheckCBack);
+                    dynamic jVB = JsonConvert.DeserializeObject<dynamic>(Regex.Replace(jObj[0]["CALLBACK"], "^\\s+$[\\r\\n]*", "", RegexOptions.Multiline));
+                    string jRestUrl = jVB.url.Value;
+                    string jRestMethod = jVB.method.Value;
+                    dynamic jRestHeader = jVB.headers;
+                    dynamic jRestJsonbody = jVB.jsonbody;
+
+
+                    var clientRest = new RestClient(jRestUrl);
+                    RestRequest requestRest;
+                    if (jRestMethod == "POST")
+                        requestRest = new RestRequest(Method.POST);
+                    else
+                        requestRest = new RestRequest();
+
+                    clientRest.Timeout = -1;
+                    foreach (dynamic header in jRestHeader)
+                    {
+                        foreach (JProperty property in header.Properties())
+                        {
+                            requestRest.AddHeader(property.Name, property.Value.ToString());
+                        }
+                    }
+
+                    foreach (dynamic body in jRestJsonbody)
+                    {
+                        foreach (JProperty property in body.Properties())
+                        {
+                            requestRest.AddParameter(property.Name, property.Value.ToString());
+                        }
+                    }
+                    requestRest.AddParameter("data", data);
+
+                    clientRest.ExecuteAsync(requestRest, CancellationToken.None);
+                }
+
+                return "OK";
+            }
+            else
+                return resetoken;
+        }
+    }
+}

@@ -1,0 +1,592 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Net;
+using System.Web;
+using System.Web.Mvc;
+using System.Xml;
+
+namespace QuameNia.Controllers
+{
+    public partial class CRUDController : Controller
+    {
+        //******************************************************** CRUD Scripte Post    Nested   ************
+        [HttpPost, ValidateInput(false)]
+        public string C_Web_TransNested
+        (
+            string data,
+            string field,
+            string dataurl,
+            string ket,
+
+            string TB,
+            string TBTrans,
+
+
+            string t,
+            string Con,
+            string del,
+            string upd,
+            string drop,
+            string key,
+            string fieldcreate,
+            string afterins,
+            string beforeins
+        )
+        {
+            String urltanpaheksa = Request.Headers.Get("Referer");
+
+            String url = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + t + "&referer=" + urltanpaheksa;
+            var ReturnAuth = new WebClient().DownloadString(url);
+            if (ReturnAuth == "OK")
+            {
+                data = data.Replace("'", string.Empty);
+                ///* Direplace dulu karena waktu post Script tak sengaja ada duaquote (')*/
+
+                string parent = TB;
+
+
+
+                try
+                {
+                    string createdDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+
+
+
+                    String Z = _main.GetParFromToken(t, "z");
+                    JArray Arrdata = JArray.Parse(data);
+                    string fieldcreateD = "";
+                    string fieldcreateDD = "";
+                    string fieldinsertchild = "";
+                    string fieldinsertchildtemp = "";
+                    string fieldinsertchildONLYLASTTABLE = "";
+                    string IDLOGNEW = "";
+                    string zlast = "";
+
+                    foreach (JObject xRow in Arrdata.Children<JObject>())
+                    {
+                        string dataValP = "";
+                        string dataValD = "";
+                        string fieldcreateP = "";
+
+                        foreach (JProperty prop in xRow.Properties())
+                        {
+
+
+                            if (prop.Value.Type != JTokenType.Array && prop.Value.Type != JTokenType.Object && prop.Value.ToString() != "[]")
+                            {
+
+                                fieldcreateP = fieldcreateP + "[" + prop.Name + "] varchar(max),";
+                                dataValP = dataValP + "[" + prop.Name + "],";
+
+                                dataValD = dataValD + "'" + (prop.Value) + "',";
+
+                            }
+                            else
+                            {
+
+                                string tabelchilds = prop.Name;
+
+                                if (prop.Value.Type == JTokenType.Array)
+                                {
+                                    //Child LEVEL 1
+                                    foreach (JObject xRow1 in JArray.Parse(prop.Value.ToString()).Children<JObject>())
+                                    {
+                                        string fieldcreateP1 = "";
+                                        string dataValP1 = "";
+                                        string dataValD1 = "";
+                                        foreach (JProperty prop1 in xRow1.Properties())
+                                        {
+                                            fieldcreateP1 = fieldcreateP1 + "[" + prop1.Name + "] varchar(max),";
+                                            dataValP1 = dataValP1 + "[" + prop1.Name + "],";
+                                            dataValD1 = dataValD1 + "'" + (prop1.Value) + "',";
+                                        }
+                                        fieldinsertchildONLYLASTTABLE = fieldinsertchildONLYLASTTABLE + " INSERT INTO " + tabelchilds + "(" + dataValP1 + "[IDLOG])  " +
+                                                               "VALUES (" + dataValD1 + " '" + tabelchilds + "_IDLOGNEW'); ";
+
+                                        fieldcreateDD = fieldcreateP1;
+
+
+                                    }
+                                }
+
+
+                                if (prop.Value.Type == JTokenType.Object)
+                                {
+                                    JObject dataJSON = JObject.Parse(prop.Value.ToString());
+                                    string fieldcreateP2 = "";
+                                    string dataValP2 = "";
+                                    string dataValD2 = "";
+                                    foreach (JProperty prop1 in dataJSON.Properties())
+                                    {
+                                        fieldcreateP2 = fieldcreateP2 + "[" + prop1.Name + "] varchar(max),";
+                                        dataValP2 = dataValP2 + "[" + prop1.Name + "],";
+                                        dataValD2 = dataValD2 + "'" + (prop1.Value) + "',";
+
+                                    }
+                                    fieldinsertchildONLYLASTTABLE = fieldinsertchildONLYLASTTABLE + " INSERT INTO " + tabelchilds + "(" + dataValP2 + "[IDLOG])  " +
+                                                           "VALUES (" + dataValD2 + " '" + tabelchilds + "_IDLOGNEW'); ";
+
+                                    fieldcreateDD = fieldcreateP2;
+
+                                }
+                                if (del == "1")
+                                {
+                                    fieldinsertchild = " DELETE FROM " + tabelchilds + ";";
+                                }
+
+
+                                if (drop == "1")
+                                {
+                                    fieldinsertchildtemp = " IF OBJECT_ID('" + tabelchilds + "', 'U') IS NOT NULL DROP TABLE " + tabelchilds + ";  create table " + tabelchilds + " ( " + fieldcreateDD + "[IDLOG] char(20)); ";
+                                }
+
+                                int LastIDLOGLogTrafficZNEW = GetIdPostTrafficLog() + 1;
+                                fieldinsertchildONLYLASTTABLE = fieldinsertchildONLYLASTTABLE.Replace("'" + tabelchilds + "_IDLOGNEW'", "'" + LastIDLOGLogTrafficZNEW.ToString() + "'");
+
+                                zlast = " EXEC API_POST_TRAFFIC_LOG_C  @ID='" + LastIDLOGLogTrafficZNEW + "',@URL='" +
+                                         urltanpaheksa + "',@TB='" + tabelchilds + "',@KET='',@STATUS='1',@JENIS='C',@CREATEDDATE='" + createdDate + "',@UPDATEDATE='" + "',@UPDATEBY='" + Z + "' ;";
+
+                            }
+                        }
+                        fieldcreateD = fieldcreateP;
+                        IDLOGNEW = IDLOGNEW + " INSERT INTO " + parent + "(" + dataValP + "[IDLOG],[STATUS_INS])  " +
+                                                      "VALUES (" + dataValD + "'IDLOGNEW','0');";
+
+
+
+                    }
+
+
+
+                    string execsql = "BEGIN TRY   \n       BEGIN TRAN   \n";
+                    string commitsqlcatch = "\n       COMMIT TRAN   \nEND TRY   \nBEGIN CATCH   \n       ROLLBACK TRAN   \nEND CATCH ";
+
+
+                    /*DROP TABLE PARENT DAN CREATEKE TABEL TRANSAKSI*/
+
+                    if (drop == "1")
+                    {
+                        try
+                        {
+
+                            string sqldroptable = "IF OBJECT_ID('" + TB + "', 'U') IS NOT NULL DROP TABLE " + TB + ";";
+                            string sqlcreatetable = " create table " + parent + " ( " + fieldcreateD + "idlog char(20),STATUS_INS VARCHAR(10)) ";
+
+
+                            _mdal.SelactAllByCon(sqldroptable + sqlcreatetable, Con);
+
+                            if (fieldinsertchildtemp != "") { _mdal.SelactAllByCon(fieldinsertchildtemp, Con); }
+                        }
+                        catch (SqlException ex)
+                        {
+                            return "GAGAL!! DROP CREATE PARENT KE TABEL TRANSAKSI..." + ex.Message;
+                        }
+                    }
+
+
+                    /*INSERTE PARENT KE TABEL TRANSAKSI*/
+
+                    if (del == "1" && string.IsNullOrEmpty(upd))
+                    {
+
+                        string delete = " DELETE FROM " + TB + ";";
+                        try
+                        {
+                            int LastIDLOGLogTraffic = GetIdPostTrafficLog();
+                            _mdal.SelactAllByCon(delete + execsql + IDLOGNEW.Replace("IDLOGNEW", LastIDLOGLogTraffic.ToString()) + commitsqlcatch, Con);
+
+                            CreatePostTrafficLogNested(
+                                   LastIDLOGLogTraffic.ToString(),
+                                   urltanpaheksa,
+                                   parent,
+                                   "",
+                                   "1",
+                                   "C",
+                                   createdDate,
+                                   null,
+                                   Z
+                                   );
+
+                            if (fieldinsertchildONLYLASTTABLE != "")
+                            {
+                                _mdal.SelactAllByCon(fieldinsertchild + execsql + fieldinsertchildONLYLASTTABLE + commitsqlcatch, Con);
+                                _mdal.SelactAll(zlast);
+                            }
+                        }
+                        catch (SqlException ex)
+                        {
+                            return "GAGAL!! DELETE & INSERT PARENT KE TABEL TRANSAKSI..." + ex.Message;
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    return "KESALAHAN PADA SAAT CREATE/INSERT DATA di bagian BEFOREINS :" + e;
+                }
+
+
+
+                /* AFTER INSERT*/
+                if (!string.IsNullOrEmpty(afterins))
+                {
+                    string urlscriptAFTERINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + afterins + "&referer=" + urltanpaheksa;
+                    var resultscriptAFTERINS = new WebClient().DownloadString(urlscriptAFTERINS);
+
+                    string cekProcAFTERINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + afterins + "]') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo].[" + afterins + "] ";
+                    string queryAFTERINS = "  EXEC " + afterins + " ";
+                    try
+                    {
+                        _mdal.SelactAllByCon(cekProcAFTERINS, Con);
+                        _mdal.SelactAllByCon(resultscriptAFTERINS, Con);
+                        _mdal.SelactAllByCon(queryAFTERINS, Con);
+                    }
+                    catch (Exception e)
+                    {
+                        return "GAGAL!! AFTER INSERT DI DB TRANSAKSI..." + e;
+                    }
+
+                }
+
+                /* BEFORE INSERT*/
+                string row = string.Empty;
+                if (!string.IsNullOrEmpty(beforeins))
+                {
+                    string urlscriptBEFOREINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + beforeins + "&referer=" + urltanpaheksa;
+                    var resultscriptBEFOREINS = new WebClient().DownloadString(urlscriptBEFOREINS);
+
+                    string cekProcBEFOREINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + beforeins + "]') AND type in (N'P', N'PC')) " +
+                                            " DROP PROCEDURE[dbo].[" + beforeins + "] ";
+                    string queryBEFOREINS = "  EXEC " + beforeins + " ";
+
+
+                    try
+                    {
+                        _mdal.SelactAllByCon(cekProcBEFOREINS, Con);
+                        _mdal.SelactAllByCon(resultscriptBEFOREINS, Con);
+
+                        DataTable dtBEFOREINS = new DataTable();
+
+                        dtBEFOREINS = _mdal.SelactAllByCon(queryBEFOREINS, Con);
+
+                        XmlDocument xd = new XmlDocument();
+                        XmlNode xn = xd.CreateDocumentFragment();
+                        xn.InnerXml = dtBEFOREINS.Rows[0]["XML"].ToString();
+                        string jsonText = JsonConvert.SerializeXmlNode(xn);
+                        dynamic dyn = JsonConvert.DeserializeObject<dynamic>(jsonText);
+                        row = JsonConvert.SerializeObject(dyn[xn.FirstChild.Name]);
+
+                    }
+                    catch (Exception e)
+                    {
+                        return "GAGAL!! BEFORE INSERT DI DB TRANSAKSI..." + e;
+                    }
+
+                }
+
+
+
+                if (!string.IsNullOrEmpty(beforeins))
+                {
+                    return row;
+                }
+                else
+                {
+                    return "OK";
+                }
+            }
+            else
+            {
+                return ReturnAuth;
+            }
+
+        }
+        //******************************************************** CRUD Scripte Post    JustAfterins  ********************************
+        [HttpPost, ValidateInput(false)]
+        public string C_Web_JustAfterins(String dataurl, String ket, string TB, string TBTrans, string t, string Con, string afterins)
+        {
+            String urltanpaheksa = Request.Headers.Get("Referer");
+            String url = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + t + "&referer=" + urltanpaheksa;
+            var ReturnAuth = new WebClient().DownloadString(url);
+            if (ReturnAuth == "OK")
+            {
+                if (!string.IsNullOrEmpty(afterins))
+                {
+                    string urlscriptAFTERINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + afterins + "&referer=" + urltanpaheksa;
+                    var resultscriptAFTERINS = new WebClient().DownloadString(urlscriptAFTERINS);
+
+                    string cekProcAFTERINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + afterins + "]') AND type in (N'P', N'PC')) " +
+                                            " DROP PROCEDURE[dbo].[" + afterins + "] ";
+                    string queryAFTERINS = "  EXEC " + afterins + " ";
+                    try
+                    {
+                        _mdal.SelactAllByCon(cekProcAFTERINS, Con);
+                        _mdal.SelactAllByCon(resultscriptAFTERINS, Con);
+                        _mdal.SelactAllByCon(queryAFTERINS, Con);
+                    }
+                    catch (Exception e)
+                    {
+                        return "GAGAL!! AFTER INSERT DI DB TRANSAKSI..." + e;
+                    }
+
+                }
+                return "OK";
+            }
+            else
+            {
+                return ReturnAuth;
+            }
+        }
+        //******************************************************** CRUD R  *********************************************************
+        [HttpGet]
+        public string R_ProcDbTrans(string SP, string Con, string t)
+        {
+            String urltanpaheksa = Request.Headers.Get("Referer");
+
+            String url = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + t + "&SP=" + SP + "&referer=" + urltanpaheksa;
+
+
+
+            var ReturnAuth = new WebClient().DownloadString(url);
+
+            if (ReturnAuth == "OK")
+            {
+
+
+
+
+
+                string urlscript = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + SP + "&referer=" + urltanpaheksa;
+                var resultscript = new WebClient().DownloadString(urlscript);
+                string cekProc = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + SP + "]') AND type in (N'P', N'PC')) " +
+                                        "DROP PROCEDURE[dbo].[" + SP + "]";
+                if (Con == null)
+                {
+                    _mdal.SelactAll(cekProc);
+                    _mdal.SelactAll(resultscript);
+                }
+                else
+                {
+                    _mdal.SelactAllByCon(cekProc, Con);
+                    _mdal.SelactAllByCon(resultscript, Con);
+
+                }
+
+                Uri myUri = new Uri(Request.Url.AbsoluteUri);
+                NameValueCollection query = HttpUtility.ParseQueryString(myUri.Query);
+
+                query.Remove("SP");
+                query.Remove("Con");
+                query.Remove("t");
+
+                string strParam = "";
+
+
+                foreach (string key in query)
+                {
+                    strParam = strParam + "@" + key + "='" + query.Get(key).Trim().Replace("'", "''") + "',";
+                }
+                try
+                {
+                    string dyNamic = " EXEC " + SP + " " + strParam.TrimEnd(',');
+
+                    DataTable dt = new DataTable();
+                    if (Con == null)
+                    {
+                        dt = _mdal.SelactAll(dyNamic);
+                    }
+                    else
+                    {
+                        dt = _mdal.SelactAllByCon(dyNamic, Con);
+                    }
+
+                    return JsonConvert.SerializeObject(dt);
+                }
+                catch (Exception e)
+                {
+                    return "GAGAL!! MUNGKIN KESALAHAN DI SQL atau PARAMETER :" + e;
+                }
+            }
+            else
+            {
+                return ReturnAuth;
+            }
+
+
+
+        }
+
+
+        public string genscriptclient(string SP, string t, string referer)
+        {
+            string urlscript = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + SP + "&referer=" + referer;
+            return new WebClient().DownloadString(urlscript);
+        }
+        public string cekscriptclient(string SP)
+        {
+            return "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + SP + "]') AND type in (N'P', N'PC')) " +
+                                        "DROP PROCEDURE[dbo].[" + SP + "]";
+        }
+
+        [HttpGet]
+        public string R_ProcDbTrans_SPchilds(string SP, string Con, string t, string SPchilds)
+        {
+            String urltanpaheksa = Request.Headers.Get("Referer");
+            try { 
+            string url = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + t + "&SP=" + SP + "&referer=" + urltanpaheksa;
+
+            var ReturnAuth = new WebClient().DownloadString(url);
+
+            if (ReturnAuth == "OK")
+            {
+                string resultscript = genscriptclient(SP, t, urltanpaheksa);
+                string cekProc = cekscriptclient(SP);
+
+                if (Con == null)
+                {
+                    _mdal.SelactAll(cekProc);
+                    _mdal.SelactAll(resultscript);
+                }
+                else
+                {
+                    _mdal.SelactAllByCon(cekProc, Con);
+                    _mdal.SelactAllByCon(resultscript, Con);
+
+                }
+
+                Uri myUri = new Uri(Request.Url.AbsoluteUri);
+                NameValueCollection query = HttpUtility.ParseQueryString(myUri.Query);
+
+                query.Remove("SP");
+                query.Remove("Con");
+                query.Remove("t");
+                query.Remove("SPchilds");
+                string strParam = "";
+                foreach (string key in query)
+                {
+                    strParam = strParam + "@" + key + "='" + query.Get(key).Trim().Replace("'", "''") + "',";
+                }
+                try
+                {
+                    string dyNamic = " EXEC " + SP + " " + strParam.TrimEnd(',');
+
+                    DataTable dt = new DataTable();
+                    if (Con == null)
+                    {
+                        dt = _mdal.SelactAll(dyNamic);
+                    }
+                    else
+                    {
+                        dt = _mdal.SelactAllByCon(dyNamic, Con);
+                    }
+                    if (dt.Rows.Count > 0)
+                    {
+                        //FOREACH  SPchild //Cek Jika SPchild lebih dari 1
+                        string[] SPchildss = SPchilds.Split(':');
+                        for (int y = 0; y < SPchildss.Count(); y++)
+                        {
+                            string SPchilds1 = SPchildss[y];
+                            string anaSPchild = SPchilds1.Substring(0, SPchilds1.IndexOf('['));//Klo ada [ambil sebelum []
+                            string SPchild = "WS_POST_" + Con.Replace("Con", "") + "_" + anaSPchild;
+
+                            string resultscriptSPChild = genscriptclient(SPchild, t, urltanpaheksa);
+                            string cekProcSPChild = cekscriptclient(SPchild);
+                            string dyNamicchild = " EXEC " + SPchild + " " + strParam.TrimEnd(',');
+                            DataTable dt1 = new DataTable();
+
+                            if (Con == null)
+                            {
+                                _mdal.SelactAll(cekProcSPChild);
+                                _mdal.SelactAll(resultscriptSPChild);
+                                dt1 = _mdal.SelactAll(dyNamicchild);
+                            }
+                            else
+                            {
+                                _mdal.SelactAllByCon(cekProcSPChild, Con);
+                                _mdal.SelactAllByCon(resultscriptSPChild, Con);
+                                dt1 = _mdal.SelactAllByCon(dyNamicchild, Con);
+                            }
+
+
+
+
+                            string RELID = SPchilds1.Substring(SPchilds1.LastIndexOf("[") + 1, SPchilds1.LastIndexOf("]") - SPchilds1.LastIndexOf("[") - 1);
+                            int ColumnsCounts = dt1.Rows[0].Table.Columns.Count;
+                            dt.Columns.Add(anaSPchild, typeof(DataTable));
+                            for (int i = 0; i < dt.Rows.Count; i++)
+                            {
+                                DataTable detil = new DataTable();
+                                for (int xx = 0; xx < dt1.Rows.Count; xx++)
+                                {
+                                    bool equl = true;
+                                    if (RELID.Contains('-'))
+                                    {
+                                        string[] RELID1 = RELID.Split('-');
+                                        for (int yy = 0; yy < RELID1.Count(); yy++)
+                                        {
+                                            string RELID11 = RELID1[yy];
+                                            equl = equl && dt.Rows[i][RELID11].ToString() == dt1.Rows[xx][RELID11].ToString();
+                                        }
+                                    }
+                                    else
+                                    {
+                                        equl = dt.Rows[i][RELID].ToString() == dt1.Rows[xx][RELID].ToString();
+                                    }
+                                    if (equl)
+                                    {
+                                        DataRow dr = detil.NewRow();
+                                        for (int dd = 0; dd < ColumnsCounts; dd++)
+                                        {
+                                            Console.WriteLine(dd);
+                                            string CaptionColun = Convert.ToString(dt1.Rows[0].Table.Columns[dd]);
+                                            string dyDataRow = dt1.Rows[xx][CaptionColun].ToString();
+                                            if (detil.Rows.Count == 0)
+                                            {
+                                                DataColumn column = new DataColumn();
+                                                column.DataType = System.Type.GetType("System.String");
+                                                column.ColumnName = CaptionColun;
+                                                detil.Columns.Add(column);
+
+                                            }
+
+                                            dr[CaptionColun] = dyDataRow;
+
+                                        }
+                                        detil.Rows.Add(dr);
+                                    }
+                                }
+                                dt.Rows[i][anaSPchild] = detil;
+                            }
+
+                        }
+                        return JsonConvert.SerializeObject(dt);
+                    }
+                    else
+                    {
+                        return "Tidak ada Data";
+                    }
+                }
+                    catch (Exception e)
+                    {
+                        return "GAGAL!! MUNGKIN KESALAHAN DI SQL atau PARAMETER :" + e;
+                    }
+
+                }
+                else
+                {
+                    return ReturnAuth;
+                }
+            }
+            catch (Exception e)
+            {
+                return "NOT ALLOWED" + e;
+            }
+        }
+
+    }
+}

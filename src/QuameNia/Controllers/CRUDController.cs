@@ -1,0 +1,367 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Proclaim.cs;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Net;
+using System.Web;
+using System.Web.Mvc;
+using System.Xml;
+
+namespace QuameNia.Controllers
+{
+    public partial class CRUDController : Controller
+    {
+        [HttpPost]
+        [ValidateInput(false)]
+        public string R_ProcDbTrans_BI([System.Web.Http.FromBody] string data, string SP, string TB, string Con, string t)
+        {
+            //GET DATA
+
+            var host = Request.Headers.Get("Referer");  //dapetin URL aslinya
+            var AuthReqScriptRow = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + t + "&SP=" + SP + "&referer=" + host;
+            string AuthReqTest = new WebClient().DownloadString(AuthReqScriptRow);
+
+            data = data.Replace("'", string.Empty); //clean data from talida (')
+
+
+            if (AuthReqTest == "OK")
+            {
+
+                //GENERATE TABLE!
+                try
+                {
+                    dynamic arrTemp = JsonConvert.DeserializeObject(data);
+
+                    string[] Columns = JsonConvert.DeserializeObject<Dictionary<string, string>>((string)Convert.ToString(arrTemp[0])).Select(kv => kv.Key.ToString()).ToArray();
+
+                    string Col = string.Join(",", Columns);
+                    DateTime timenow = DateTime.Now;
+                    string TimeLog = timenow.ToString("yyyy-MM-dd hh:mm:ss");
+                    timenow = DateTime.Now;
+                    string timesrv = timenow.ToString("yyyy-MM-dd hh:mm:ss");
+                    string UUID = _main.GetParFromToken(t, "z");
+
+
+                    string[] fields = Col.Trim().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+
+                    string q1 =
+                        "IF EXISTS (SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = N'" + TB +
+                        "') DROP TABLE[dbo].[" + TB + "]";
+                    string createrCol = "";
+                    foreach (string row in fields)
+                    {
+                        createrCol = createrCol + row.Trim() + " varchar(max),";
+                    } //CREATE TABLE TEMP
+
+                    string qCreateTable = " CREATE TABLE " + TB + " ( " + createrCol +
+                                          "STATUS_INS VARCHAR(MAX))";
+
+                    if (Con == null)
+                    {
+                        _mdal.SelactAll(q1 + qCreateTable);
+                    }
+                    else
+                    {
+                        _mdal.SelactAllByCon(q1 + qCreateTable, Con);
+                    }
+                    //DECLARE TEMP
+
+                    int j = 0;
+                    do
+                    {
+                        string TempData = "";
+
+                        foreach (string row in fields)
+                        {
+                            TempData += "'" + arrTemp[j][row.Trim()] + "',";
+                        }
+
+                        string tmpInsert = " INSERT INTO " + TB + "(" + Col.Trim() + ",STATUS_INS) VALUES (" +
+                                           TempData + "NULL)";
+                        if (Con == null)
+                        {
+                            _mdal.SelactAll(tmpInsert);
+                        }
+                        else
+                        {
+                            _mdal.SelactAllByCon(tmpInsert, Con);
+                        }
+
+                        j++;
+                    } while (arrTemp.Count > j);
+                }
+                catch (Exception ex)
+                {
+                    return "KESALAHAN PADA SAAT CREATE/INSERT DATA di bagian BEFOREINS :" + ex;
+
+                }
+
+                var ClientScriptRow = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + SP + "&referer=" +
+                                      host;
+                string query = new WebClient().DownloadString(ClientScriptRow);
+
+
+                string q2 = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + SP +
+                            "]') AND type in (N'P', N'PC')) DROP PROCEDURE[dbo].[" + SP + "]";
+                if (Con == null)
+                {
+                    _mdal.SelactAll(q2);
+                    _mdal.SelactAll(query);
+                }
+                else
+                {
+                    _mdal.SelactAllByCon(q2, Con);
+                    _mdal.SelactAllByCon(query, Con);
+                }
+
+
+
+                //EXEC SP
+
+                try
+                {
+                    string qexec = " EXEC " + SP;
+                    var data_return = new DataTable();
+                    if (Con == null)
+                        data_return = _mdal.SelactAll(qexec);
+                    else
+                        data_return = _mdal.SelactAllByCon(qexec, Con);
+                    string A = string.Empty;
+                    return JsonConvert.SerializeObject(data_return);
+                }
+                catch (Exception ex)
+                {
+                    return "GAGAL!! MUNGKIN KESALAHAN DI SQL atau PARAMETER :" + ex;
+
+                }
+            }
+            else
+            {
+                return AuthReqTest;
+            }
+        }
+        [HttpPost]
+        [ValidateInput(false)]
+        public string R_ProcDbTrans_BI_nested([System.Web.Http.FromBody] string data, string SP, string TB, string Con, string t)
+        {
+            //GET DATA
+            var host = Request.Headers.Get("Referer");  //dapetin URL aslinya
+            var AuthReqScriptRow = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + t + "&SP=" + SP + "&referer=" + host;
+            string AuthReqTest = new WebClient().DownloadString(AuthReqScriptRow);
+
+
+
+
+            if (AuthReqTest == "OK")
+            {
+
+                //GENERATE TABLE!
+                try
+                {
+                    string tmpTB = TB;
+                    string timenow = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+                    DateTime timenowx = DateTime.Now;
+                    string timesrv = timenowx.ToString("yyyy-MM-dd hh:mm:ss");
+                    string UUID = _main.GetParFromToken(t, "z");
+
+
+                    JArray obj = JArray.Parse(data);
+                    string Id_trOut = "";
+
+                    if (obj.Count > 0)
+                    {
+                        Id_trOut = CreatePostTrafficLog(host, tmpTB, "", "1", "C", timenow, null, UUID);
+                    }
+
+
+                    string tmp_qInstable = "";
+                    string tmp_qCreateTable = "";
+                    string tmp_qInsChild = "";
+                    string qInstable_Clm = "";
+                    string qInsChild = "";
+                    string qInsChild_Clm = "";
+                    foreach (JObject root in obj.Children<JObject>())
+                    {
+
+                        string CreateTB = "";
+                        string tmpInstb = "";
+                        string tmpInstb_Clmn = "";
+
+
+                        foreach (var prop in root.Properties())
+                        {
+                            if (prop.Value.Type != Newtonsoft.Json.Linq.JTokenType.Array)
+                            {
+                                CreateTB += "[" + prop.Name + "] varchar(max),";
+                                tmpInstb_Clmn += "[" + prop.Name + "],";
+                                tmpInstb += "'" + prop.Value.ToString().Replace("'", "''") + "',";
+                            }
+                            else
+                            {
+                                //Nested JSON
+                                //Insert Post Traffic Log for Child Table
+
+                                string tbChild = prop.Name;
+                                string Id_trOut_Child = CreatePostTrafficLog(host, tbChild, "", "1", "C", timenow, null, UUID);
+
+                                foreach (JObject rootx in JArray.Parse(prop.Value.ToString()).Children<JObject>())
+                                {
+                                    string tmpInsChild_Clm = "";
+                                    string CreateTBChild = "";
+                                    string tmpInsert_Child = "";
+
+                                    foreach (var childProp in rootx.Properties())
+                                    {
+
+                                        CreateTBChild += "[" + childProp.Name + "] varchar(max),";
+                                        tmpInsChild_Clm += "[" + childProp.Name + "],";
+                                        tmpInsert_Child += "'" + childProp.Value.ToString().Replace("'", "''") + "',";
+                                    }
+                                    tmp_qInsChild += " INSERT INTO " + tbChild + "(" + tmpInsChild_Clm + "[IDLOG])  VALUES (" +
+                                                    tmpInsert_Child + Id_trOut_Child + ") ";
+                                    qInstable_Clm = CreateTBChild;
+                                }
+
+
+                                qInsChild_Clm += " IF OBJECT_ID('" + tbChild + "', 'U') IS NULL  create table " + tbChild +
+                                                 " ( " + qInstable_Clm + "[IDLOG] char(20)); "; //Create new Table With Same Structures
+
+                            }
+
+                        }
+
+                        tmp_qCreateTable = CreateTB;
+                        tmp_qInstable += " INSERT INTO " + tmpTB + "(" + tmpInstb_Clmn + "[IDLOG]) VALUES (" + tmpInstb + "'" +
+                                         Id_trOut + "'); ";
+
+                    }
+
+                    //CREATE AND INSERT
+
+                    string qCreateTable = " IF OBJECT_ID('" + tmpTB + "', 'U') IS NULL ";
+                    string qCreateTable2 = " create table " + tmpTB + " ( " + tmp_qCreateTable + "idlog char(20)) ";
+                    qInsChild = qInsChild + qInsChild_Clm + tmp_qInsChild;
+
+
+
+
+                    if (Con == null)
+                    {
+                        _mdal.SelactAll(qCreateTable + qCreateTable2 + tmp_qInstable);
+                        _mdal.SelactAll(qInsChild);
+                    }
+                    else
+                    {
+                        _mdal.SelactAllByCon(qCreateTable + qCreateTable2 + tmp_qInstable, Con);
+                        _mdal.SelactAllByCon(qInsChild, Con);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    return "KESALAHAN PADA SAAT CREATE/INSERT DATA di bagian BEFOREINS :" + ex;
+
+                }
+
+                var ClientScriptRow = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + SP + "&referer=" + host;
+                string query = new WebClient().DownloadString(ClientScriptRow);
+
+
+                string q2 = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + SP +"]') AND type in (N'P', N'PC')) DROP PROCEDURE[dbo].[" + SP + "]";
+                if (Con == null)
+                {
+                    _mdal.SelactAll(q2);
+                    _mdal.SelactAll(query);
+                }
+                else
+                {
+                    _mdal.SelactAllByCon(q2, Con);
+                    _mdal.SelactAllByCon(query, Con);
+                }
+
+
+
+
+                //EXEC SP
+
+                try
+                {
+                    string qexec = " EXEC " + SP;
+
+                    DataTable data_return = new DataTable();
+                    if (Con == null)
+                        data_return = _mdal.SelactAll(qexec);
+                    else
+                        data_return = _mdal.SelactAllByCon(qexec, Con);
+
+                    string A = string.Empty;
+
+                    XmlDocumentFragment xfrag = new XmlDocument().CreateDocumentFragment();
+                    xfrag.InnerXml = data_return.Rows[0]["XML"].ToString();
+
+                    var rootName = xfrag.FirstChild.Name;
+                    var convXML = JsonConvert.DeserializeObject<dynamic>(JsonConvert.SerializeXmlNode(xfrag));
+
+                    //RETURN JSON
+                    return JsonConvert.SerializeObject(convXML[rootName]);
+                }
+                catch (Exception ex)
+                {
+                    return "GAGAL!! MUNGKIN KESALAHAN DI SQL atau PARAMETER :" + ex;
+
+                }
+            }
+            else
+            {
+                return AuthReqTest;
+            }
+        }
+
+
+        [HttpGet]
+        public string R_ProcDbTrans_MySql(string SP, string Con, string t)
+        {
+            //CEK AUTENTIKASI-->
+            string host = Request.Headers.Get("Referer");  //dapetin URL aslinya
+            var AuthReqScriptRow = _main.GetSsoUrl() + string.Format("AUTH/AuthReqScript?t={0}&SP={1}&referer={2}",t,SP,host);
+            string AuthReqTest = new WebClient().DownloadString(AuthReqScriptRow);
+
+            if (AuthReqTest == "OK")
+            {
+                //CEK AUTENTIKASI-->
+
+                var ClientScriptRow = _main.GetSsoUrl() + string.Format("CRUD/GenClientScript?t={0}&SP={1}&referer={2}", t, SP, host);
+                string query = getBetween(new WebClient().DownloadString(ClientScriptRow), "!!!", "!!!");
+                Uri url = new Uri(Request.Url.AbsoluteUri);
+                var qs = HttpUtility.ParseQueryString(url.Query);
+                qs.Remove("SP");
+                qs.Remove("Con");
+                qs.Remove("t");
+                foreach (string key in qs)
+                {
+                    query = query.Replace(String.Format("#{0}#", key), (qs.Get(key) ?? "").Replace("\\", "\\\\").Replace("'", "''"));
+                }
+
+                //EXEC SP
+                try
+                {
+                    string QRY = @query;
+                    DataTable data = new DataTable();
+                    data = _mdal.SelactAllByConMysql(QRY, Con);
+                    string A = string.Empty;
+                    return JsonConvert.SerializeObject(data);
+                }
+                catch (Exception ex)
+                {
+                    return "GAGAL!! MUNGKIN KESALAHAN DI SQL atau PARAMETER :" + ex;
+                }
+            }
+            else
+            {
+                return AuthReqTest;
+            }
+        }
+    }
+}

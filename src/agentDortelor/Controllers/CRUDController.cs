@@ -1,0 +1,75 @@
+using System;
+using System.Web;
+using System.Web.Mvc;
+using Proclaim.cs;
+using RestSharp;
+using Newtonsoft.Json;
+using System.Net;
+using Microsoft.Win32;
+
+namespace QuameNia.Controllers
+{
+    public partial class CRUDController : Controller
+    {
+        [HttpPost]//Ini untuk fungsi API CRUD dengan WEB
+        public string C_Web(string data, string field, string dataurl, string ket, string TB, string t)//Ini untuk Create_Web brdsarkan Table
+        {
+            string x = Request.Headers.Get("Referer");
+            string xp= _main.GetSsoUrl()+"AUTH/AuthReqScriptPost?t="+t+"&referer="+x;
+            string response = new WebClient().DownloadString(xp);
+            if (response == "OK")
+            {
+                dynamic o = JsonConvert.DeserializeObject(data);
+                try
+                {
+                    DateTime d = DateTime.Now;
+                    string sdate = d.ToString("yyyy-MM-dd hh:mm:ss");
+                    DateTime ds = DateTime.Now;
+                    string sdatepost = ds.ToString("yyyy-MM-dd hh:mm:ss");
+                    string U = _main.GetParFromToken(t,"z");
+
+                    var f = field.Trim().TrimEnd(',').Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    string IDLOG = "";
+                    if (_main.GetApiPostLog() == "1")
+                    {
+                        string ref2 = new Uri(x).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "");
+                        if (o.Count > 0 && (ref2 != dataurl))
+                        {
+                            IDLOG = CreatePostTrafficLog(dataurl, TB, "", "1", "R", sdate, sdatepost, U);
+                        }
+                    }
+                    string q = "IF OBJECT_ID('" + TB + "'" + ", 'U') IS NULL";
+                    string b = "";
+                    foreach (var c in f)
+                    {
+                        b += c.Trim() + " varchar(512),";
+                    }
+                    string q2 = " CREATE TABLE " + TB + " ( " + b + "IDLOG char(2))";
+                    _mdal.SelactAll(q + q2);
+
+                    for (int I = 0; I < o.Count; I++)
+                    {
+                        string h = "";
+                        foreach (var z in f)
+                        {
+                            string v = Convert.ToString(o[I][z.Trim()]);
+                            h += "'" + (v ?? "").Replace("'", "''") + "',";
+                        }
+                        string q3 = " INSERT INTO " + TB + "(" + field.Trim()+ "IDLOG) VALUES (" + h+ "'"+IDLOG+"')";
+                        _mdal.SelactAll(q3);
+
+                    }
+                    return "OK";
+                }
+                catch (Exception)
+                {
+                    return "GAGAL!! MUNGKIN KESALAHAN DI SQL atau PARAMETER";
+                }
+            }
+            else
+            {
+                return response;
+            }
+        }
+    }
+}

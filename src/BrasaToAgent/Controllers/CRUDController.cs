@@ -52,8 +52,8 @@ namespace QuameNia.Controllers
                 string historydata = "";
                 try
                 {
-                    var requestedDomain = HttpContext.Current.Request.Url.Host;
-                    int portNumber = HttpContext.Current.Request.Url.Port;
+                    var requestedDomain = System.Web.HttpContext.Current.Request.Url.Host;
+                    int portNumber = System.Web.HttpContext.Current.Request.Url.Port;
                     var port = portNumber.ToString();
                     var hostpart = requestedDomain + (port == null || port == "80" ? "" : (":" + port));
                     var refererpart = new Uri(referer).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "");

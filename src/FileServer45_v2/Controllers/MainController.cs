@@ -59,7 +59,7 @@ namespace QuameNia.Controllers
 		
 		S _mdal = new S();
 		System.Globalization.TextInfo textInfo = new System.Globalization.CultureInfo("en-US", false).TextInfo;
-		public string ssourl = "http://sso.example/";
+		public string ssourl = ConfigurationManager.AppSettings["ssourl"];
 		public string error_domain = "KAMU TIDAK TERDAFTAR SEBAGAI PARTNER, MOHON MAAF KAMU TIDAK BERHAK MENGAKSES SERVICE INI...";
 		public string error_token = "TOKEN SALAH !!!, SILAHKAN LOGIN UNTUK DAPATKAN KEMBALI TOKEN YANG SESUAI...";
 		public string error_tokenexp = "TOKEN SALAH ATAU SUDAH EXPIRED !!!, SILAHKAN LOGIN UNTUK DAPATKAN KEMBALI TOKEN YANG SESUAI...";

@@ -20,10 +20,8 @@ using RestSharp;
 
 namespace QuameNia.Controllers
 {
-    public class CRUDController : Controller
+    public partial class CRUDController : Controller
     {
-        Proclaimdetail _mdal;
-        MainController _main;
         [HttpGet]
         public string R_Proc(string SP, string Con, string t, string driver)
         {

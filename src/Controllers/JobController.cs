@@ -1,0 +1,8 @@
+using System.Web.Mvc;
+
+namespace QuameNia.Controllers
+{
+    public class JobController : Controller
+    {
+    }
+}

@@ -1,0 +1,3 @@
+namespace QuameNia.Models { }
+
+namespace QuameNia.Service { }

@@ -1,0 +1,6 @@
+namespace QuameNia
+{
+    public class NotificationHub
+    {
+    }
+}

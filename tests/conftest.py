@@ -1,0 +1,38 @@
+"""Helpers for the tests: they talk HTTP to the site that run.sh started, as the agent's callers do."""
+import os
+import sqlite3
+import subprocess
+
+import pytest
+import requests
+
+SITE = "http://127.0.0.1:8090"
+SSO = "http://127.0.0.1:8091"
+STATE = os.environ.get("STATE_DIR", os.path.join(os.path.dirname(__file__), "..", ".run", "start"))
+REFERER = {"Referer": SITE + "/Page/PostData"}
+
+
+def login(username="admin", password="admin123"):
+    return requests.get(SSO + "/AUTH/Login", params={"username": username, "password": password}).text
+
+
+@pytest.fixture(scope="session")
+def token():
+    return login()
+
+
+def post(action, token=None, **form):
+    """A CRUD action called as the agent's pages call it: form POST with a Referer header."""
+    if token is not None:
+        form["t"] = token
+    return requests.post(SITE + "/CRUD/" + action, data=form, headers=REFERER).text
+
+
+def get(path, **params):
+    return requests.get(SITE + "/" + path, params=params, headers=REFERER).text
+
+
+def sqlserver(sql, db="Agent"):
+    """Rows of a query on a database of the SQL Server stand-in."""
+    with sqlite3.connect(os.path.join(STATE, "sqlserver", db + ".db")) as c:
+        return c.execute(sql).fetchall()

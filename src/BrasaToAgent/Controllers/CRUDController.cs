@@ -285,7 +285,7 @@ namespace QuameNia.Controllers
                 if (CheckCBack != "[]")
                 {
                     dynamic jObj = JsonConvert.DeserializeObject(CheckCBack);
-                    dynamic jVB = JsonConvert.DeserializeObject<dynamic>(Regex.Replace(jObj[0]["CALLBACK"], "^\\s+$[\\r\\n]*", "", RegexOptions.Multiline));
+                    dynamic jVB = JsonConvert.DeserializeObject<dynamic>(Regex.Replace((string)jObj[0]["CALLBACK"], "^\\s+$[\\r\\n]*", "", RegexOptions.Multiline));
                     string jRestUrl = jVB.url.Value;
                     string jRestMethod = jVB.method.Value;
                     dynamic jRestHeader = jVB.headers;

@@ -137,13 +137,13 @@ namespace QuameNia.Controllers
                                 }
                                 if (del == "1")
                                 {
-                                    fieldinsertchild = " DELETE FROM " + tabelchilds + ";";
+                                    fieldinsertchild += " DELETE FROM " + tabelchilds + ";";
                                 }
 
 
                                 if (drop == "1")
                                 {
-                                    fieldinsertchildtemp = " IF OBJECT_ID('" + tabelchilds + "', 'U') IS NOT NULL DROP TABLE " + tabelchilds + ";  create table " + tabelchilds + " ( " + fieldcreateDD + "[IDLOG] char(20)); ";
+                                    fieldinsertchildtemp += " IF OBJECT_ID('" + tabelchilds + "', 'U') IS NOT NULL DROP TABLE " + tabelchilds + ";  create table " + tabelchilds + " ( " + fieldcreateDD + "[IDLOG] char(20)); ";
                                 }
 
                                 int LastIDLOGLogTrafficZNEW = GetIdPostTrafficLog() + 1;

@@ -121,7 +121,7 @@ namespace QuameNia.Controllers
 
                     }
 
-                    stringFIELDMysqlC = stringFIELDMysqlC + " INSERT INTO " + TBTrans + "(" + field.Trim().TrimEnd(',') + ") VALUES (" + STOREDBYMYSQL4C.TrimEnd(',') + ")";
+                    stringFIELDMysqlC = stringFIELDMysqlC + " INSERT INTO " + TBTrans + "(" + field.Trim().TrimEnd(',') + ") VALUES (" + STOREDBYMYSQL4C.TrimEnd(',') + ");";
                     u++;
                 }
                 //mysql end

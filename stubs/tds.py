@@ -130,7 +130,7 @@ def statement_end(toks, i, first):
                 case -= 1
             elif u == "VALUES":
                 values = True
-            elif u in STARTS and not (u == "SELECT" and (first == "INSERT" and not values or
+            elif u in STARTS and not case and not (u == "SELECT" and (first == "INSERT" and not values or
                                                          prev in ("UNION", "ALL", "EXCEPT", "INTERSECT"))
                                       or u == "SET" and first in ("UPDATE", "MERGE") or prev == "THEN"):
                 break

@@ -32,7 +32,24 @@ def get(path, **params):
     return requests.get(SITE + "/" + path, params=params, headers=REFERER).text
 
 
-def sqlserver(sql, db="Agent"):
+def sqlserver(sql, db="Agent", *params):
     """Rows of a query on a database of the SQL Server stand-in."""
     with sqlite3.connect(os.path.join(STATE, "sqlserver", db + ".db")) as c:
-        return c.execute(sql).fetchall()
+        return c.execute(sql, params).fetchall()
+
+
+def seed(script, db="SIPKD"):
+    """Made-up rows for a test, written straight into a database of the SQL Server stand-in."""
+    with sqlite3.connect(os.path.join(STATE, "sqlserver", db + ".db")) as c:
+        c.executescript(script)
+
+
+def mysql(sql):
+    out = subprocess.run(["mariadb", "--no-defaults", "--protocol=tcp", "-h127.0.0.1", "-P33306", "-uintegra",
+                          "-pintegra", "integra", "-N", "-B", "-r", "-e", sql], capture_output=True, text=True, check=True)
+    return [tuple(line.split("\t")) for line in out.stdout.splitlines()]
+
+
+ERROR_TOKEN = "TOKEN SALAH !!!, SILAHKAN LOGIN UNTUK DAPATKAN KEMBALI TOKEN YANG SESUAI..."
+ERROR_LOGIN = "Mohon Maaf, Username atau Password yang kamu masukan Salah! Atau Akun kamu belum terdaftar..."
+BAD_TOKEN = "00" * 32

@@ -458,7 +458,7 @@ namespace QuameNia.Controllers
 
                         ConnectionStringSettingsCollection myConnectionStrings = ConfigurationManager.ConnectionStrings;
 
-                        Session["ConString"] = JsonConvert.SerializeObject(myConnectionStrings);
+                        Session["ConString"] = JsonConvert.SerializeObject(myConnectionStrings, new JsonSerializerSettings { Error = (s, e) => e.ErrorContext.Handled = true });
                         Session["IntegraMasterUrl"] = ConfigurationManager.AppSettings["IntegraMasterUrl"];
                         Session["api_post_log"] = ConfigurationManager.AppSettings["api_post_log"];
                         return View("ConfigWeb");

@@ -71,11 +71,12 @@ def answer(path, q):
                 return make_token(u["token"])
         return ERROR_LOGIN
     if path == "AUTH/AuthPageMenuClient":
+        # the agent reads characters 12-13 of the answer: [{"STATUS":"OK"
         if read_token(t) is None:
-            return json.dumps([{"STATUS": "NO", "MESSAGE": ERROR_TOKEN}])
+            return json.dumps([{"STATUS": "NO", "MESSAGE": ERROR_TOKEN}], separators=(",", ":"))
         return json.dumps([{"STATUS": "OK", "MENU": "Beranda", "URL": "Page/Beranda"},
                            {"STATUS": "OK", "MENU": "Konfigurasi", "URL": "Page/ConfigWeb"},
-                           {"STATUS": "OK", "MENU": "Widget", "URL": "Page/WidgetStore"}])
+                           {"STATUS": "OK", "MENU": "Widget", "URL": "Page/WidgetStore"}], separators=(",", ":"))
     if path in ("AUTH/AuthReqScriptPost", "AUTH/AuthReqScript", "AUTH/AuthReqScriptPostVendor"):
         if read_token(t) is None:
             return ERROR_TOKEN

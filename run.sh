@@ -9,7 +9,7 @@ cd "$(dirname "$0")"
 ROOT=$PWD
 SITE_PORT=8090 FCGI_PORT=9090 SSO_PORT=8091 TDS_PORT=14330 MYSQL_PORT=33306
 
-install() {
+install() { # [test]: also what the tests need
   local missing=() sudo=""
   [ "$(id -u)" = 0 ] || sudo=sudo
   command -v mono >/dev/null || missing+=(mono-complete)
@@ -18,9 +18,10 @@ install() {
   command -v mariadbd >/dev/null || missing+=(mariadb-server)
   command -v openssl >/dev/null || missing+=(openssl)
   command -v curl >/dev/null || missing+=(curl)
+  [ "${1:-}" != test ] || command -v chromedriver >/dev/null || missing+=(chromium chromium-driver)
   if [ ${#missing[@]} -gt 0 ]; then
     $sudo apt-get update -q
-    DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -q "${missing[@]}"
+    $sudo env DEBIAN_FRONTEND=noninteractive apt-get install -y -q "${missing[@]}"
   fi
 }
 
@@ -98,7 +99,6 @@ http {
     root $site;
     location / {
       fastcgi_pass 127.0.0.1:$FCGI_PORT;
-      fastcgi_read_timeout 300;
       include /etc/nginx/fastcgi_params;
       fastcgi_param PATH_INFO "";
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
@@ -136,7 +136,7 @@ case "${1:-}" in
     STATE=$ROOT/.run/test
     stop_servers
     rm -rf "$STATE"
-    install
+    install test
     build
     mkdir -p "$STATE/site"
     cp -r "$ROOT/Web.Config" "$ROOT/Global.asax" "$ROOT/bin" "$ROOT/Views" "$STATE/site/"

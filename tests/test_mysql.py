@@ -15,6 +15,7 @@ def test_c_web_transmysql_fills_the_mysql_table_and_the_agent_buffer(token):
 
 
 def test_c_web_transmysqlserv_drop_del_and_upd(token):
+    buffered = len(sqlserver("SELECT * FROM API_POST_TRAFFIC_LOG"))
     form = dict(t=token, field="KDUNIT,NMUNIT,", TB="MYSQL_serv", TBTrans="unit_serv", Con="ConMysql",
                 dataurl="client", referer="http://client.example/page")
     assert post("C_Web_TransMysqlServ", data=json.dumps(ROWS), drop="1", **form) == "OK"
@@ -26,7 +27,7 @@ def test_c_web_transmysqlserv_drop_del_and_upd(token):
     assert post("C_Web_TransMysqlServ", data=json.dumps(changed), upd="1", key="KDUNIT,", **form) == "OK"
     assert post("C_Web_TransMysqlServ", data=json.dumps(changed), upd="1", key="KDUNIT,", **form) == "OK"
     assert mysql("SELECT KDUNIT, NMUNIT FROM unit_serv ORDER BY KDUNIT") == [tuple(r.values()) for r in changed]
-    assert len(sqlserver("SELECT * FROM MYSQL_serv")) == 9  # every post buffered in the agent
+    assert len(sqlserver("SELECT * FROM API_POST_TRAFFIC_LOG")) == buffered + 5  # every post logged by the agent
 
 
 def test_r_procdbtrans_mysql_fills_the_query_from_the_parameters(token):

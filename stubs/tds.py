@@ -12,7 +12,6 @@ Broker statements of SqlDependency.Start are answered, not run. Anything else ge
     python3 stubs/tds.py --data DIR --apply DB script.sql    run a script (batches split by GO) and exit
 """
 import argparse
-import datetime
 import json
 import os
 import re
@@ -26,11 +25,10 @@ import uuid
 TOKEN_RE = re.compile(r"""(?P<ws>\s+|--[^\n]*|/\*.*?\*/)|(?P<str>[Nn]?'(?:[^']|'')*')|(?P<br>\[[^\]]*\])
     |(?P<qid>"[^"]*")|(?P<var>@@?\w+)|(?P<num>\d+(?:\.\d+)?)|(?P<word>[A-Za-z_#][\w#$]*)|(?P<op><>|!=|<=|>=|\|\||.)""",
                       re.S | re.X)
-STARTS = {"SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "DROP", "ALTER", "MERGE", "EXEC", "EXECUTE", "IF",
-          "BEGIN", "COMMIT", "ROLLBACK", "SET", "DECLARE", "RETURN", "PRINT", "TRUNCATE", "END", "ELSE"}
-RENAMES = {"ISNULL": "ifnull", "LEN": "length", "RIGHT": "t_right", "LEFT": "t_left", "GETDATE": "t_getdate"}
+STARTS = {"SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "DROP", "MERGE", "EXEC", "IF", "BEGIN", "COMMIT",
+          "ROLLBACK", "SET", "END", "ELSE"}
+RENAMES = {"ISNULL": "ifnull", "RIGHT": "t_right"}
 INT_TYPES = {"INT", "BIGINT", "SMALLINT", "TINYINT", "BIT"}
-FLOAT_TYPES = {"FLOAT", "REAL", "DECIMAL", "NUMERIC", "MONEY"}
 SETUP = """
 CREATE TABLE IF NOT EXISTS __procs (name TEXT PRIMARY KEY COLLATE NOCASE, params TEXT, body TEXT);
 CREATE TEMP VIEW IF NOT EXISTS sys_objects AS
@@ -162,7 +160,7 @@ def parse_stmt(toks, i, text):
     if kw == "BEGIN":
         body, j = parse_block(toks, i + 1, text, ("END",))
         return ("block", body), expect(toks, j, "END")
-    if kw in ("CREATE", "ALTER") and nxt in ("PROC", "PROCEDURE"):
+    if kw == "CREATE" and nxt in ("PROC", "PROCEDURE"):
         j = i + 2
         while j < len(toks) and (toks[j][0] in ("word", "br") and up(toks[j]) != "AS" or toks[j][1] == "."):
             j += 1
@@ -173,16 +171,16 @@ def parse_stmt(toks, i, text):
         params = [t for t in toks[j:k] if t[1] not in "()"] if k > j and toks[j][1] == "(" else toks[j:k]
         if k + 1 >= len(toks):
             raise SQLError("Incorrect syntax near '%s'." % name)
-        return ("proc", name, params, text[toks[k + 1][2]:], kw), len(toks)
+        return ("proc", name, params, text[toks[k + 1][2]:]), len(toks)
     end = statement_end(toks, i, kw)
     if kw == "DROP" and nxt in ("PROC", "PROCEDURE"):
         return ("dropproc", objname(toks[i + 2:end])), end
-    if kw in ("EXEC", "EXECUTE"):
+    if kw == "EXEC":
         j = i + 1
         while j < end and (toks[j][0] in ("word", "br") or toks[j][1] == "."):
             j += 1
         return ("exec", objname(toks[i + 1:j]), toks[j:end]), end
-    if kw == "SET" and nxt in ("NOCOUNT", "ANSI_NULLS", "QUOTED_IDENTIFIER", "XACT_ABORT"):
+    if kw == "SET" and nxt == "NOCOUNT":
         return ("nop",), end
     return ("merge" if kw == "MERGE" else "sql", toks[i:end]), end
 
@@ -246,7 +244,8 @@ def select_aliases(toks):
                 break
             if depth == 0 and start and t[0] in ("word", "br") and q + 1 < len(out) and out[q + 1][1] == "=":
                 end, d = q + 2, 0
-                while end < len(out) and not (d == 0 and (out[end][1] in (",", ")") or up(out[end]) in ("FROM", "WHERE"))):
+                while end < len(out) and not (d == 0 and (out[end][1] in (",", ")") or
+                                                          up(out[end]) in ("FROM", "WHERE"))):
                     d += (out[end][1] == "(") - (out[end][1] == ")")
                     end += 1
                 out[q:end] = out[q + 2:end] + [raw("AS"), t]
@@ -301,16 +300,13 @@ def to_sql(toks):
 
 def convert(value, typ):
     """A procedure argument as its declared type takes it."""
-    if not isinstance(value, str):
+    if not isinstance(value, str) or typ not in INT_TYPES:
         return value
     try:
-        if typ in INT_TYPES:
-            return int(float(value)) if value.strip() else 0
-        if typ in FLOAT_TYPES:
-            return float(value) if value.strip() else 0.0
+        return int(value) if value.strip() else 0
     except ValueError:
-        raise SQLError("Conversion failed when converting the varchar value '%s' to data type %s." % (value, typ.lower()))
-    return value
+        raise SQLError("Conversion failed when converting the varchar value '%s' to data type %s."
+                       % (value, typ.lower()))
 
 
 # ---------- running statements on SQLite ----------
@@ -322,9 +318,7 @@ class Database:
                                   check_same_thread=False)
         self.db.execute("PRAGMA journal_mode=WAL")
         self.db.executescript(SETUP)
-        self.db.create_function("t_right", 2, lambda s, n: None if s is None else str(s)[-int(n):] if int(n) > 0 else "")
-        self.db.create_function("t_left", 2, lambda s, n: None if s is None else str(s)[:max(int(n), 0)])
-        self.db.create_function("t_getdate", 0, lambda: datetime.datetime.now().isoformat(" ", "milliseconds"))
+        self.db.create_function("t_right", 2, lambda s, n: None if s is None else str(s)[-int(n):] if int(n) else "")
         self.db.create_function("t_objname", 1, lambda s: None if s is None else objname(tokens(s)))
         self.db.create_function("t_xml", 1, lambda s: None if s is None else
                                 str(s).replace("&", "&amp;").replace("<", "&lt;").replace(">", "&gt;"))
@@ -383,12 +377,10 @@ class Database:
                                "permission." % node[1])
         elif kind == "exec":
             args = {}
-            for n, arg in enumerate(split_commas(node[2])):
-                arg = [t for t in arg if up(t) not in ("OUTPUT", "OUT")]
-                if len(arg) > 2 and arg[0][0] == "var" and arg[1][1] == "=":
-                    args[arg[0][1][1:].lower()] = self.value(arg[2:], v)
-                else:
-                    args[n] = self.value(arg, v)
+            for arg in split_commas(node[2]):
+                if len(arg) < 3 or arg[0][0] != "var" or arg[1][1] != "=":
+                    raise SQLError("Incorrect syntax near '%s': write @name = value." % arg[0][1])
+                args[arg[0][1][1:].lower()] = self.value(arg[2:], v)
             self.call(node[1], args)
         elif kind == "merge":
             self.merge(node[1], v)
@@ -410,18 +402,17 @@ class Database:
             self.trancount = 0
 
     def create_procedure(self, node):
-        _, name, ptoks, body, verb = node
+        _, name, ptoks, body = node
         params = []
         for p in split_commas(ptoks):
             if not p or p[0][0] != "var":
                 raise SQLError("Incorrect syntax near '%s'." % (p[0][1] if p else ","))
             eq = next((k for k, t in enumerate(p) if t[1] == "="), None)
-            default = [t for t in p[eq + 1:] if up(t) not in ("OUTPUT", "OUT", "READONLY")] if eq else None
+            default = p[eq + 1:] if eq else None
             params.append([p[0][1][1:].lower(), up(p[1]) if len(p) > 1 else "", to_sql(default) if default else None])
-        exists = self.db.execute("SELECT 1 FROM sys_objects WHERE object_id = ?", (name,)).fetchone()
-        if exists and verb == "CREATE":
+        if self.db.execute("SELECT 1 FROM sys_objects WHERE object_id = ?", (name,)).fetchone():
             raise SQLError("There is already an object named '%s' in the database." % name)
-        self.db.execute("INSERT OR REPLACE INTO __procs VALUES (?, ?, ?)", (name, json.dumps(params), body))
+        self.db.execute("INSERT INTO __procs VALUES (?, ?, ?)", (name, json.dumps(params), body))
         self.results.append(("done", 0))
 
     def call(self, name, args):
@@ -430,18 +421,16 @@ class Database:
             raise SQLError("Could not find stored procedure '%s'." % name)
         params = json.loads(row[0])
         v = {}
-        for n, (pname, typ, default) in enumerate(params):
-            if pname in args or n in args:
-                v[pname] = convert(args.pop(pname, args.pop(n, None)), typ)
+        for pname, typ, default in params:
+            if pname in args:
+                v[pname] = convert(args.pop(pname), typ)
             elif default is not None:
                 v[pname] = self.query("SELECT " + default, {}, keep=False)[2][0][0]
             else:
                 raise SQLError("Procedure or function '%s' expects parameter '@%s', which was not supplied."
                                % (name, pname))
         if args:
-            extra = next(iter(args))
-            raise SQLError("@%s is not a parameter for procedure %s." % (extra, name) if isinstance(extra, str)
-                           else "Procedure or function %s has too many arguments specified." % name)
+            raise SQLError("@%s is not a parameter for procedure %s." % (next(iter(args)), name))
         self.run(row[1], v)
 
     def merge(self, toks, v):
@@ -518,7 +507,8 @@ def done(status=0, count=0, cmd=0xC1):
 
 
 def error_token(message, number=50000):
-    body = struct.pack("<iBB", number, 1, 16) + us_varchar(message) + b_varchar("QUAMENIA-TDS") + b_varchar("") + struct.pack("<i", 1)
+    body = (struct.pack("<iBB", number, 1, 16) + us_varchar(message) + b_varchar("QUAMENIA-TDS") + b_varchar("")
+            + struct.pack("<i", 1))
     return b"\xaa" + struct.pack("<H", len(body)) + body
 
 
@@ -528,21 +518,19 @@ def result_set(cols, rows):
         values = [r[n] for r in rows if r[n] is not None]
         if values and all(isinstance(x, int) for x in values):
             kinds.append("int")
-        elif values and all(isinstance(x, (int, float)) for x in values):
-            kinds.append("float")
         else:
             longest = max([len(str(x).encode("utf-16-le")) for x in values] or [0])
             kinds.append("max" if longest > 8000 else "str")
     out = b"\x81" + struct.pack("<H", len(cols))
     for name, kind in zip(cols, kinds):
-        info = {"int": b"\x26\x08", "float": b"\x6d\x08", "str": b"\xe7\x40\x1f" + COLLATION,
+        info = {"int": b"\x26\x08", "str": b"\xe7\x40\x1f" + COLLATION,
                 "max": b"\xe7\xff\xff" + COLLATION}[kind]
         out += struct.pack("<IH", 0, 0x0009) + info + b_varchar(name or "")
     for r in rows:
         out += b"\xd1"
         for x, kind in zip(r, kinds):
-            if kind in ("int", "float"):
-                out += b"\x00" if x is None else b"\x08" + struct.pack("<q" if kind == "int" else "<d", x)
+            if kind == "int":
+                out += b"\x00" if x is None else b"\x08" + struct.pack("<q", x)
             elif kind == "str":
                 data = str(x).encode("utf-16-le") if x is not None else None
                 out += b"\xff\xff" if data is None else struct.pack("<H", len(data)) + data
@@ -556,10 +544,10 @@ def result_set(cols, rows):
 def read_value(buf, p):
     """(value, next offset) of an RPC parameter's TYPE_INFO and value at p."""
     typ = buf[p]
-    if typ in (0xE7, 0xA7, 0xEF, 0xAF):
+    if typ in (0xE7, 0xA7):
         maxlen, = struct.unpack_from("<H", buf, p + 1)
         p += 8
-        codec = "utf-16-le" if typ in (0xE7, 0xEF) else "latin-1"
+        codec = "utf-16-le" if typ == 0xE7 else "latin-1"
         if maxlen == 0xFFFF:
             total, = struct.unpack_from("<Q", buf, p)
             p += 8
@@ -575,7 +563,7 @@ def read_value(buf, p):
                 p += n
         n, = struct.unpack_from("<H", buf, p)
         return (None, p + 2) if n == 0xFFFF else (buf[p + 2:p + 2 + n].decode(codec), p + 2 + n)
-    if typ in (0x26, 0x24, 0x68, 0x6D):
+    if typ in (0x26, 0x24, 0x68):
         n = buf[p + 2]
         data = buf[p + 3:p + 3 + n]
         p += 3 + n
@@ -583,8 +571,6 @@ def read_value(buf, p):
             return None, p
         if typ == 0x24:
             return str(uuid.UUID(bytes_le=data)), p
-        if typ == 0x6D:
-            return struct.unpack("<d" if n == 8 else "<f", data)[0], p
         return int.from_bytes(data, "little", signed=True), p
     raise SQLError("Parameter type 0x%02x is not supported." % typ)
 
@@ -713,12 +699,11 @@ class Connection(socketserver.BaseRequestHandler):
             status = payload[p + 1 + 2 * n]
             value, p = read_value(payload, p + 2 + 2 * n)
             params.append((name, status, value))
-        if proc == 10 or str(proc).lower() == "sp_executesql":
-            variables = {name: value for name, _, value in params[2:]}
-            outputs = [(k + 2, name) for k, (name, status, _) in enumerate(params[2:]) if status & 1]
-            return self.batch(params[0][2], variables, outputs)
-        args = ", ".join("@%s = @%s" % (name, name) for name, _, _ in params)
-        self.batch("EXEC %s %s" % (proc, args), {name: value for name, _, value in params})
+        if proc != 10 and str(proc).lower() != "sp_executesql":
+            return self.send(error_token("Only sp_executesql is served by RPC.") + done(0x02))
+        variables = {name: value for name, _, value in params[2:]}
+        outputs = [(k + 2, name) for k, (name, status, _) in enumerate(params[2:]) if status & 1]
+        self.batch(params[0][2], variables, outputs)
 
 
 def apply(folder, name, path):

@@ -2,9 +2,9 @@
 """Stand-in for the Integra central sign-on server (SSO), so that the agent can be tried and tested on one machine.
 
 It is not the real SSO: it serves on 127.0.0.1 only the paths the agent calls (MainController.GetSsoUrl() + path),
-signs in the users of a small file, checks tokens made with the agent's token_key (format of
-Proclaim.cs.EncryptionHelper: hex of a 16-byte IV and the AES-256-CBC ciphertext, key SHA-256 of the secret;
-the `openssl` command does the AES), hands out the procedure scripts and vendor callbacks of a scripts folder
+signs in the users of a small file (with their token fields and menu), checks tokens made with the agent's token_key
+(format of Proclaim.cs.EncryptionHelper: hex of a 16-byte IV and the AES-256-CBC ciphertext, key SHA-256 of the
+secret; the `openssl` command does the AES), hands out the procedure scripts and vendor callbacks of a scripts folder
 (<SP>.sql, <SP>.json) and keeps widgets in memory.
 
     python3 stubs/sso.py --port 8091 --token-key SECRET --scripts tests/scripts [--users stubs/users.json]
@@ -39,7 +39,7 @@ def make_token(fields):
 
 
 def read_token(t):
-    """The token's fields when t is a token of a known user, else None."""
+    """The user whose token t is, else None."""
     try:
         data = bytes.fromhex(t or "")
     except ValueError:
@@ -50,7 +50,7 @@ def read_token(t):
     if out.returncode != 0:
         return None
     fields = dict(urllib.parse.parse_qsl(out.stdout.decode("utf-8", "replace")))
-    return fields if any(u["token"].get("u") == fields.get("u") for u in users) else None
+    return next((u for u in users if u["token"] == fields), None)
 
 
 def script_file(sp, ext):
@@ -72,11 +72,9 @@ def answer(path, q):
         return ERROR_LOGIN
     if path == "AUTH/AuthPageMenuClient":
         # the agent reads characters 12-13 of the answer: [{"STATUS":"OK"
-        if read_token(t) is None:
-            return json.dumps([{"STATUS": "NO", "MESSAGE": ERROR_TOKEN}], separators=(",", ":"))
-        return json.dumps([{"STATUS": "OK", "MENU": "Beranda", "URL": "Page/Beranda"},
-                           {"STATUS": "OK", "MENU": "Konfigurasi", "URL": "Page/ConfigWeb"},
-                           {"STATUS": "OK", "MENU": "Widget", "URL": "Page/WidgetStore"}], separators=(",", ":"))
+        user = read_token(t)
+        menu = [dict(STATUS="OK", **m) for m in user["menu"]] if user else [{"STATUS": "NO", "MESSAGE": ERROR_TOKEN}]
+        return json.dumps(menu, separators=(",", ":"))
     if path in ("AUTH/AuthReqScriptPost", "AUTH/AuthReqScript", "AUTH/AuthReqScriptPostVendor"):
         if read_token(t) is None:
             return ERROR_TOKEN
@@ -92,7 +90,7 @@ def answer(path, q):
             user = read_token(q.get("token"))
             if user is None:
                 return ERROR_TOKEN
-            mine = widgets.setdefault(user["u"], [])
+            mine = widgets.setdefault(user["username"], [])
             name = q.get("nmwidget", "")
             if sp == "POSTWIDGET" and name and name not in mine:
                 mine.append(name)

@@ -46,7 +46,8 @@ def seed(script, db="SIPKD"):
 
 def mysql(sql):
     out = subprocess.run(["mariadb", "--no-defaults", "--protocol=tcp", "-h127.0.0.1", "-P33306", "-uintegra",
-                          "-pintegra", "integra", "-N", "-B", "-r", "-e", sql], capture_output=True, text=True, check=True)
+                          "-pintegra", "integra", "-N", "-B", "-r", "-e", sql],
+                         capture_output=True, text=True, check=True)
     return [tuple(line.split("\t")) for line in out.stdout.splitlines()]
 
 

@@ -11,7 +11,8 @@ def test_c_web_transmysql_fills_the_mysql_table_and_the_agent_buffer(token):
     assert post("C_Web_TransMysql", token, data=json.dumps(ROWS[:1]), **form) == "OK"
     assert post("C_Web_TransMysql", token, data=json.dumps(ROWS), **form) == "OK"
     assert mysql("SELECT KDUNIT, NMUNIT FROM unit_mysql ORDER BY KDUNIT") == [tuple(r.values()) for r in ROWS]
-    assert [r[:2] for r in sqlserver("SELECT KDUNIT, NMUNIT, IDLOG FROM MYSQL_unit")][-2:] == [tuple(r.values()) for r in ROWS]
+    buffered = sqlserver("SELECT KDUNIT, NMUNIT FROM MYSQL_unit")
+    assert buffered[-2:] == [tuple(r.values()) for r in ROWS]
 
 
 def test_c_web_transmysqlserv_drop_del_and_upd(token):

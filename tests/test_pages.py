@@ -95,7 +95,8 @@ def save_config(**form):
 
 def test_configweb_forms_save_into_web_config(token):
     assert save_config(t=token, constring="appSettings", api_get_log="0") == "OK"
-    assert save_config(t=token, con="ConBaru", value="Data Source=127.0.0.1,14330;Initial Catalog=Baru;User ID=sa;") == "OK"
+    value = "Data Source=127.0.0.1,14330;Initial Catalog=Baru;User ID=sa;"
+    assert save_config(t=token, con="ConBaru", value=value) == "OK"
     with open(os.path.join(os.environ["SITE_DIR"], "Web.Config"), encoding="utf-8-sig") as f:
         config = f.read()
     assert '<add key="api_get_log" value="0" />' in config

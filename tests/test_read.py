@@ -27,10 +27,11 @@ def test_r_procdbtrans_without_con_runs_on_the_agent_database(token):
 
 
 def test_r_procdbtrans_spchilds_nests_each_childs_rows_by_relation(token):
-    seed("""DROP TABLE IF EXISTS KEGIATAN; CREATE TABLE KEGIATAN (KDUNIT varchar(20), KDKEG varchar(20), NMKEG varchar(100));
+    seed("""DROP TABLE IF EXISTS KEGIATAN; CREATE TABLE KEGIATAN (KDUNIT varchar(20), KDKEG varchar(20), NMKEG text);
         INSERT INTO KEGIATAN VALUES ('1.01', 'K1', 'Keg satu'), ('1.01', 'K2', 'Keg dua'), ('1.02', 'K1', 'Keg lain');
         DROP TABLE IF EXISTS RINCIAN; CREATE TABLE RINCIAN (KDUNIT varchar(20), KDKEG varchar(20), KDREK varchar(20));
-        INSERT INTO RINCIAN VALUES ('1.01', 'K1', 'R1'), ('1.01', 'K2', 'R2'), ('1.01', 'K1', 'R3'), ('1.02', 'K1', 'R4');
+        INSERT INTO RINCIAN VALUES ('1.01', 'K1', 'R1'), ('1.01', 'K2', 'R2'), ('1.01', 'K1', 'R3'),
+        ('1.02', 'K1', 'R4');
         DROP TABLE IF EXISTS SASARAN; CREATE TABLE SASARAN (KDKEG varchar(20), SASARAN varchar(100));
         INSERT INTO SASARAN VALUES ('K1', 'S-a'), ('K2', 'S-b');""")
     form = dict(t=token, SP="WS_POST_SIPKD_kegiatan", Con="ConSIPKD", SPchilds="rincian[KDUNIT-KDKEG]:sasaran[KDKEG]")
@@ -74,7 +75,8 @@ def test_sipkd_prefix_and_silent_read():
     seed("""DROP TABLE IF EXISTS PEMDA; CREATE TABLE PEMDA (CONFIGID varchar(50), CONFIGVAL varchar(200));
         INSERT INTO PEMDA VALUES ('sikdsatker', '1.01.01  '), ('sikdpemda', '12.34.56789'),
         ('pemda_s', 'Kabupaten Contoh '), ('cur_thang', '2026');
-        DROP TABLE IF EXISTS DAFTUNIT; CREATE TABLE DAFTUNIT (KDUNIT varchar(20)); INSERT INTO DAFTUNIT VALUES ('1.01');""")
+        DROP TABLE IF EXISTS DAFTUNIT; CREATE TABLE DAFTUNIT (KDUNIT varchar(20));
+        INSERT INTO DAFTUNIT VALUES ('1.01');""")
     assert json.loads(get("CRUD/getSirupXmlPrefix")) == [
         {"kodeSatker": "1.01.01", "kodePemda": "56789", "namaPemda": "Kabupaten Contoh", "tahunAnggaran": "2026"}]
     assert get("CRUD/R_Proc_Silent") == "OK"

@@ -26,7 +26,8 @@ def unit_log():
 
 
 def test_c_web_keeps_rows_in_the_agent_database_with_their_log(token):
-    assert post("C_Web", token, data=json.dumps(UNITS), field="KDUNIT,NMUNIT,", TB="CWEB_unit", dataurl="client") == "OK"
+    answer = post("C_Web", token, data=json.dumps(UNITS), field="KDUNIT,NMUNIT,", TB="CWEB_unit", dataurl="client")
+    assert answer == "OK"
     (log_id, updateby), = log_of("CWEB_unit")
     assert updateby == "01"  # z of the token
     assert sqlserver("SELECT KDUNIT, NMUNIT, IDLOG FROM CWEB_unit") == [

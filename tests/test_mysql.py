@@ -36,4 +36,5 @@ def test_r_procdbtrans_mysql_fills_the_query_from_the_parameters(token):
           "INSERT INTO unit_q VALUES ('1.01', 'Dinas A'), ('1.02', 'Dinas B'), ('2.01', 'Dinas C')")
     rows = json.loads(get("CRUD/R_ProcDbTrans_MySql", t=token, SP="WS_POST_integra_unit_mysql", Con="ConMysql",
                           prefix="1."))
+    assert get("CRUD/R_ProcDbTrans_MySql", t=BAD_TOKEN, SP="WS_POST_integra_unit_mysql", Con="ConMysql") == ERROR_TOKEN
     assert rows == [{"KDUNIT": "1.01", "NMUNIT": "Dinas A"}, {"KDUNIT": "1.02", "NMUNIT": "Dinas B"}]

@@ -128,10 +128,11 @@ def statement_end(toks, i, first):
                 case -= 1
             elif u == "VALUES":
                 values = True
-            elif u in STARTS and not case and not (u == "SELECT" and (first == "INSERT" and not values or
-                                                         prev in ("UNION", "ALL", "EXCEPT", "INTERSECT"))
-                                      or u == "SET" and first in ("UPDATE", "MERGE") or prev == "THEN"):
-                break
+            elif u in STARTS and not case:
+                inside = (u == "SELECT" and first == "INSERT" and not values  # INSERT ... SELECT
+                          or u == "SET" and first in ("UPDATE", "MERGE") or prev == "THEN")  # MERGE ... THEN UPDATE
+                if not inside:
+                    break
         j += 1
     return j
 
@@ -168,7 +169,7 @@ def parse_stmt(toks, i, text):
         k = j
         while k < len(toks) and up(toks[k]) != "AS":
             k += 1
-        params = [t for t in toks[j:k] if t[1] not in "()"] if k > j and toks[j][1] == "(" else toks[j:k]
+        params = [t for t in toks[j:k] if t[1] not in ("(", ")")] if k > j and toks[j][1] == "(" else toks[j:k]
         if k + 1 >= len(toks):
             raise SQLError("Incorrect syntax near '%s'." % name)
         return ("proc", name, params, text[toks[k + 1][2]:]), len(toks)
@@ -259,8 +260,9 @@ def select_aliases(toks):
 
 
 def to_sql(toks):
-    while any(up(t) == "XML" for t in toks):
-        toks = for_xml(toks)
+    rewritten = for_xml(toks)
+    while rewritten is not toks:
+        toks, rewritten = rewritten, for_xml(rewritten)
     toks = select_aliases(toks)
     out, i = [], 0
     while i < len(toks):

@@ -1,5 +1,6 @@
 using System.Configuration;
 using System.Data;
+using System.Data.Common;
 using System.Data.SqlClient;
 using MySql.Data.MySqlClient;
 
@@ -15,25 +16,20 @@ namespace Proclaim.cs
 
         public DataTable SelactAllByCon(string sql, string con)
         {
-            DataTable dt = new DataTable();
-            using (SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings[con].ConnectionString))
-            using (SqlDataAdapter da = new SqlDataAdapter(sql, conn))
-            {
-                conn.Open();
-                da.Fill(dt);
-            }
-            return dt;
+            return Fill(new SqlDataAdapter(sql, ConfigurationManager.ConnectionStrings[con].ConnectionString));
         }
 
         public DataTable SelactAllByConMysql(string sql, string con)
         {
+            return Fill(new MySqlDataAdapter(sql, ConfigurationManager.ConnectionStrings[con].ConnectionString));
+        }
+
+        // the adapter opens its connection for the query and closes it after
+        private static DataTable Fill(DbDataAdapter adapter)
+        {
             DataTable dt = new DataTable();
-            using (MySqlConnection conn = new MySqlConnection(ConfigurationManager.ConnectionStrings[con].ConnectionString))
-            using (MySqlDataAdapter da = new MySqlDataAdapter(sql, conn))
-            {
-                conn.Open();
-                da.Fill(dt);
-            }
+            using (adapter)
+                adapter.Fill(dt);
             return dt;
         }
     }

@@ -2,6 +2,8 @@
 import os
 import sqlite3
 import subprocess
+import threading
+from http.server import BaseHTTPRequestHandler, HTTPServer
 
 import pytest
 import requests
@@ -54,3 +56,31 @@ def mysql(sql):
 ERROR_TOKEN = "TOKEN SALAH !!!, SILAHKAN LOGIN UNTUK DAPATKAN KEMBALI TOKEN YANG SESUAI..."
 ERROR_LOGIN = "Mohon Maaf, Username atau Password yang kamu masukan Salah! Atau Akun kamu belum terdaftar..."
 BAD_TOKEN = "00" * 32
+
+
+class Listener:
+    """A local HTTP server that takes one POST on port, records (path, headers, body) and answers with reply."""
+
+    def __init__(self, port, reply=b""):
+        self.received = []
+        received = self.received
+
+        class Handler(BaseHTTPRequestHandler):
+            def do_POST(self):
+                received.append((self.path, self.headers, self.rfile.read(int(self.headers["Content-Length"]))))
+                self.send_response(200)
+                self.send_header("Content-Length", str(len(reply)))
+                self.end_headers()
+                self.wfile.write(reply)
+
+            def log_message(self, *a):
+                pass
+
+        self.server = HTTPServer(("127.0.0.1", port), Handler)
+        threading.Thread(target=self.server.handle_request, daemon=True).start()
+
+    def __enter__(self):
+        return self.received
+
+    def __exit__(self, *exc):
+        self.server.server_close()

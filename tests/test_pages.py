@@ -1,14 +1,12 @@
 import json
 import os
-import threading
 import time
-from http.server import BaseHTTPRequestHandler, HTTPServer
 
 import pytest
 import requests
 
 from browser import Browser
-from conftest import BAD_TOKEN, ERROR_LOGIN, SITE
+from conftest import BAD_TOKEN, ERROR_LOGIN, SITE, Listener
 
 
 def page(path, t=None, **params):
@@ -59,28 +57,11 @@ def test_postdata_shows_the_connection_check(token):
 
 
 def test_getdata_logs_in_to_the_api_first(token):
-    seen = []
-
-    class Login(BaseHTTPRequestHandler):
-        def do_POST(self):
-            seen.append(self.headers["X-App"])
-            body = json.dumps({"data": {"token": "abc123", "user": "budi", "other": "x"}}).encode()
-            self.send_response(200)
-            self.send_header("Content-Length", str(len(body)))
-            self.end_headers()
-            self.wfile.write(body)
-
-        def log_message(self, *a):
-            pass
-
-    server = HTTPServer(("127.0.0.1", 8098), Login)
-    threading.Thread(target=server.handle_request, daemon=True).start()
-    try:
+    login = json.dumps({"data": {"token": "abc123", "user": "budi", "other": "x"}}).encode()
+    with Listener(8098, login) as seen:
         html = page("/Page/GetData", token, p="unit", con="ConSIPKD", conins="ConSIPKD", api="http://data.example/unit",
                     beforegetapi="1", root="hasil", afterins="1").text
-    finally:
-        server.server_close()
-    assert seen == ["integra"]
+    assert [headers["X-App"] for _, headers, _ in seen] == ["integra"]
     assert "{&quot;token&quot;:&quot;abc123&quot;,&quot;user&quot;:&quot;budi&quot;}" in html
     assert 'id="SP_Afterins">WS_GET_SIPKD_unit_AFTERINS' in html and 'id="root">hasil' in html
 

@@ -1,12 +1,10 @@
 import json
-import threading
 import time
-from http.server import BaseHTTPRequestHandler, HTTPServer
 from urllib.parse import parse_qs
 
 import pytest
 
-from conftest import BAD_TOKEN, ERROR_TOKEN, post, seed, sqlserver
+from conftest import BAD_TOKEN, ERROR_TOKEN, Listener, post, seed, sqlserver
 
 UNITS = [{"KDUNIT": "1.01", "NMUNIT": "Dinas Pendidikan"}, {"KDUNIT": "1.02", "NMUNIT": "Dinas Kesehatan"}]
 KEGIATAN = [
@@ -62,31 +60,16 @@ def test_c_web_trans_runs_its_afterins_procedure(token):
 
 
 def test_c_web_trans_posts_the_rows_to_the_vendor_callback(token):
-    received = []
-
-    class Vendor(BaseHTTPRequestHandler):
-        def do_POST(self):
-            body = self.rfile.read(int(self.headers["Content-Length"])).decode()
-            received.append((self.path, self.headers["X-Api-Key"], parse_qs(body)))
-            self.send_response(200)
-            self.end_headers()
-
-        def log_message(self, *a):
-            pass
-
-    server = HTTPServer(("127.0.0.1", 8099), Vendor)
-    threading.Thread(target=server.handle_request, daemon=True).start()
-    try:
+    with Listener(8099) as received:
         assert post("C_Web_Trans", token, data=json.dumps(UNITS), field="KDUNIT,NMUNIT,", TB="SIPKD_callback",
                     Con="ConSIPKD", drop="1", dataurl="client", **{"del": "1"}) == "OK"
         for _ in range(100):
             if received:
                 break
             time.sleep(0.1)
-    finally:
-        server.server_close()
-    (path, key, body), = received
-    assert (path, key, body["sumber"], body["jenis"]) == ("/terima", "vendor-key", ["agent"], ["unit"])
+    (path, headers, body), = received
+    body = parse_qs(body.decode())
+    assert (path, headers["X-Api-Key"], body["sumber"], body["jenis"]) == ("/terima", "vendor-key", ["agent"], ["unit"])
     assert json.loads(body["data"][0]) == UNITS
 
 

@@ -5,7 +5,7 @@ It is not SQL Server: it speaks enough TDS 7.4 on 127.0.0.1 for System.Data.SqlC
 result sets, row counts, errors), keeps each database in its own SQLite file, and runs the T-SQL the agent sends
 (and procedure scripts written as SQL Server takes them) by rewriting it for SQLite: IF OBJECT_ID / IF EXISTS,
 [dbo]. and [brackets], N'..', varchar(max), ISNULL, RIGHT, `alias = expr`, statements without semicolons,
-BEGIN TRY / BEGIN TRAN, one-row MERGE, CREATE / DROP / EXEC PROCEDURE and FOR XML PATH subqueries. The Service
+BEGIN TRY / BEGIN TRAN / THROW, one-row MERGE, CREATE / DROP / EXEC PROCEDURE and FOR XML PATH subqueries. The Service
 Broker statements of SqlDependency.Start are answered, not run. Anything else gets SQLite's error message.
 
     python3 stubs/tds.py --port 14330 --data DIR             serve
@@ -22,11 +22,11 @@ import struct
 import sys
 import uuid
 
-TOKEN_RE = re.compile(r"""(?P<ws>\s+|--[^\n]*|/\*.*?\*/)|(?P<str>[Nn]?'(?:[^']|'')*')|(?P<br>\[[^\]]*\])
+TOKEN_RE = re.compile(r"""(?P<ws>\s+|--[^\n]*|/\*.*?\*/)|(?P<str>[Nn]?'(?:[^']|'')*')|(?P<br>\[(?:[^\]]|\]\])*\])
     |(?P<qid>"[^"]*")|(?P<var>@@?\w+)|(?P<num>\d+(?:\.\d+)?)|(?P<word>[A-Za-z_#][\w#$]*)|(?P<op><>|!=|<=|>=|\|\||.)""",
                       re.S | re.X)
 STARTS = {"SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "DROP", "MERGE", "EXEC", "IF", "BEGIN", "COMMIT",
-          "ROLLBACK", "SET", "END", "ELSE"}
+          "ROLLBACK", "SET", "END", "ELSE", "THROW"}
 RENAMES = {"ISNULL": "ifnull", "RIGHT": "t_right"}
 INT_TYPES = {"INT", "BIGINT", "SMALLINT", "TINYINT", "BIT"}
 SETUP = """
@@ -62,7 +62,8 @@ def raw(text):
 
 def objname(toks):
     """The last part of a name such as [dbo].[P] or dbo.P."""
-    return "".join(t[1] for t in toks).split(".")[-1].strip("[]\"")
+    last = toks[-1] if toks else ("word", "", -1)
+    return last[1][1:-1].replace("]]", "]") if last[0] == "br" else last[1].strip("\"")
 
 
 def split_commas(toks):
@@ -183,6 +184,8 @@ def parse_stmt(toks, i, text):
         return ("exec", objname(toks[i + 1:j]), toks[j:end]), end
     if kw == "SET" and nxt == "NOCOUNT":
         return ("nop",), end
+    if kw == "THROW":
+        return ("throw",), end
     return ("merge" if kw == "MERGE" else "sql", toks[i:end]), end
 
 
@@ -288,7 +291,7 @@ def to_sql(toks):
             i += 2
             continue
         if kind == "br":
-            t = '"%s"' % t[1:-1].replace('"', '""')
+            t = '"%s"' % t[1:-1].replace("]]", "]").replace('"', '""')
         elif kind == "str":
             t = t.lstrip("Nn")
         elif kind == "var":
@@ -326,6 +329,7 @@ class Database:
                                 str(s).replace("&", "&amp;").replace("<", "&lt;").replace(">", "&gt;"))
         self.trancount = 0
         self.results = []
+        self.caught = SQLError("THROW without parameters must be inside a CATCH block.")
 
     def run(self, text, variables=None):
         """Runs a batch; its results gather in self.results."""
@@ -366,11 +370,14 @@ class Database:
             try:
                 for n in node[1]:
                     self.execute(n, v)
-            except SQLError:
+            except SQLError as e:
+                self.caught = e
                 for n in node[2]:
                     self.execute(n, v)
         elif kind == "tran":
             self.transaction(node[1])
+        elif kind == "throw":
+            raise self.caught
         elif kind == "proc":
             self.create_procedure(node)
         elif kind == "dropproc":

@@ -95,7 +95,7 @@ namespace QuameNia.Controllers
         public string GetWidget()
         {
             var site = Request.Headers.Get("Referer");
-            var url = _main.GetSsoUrl() + "AUTH/GetIntegraWidget?macaddress=" + _main.GetMACAddress() + "&domain=" + site;
+            var url = _main.GetSsoUrl() + "AUTH/GetIntegraWidget?macaddress=" + _main.GetMACAddress() + "&domain=" + HttpUtility.UrlEncode(site);
 
             WebClient wc = new WebClient();
             var p = @wc.DownloadString(url);
@@ -106,7 +106,7 @@ namespace QuameNia.Controllers
         public string GetAllWidget()
         {
             var token = Request.Cookies["t"].Value;
-            var url = _main.GetSsoUrl() + "CRUD/GetAllItems?sp=GETALLWIDGET_BYIDREG&token=" + token;
+            var url = _main.GetSsoUrl() + "CRUD/GetAllItems?sp=GETALLWIDGET_BYIDREG&token=" + HttpUtility.UrlEncode(token);
 
             WebClient wc = new WebClient();
             var p = @wc.DownloadString(url);
@@ -124,7 +124,7 @@ namespace QuameNia.Controllers
 
             string site = Request.Headers.Get("Referer");
   
-            var authUrl = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + t + "&referer=" + site;// Authentikasi untuk script post secara post  
+            var authUrl = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + HttpUtility.UrlEncode(t) + "&referer=" + HttpUtility.UrlEncode(site);// Authentikasi untuk script post secara post  
 
             WebClient wc = new WebClient();
             var p = @wc.DownloadString(authUrl);
@@ -219,7 +219,7 @@ namespace QuameNia.Controllers
             {
                 var site = Request.Headers.Get("Referer");
 
-                var url = _main.GetSsoUrl() + "CRUD/GetAllItems?sp=POSTWIDGET&TOKEN=" + Request.Cookies["t"].Value + "&NMWIDGET=" + nmwidget;
+                var url = _main.GetSsoUrl() + "CRUD/GetAllItems?sp=POSTWIDGET&TOKEN=" + HttpUtility.UrlEncode(Request.Cookies["t"].Value) + "&NMWIDGET=" + HttpUtility.UrlEncode(nmwidget);
 
                 WebClient wc = new WebClient();
                 var p = @wc.DownloadString(url);
@@ -238,7 +238,7 @@ namespace QuameNia.Controllers
             try
             {
                 var site = Request.Headers.Get("Referer");
-                var url = _main.GetSsoUrl() + "CRUD/GetAllItems?sp=DELWIDGET&TOKEN=" + Request.Cookies["t"].Value + "&NMWIDGET=" + nmwidget;
+                var url = _main.GetSsoUrl() + "CRUD/GetAllItems?sp=DELWIDGET&TOKEN=" + HttpUtility.UrlEncode(Request.Cookies["t"].Value) + "&NMWIDGET=" + HttpUtility.UrlEncode(nmwidget);
 
                 WebClient wc = new WebClient();
                 var p = @wc.DownloadString(url);
@@ -257,7 +257,7 @@ namespace QuameNia.Controllers
                 int Start, End;
                 Start = strSource.IndexOf(strStart, 0) + strStart.Length;
                 End = strSource.IndexOf(strEnd, Start);
-                return strSource.Substring(Start, End - Start);
+                return End < 0 ? "" : strSource.Substring(Start, End - Start);
             }
             else
             {
@@ -269,6 +269,19 @@ namespace QuameNia.Controllers
         private static string SqlText(string value)
         {
             return value == null ? null : value.Replace("'", "''");
+        }
+
+        // quotes a table, column or procedure name: [name] on SQL Server, `name` on MySQL
+        private static string SqlName(string name, bool mysql = false)
+        {
+            string close = mysql ? "`" : "]";
+            return (mysql ? "`" : "[") + (name ?? "").Trim().Trim('[', ']', '`').Replace(close, close + close) + close;
+        }
+
+        // quotes each name of a comma-separated list; an empty entry, as after a last comma, stays empty
+        private static string SqlNames(string names, bool mysql = false)
+        {
+            return string.Join(",", names.Split(',').Select(n => n.Trim() == "" ? n : SqlName(n, mysql)));
         }
 
         private Proclaimdetail _mdal = new Proclaimdetail();

@@ -3,6 +3,7 @@ import os
 import sqlite3
 import subprocess
 import threading
+from datetime import datetime, timedelta
 from http.server import BaseHTTPRequestHandler, HTTPServer
 
 import pytest
@@ -38,6 +39,13 @@ def sqlserver(sql, db="Agent", *params):
     """Rows of a query on a database of the SQL Server stand-in."""
     with sqlite3.connect(os.path.join(STATE, "sqlserver", db + ".db")) as c:
         return c.execute(sql, params).fetchall()
+
+
+def logged_now(tb):
+    """Whether the newest traffic log row of table tb carries the time of now (24-hour clock)."""
+    (created,), = sqlserver("SELECT CREATEDDATE FROM API_POST_TRAFFIC_LOG WHERE TB = ? ORDER BY ID DESC LIMIT 1",
+                            "Agent", tb)
+    return abs(datetime.strptime(created, "%Y-%m-%d %H:%M:%S") - datetime.now()) < timedelta(minutes=5)
 
 
 def seed(script, db="SIPKD"):

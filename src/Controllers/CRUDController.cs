@@ -8,6 +8,7 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Net;
+using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.Mvc;
@@ -20,7 +21,7 @@ namespace QuameNia.Controllers
     {
         public string GenClientScriptVendor_callback(string SP,string t)
         {
-            string _url = _main.GetSsoUrl()+ "CRUD/GenClientScriptVendor_delkey?t=" + t + "&SP=WS_POST_" + SP + "_VENDOR";
+            string _url = _main.GetSsoUrl()+ "CRUD/GenClientScriptVendor_delkey?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode("WS_POST_" + SP + "_VENDOR");
             using (var webClient = new WebClient())
             {
                 return webClient.DownloadString(_url);
@@ -72,9 +73,9 @@ namespace QuameNia.Controllers
                     {
                         if (prop.Value.Type != JTokenType.Array && prop.Value.Type != JTokenType.Object && prop.Value.ToString() != "[]")
                         {
-                            querycreateChild = querycreateChild + "[" + prop.Name + "] varchar(max),";
-                            paramfieldnameChild = paramfieldnameChild + "[" + prop.Name + "],";
-                            paramfieldvalue = paramfieldvalue + "'" + prop.Value + "',";
+                            querycreateChild = querycreateChild + SqlName(prop.Name) + " varchar(max),";
+                            paramfieldnameChild = paramfieldnameChild + SqlName(prop.Name) + ",";
+                            paramfieldvalue = paramfieldvalue + "'" + SqlText(prop.Value.ToString()) + "',";
                         }
                         else
                         {
@@ -93,11 +94,11 @@ namespace QuameNia.Controllers
 
                                     foreach (JProperty prop1 in dfThings.Properties())
                                     {
-                                        querycreateChildnested = querycreateChildnested + "[" + prop1.Name + "] varchar(max),";
-                                        paramfieldname1 = paramfieldname1 + "[" + prop1.Name + "],";
-                                        paramfieldnameChildvalue = paramfieldnameChildvalue + "'" + prop1.Value + "',";
+                                        querycreateChildnested = querycreateChildnested + SqlName(prop1.Name) + " varchar(max),";
+                                        paramfieldname1 = paramfieldname1 + SqlName(prop1.Name) + ",";
+                                        paramfieldnameChildvalue = paramfieldnameChildvalue + "'" + SqlText(prop1.Value.ToString()) + "',";
                                     }
-                                    queryschedulerlog = queryschedulerlog + " INSERT INTO " + childtable + "(" + paramfieldname1 + "[IDLOG])  VALUES (" + paramfieldnameChildvalue + " '" + childtable + "_IDLOGNEW'); ";
+                                    queryschedulerlog = queryschedulerlog + " INSERT INTO " + SqlName(childtable) + "(" + paramfieldname1 + "[IDLOG])  VALUES (" + paramfieldnameChildvalue + " '" + SqlText(childtable) + "_IDLOGNEW'); ";
                                     querychild = querycreateChildnested;
 
                                 }
@@ -112,41 +113,41 @@ namespace QuameNia.Controllers
 
                                 foreach (JProperty prop1 in data1.Properties())
                                 {
-                                    querycreateChildnested = querycreateChildnested + "[" + prop1.Name + "] varchar(max),";
-                                    paramfieldname1 = paramfieldname1 + "[" + prop1.Name + "],";
-                                    paramfieldnameChildvalue = paramfieldnameChildvalue + "'" + prop1.Value + "',";
+                                    querycreateChildnested = querycreateChildnested + SqlName(prop1.Name) + " varchar(max),";
+                                    paramfieldname1 = paramfieldname1 + SqlName(prop1.Name) + ",";
+                                    paramfieldnameChildvalue = paramfieldnameChildvalue + "'" + SqlText(prop1.Value.ToString()) + "',";
                                 }
-                                queryschedulerlog = queryschedulerlog + " INSERT INTO " + childtable + "(" + paramfieldname1 + "[IDLOG])  VALUES (" + paramfieldnameChildvalue + " '" + childtable + "_IDLOGNEW'); ";
+                                queryschedulerlog = queryschedulerlog + " INSERT INTO " + SqlName(childtable) + "(" + paramfieldname1 + "[IDLOG])  VALUES (" + paramfieldnameChildvalue + " '" + SqlText(childtable) + "_IDLOGNEW'); ";
                                 querychild = querycreateChildnested;
                             }
 
                             if (del == "1")
                             {
-                                querydelete = querydelete + " DELETE FROM " + childtable + ";";
+                                querydelete = querydelete + " DELETE FROM " + SqlName(childtable) + ";";
                             }
                             if (drop == "1")
                             {
-                                querycreate = querycreate + " IF OBJECT_ID('" + childtable + "', 'U') IS NOT NULL DROP TABLE " + childtable + ";  create table " + childtable + " ( " + querychild + "[IDLOG] char(20)); ";
+                                querycreate = querycreate + " IF OBJECT_ID('" + SqlText(SqlName(childtable)) + "', 'U') IS NOT NULL DROP TABLE " + SqlName(childtable) + ";  create table " + SqlName(childtable) + " ( " + querychild + "[IDLOG] char(20)); ";
                             }
                             int iDPostTrafficLog = GetIdPostTrafficLog() + 1;
-                            queryschedulerlog = queryschedulerlog.Replace("'" + childtable + "_IDLOGNEW'", "'" + iDPostTrafficLog + "'");
-                            sp_querychildnew = " EXEC API_POST_TRAFFIC_LOG_C  @ID='" + iDPostTrafficLog + "',@URL='" + dataurl + "',@TB='" + childtable + "',@KET='',@STATUS='1',@JENIS='C',@CREATEDDATE='" + date_log + "',@UPDATEDATE='',@UPDATEBY='" + updateby + "' ;";
+                            queryschedulerlog = queryschedulerlog.Replace("'" + SqlText(childtable) + "_IDLOGNEW'", "'" + iDPostTrafficLog + "'");
+                            sp_querychildnew = " EXEC API_POST_TRAFFIC_LOG_C  @ID='" + iDPostTrafficLog + "',@URL='" + SqlText(dataurl) + "',@TB='" + SqlText(childtable) + "',@KET='',@STATUS='1',@JENIS='C',@CREATEDDATE='" + date_log + "',@UPDATEDATE='',@UPDATEBY='" + updateby + "' ;";
                         }
                     }
 
                     //generate query paret
                     paramfieldname = querycreateChild;
-                    queryParent = queryParent + " INSERT INTO " + tabel_insert + "(" + paramfieldnameChild + "[IDLOG],[STATUS_INS])  VALUES (" + paramfieldvalue + "'IDLOGNEW','0');";
+                    queryParent = queryParent + " INSERT INTO " + SqlName(tabel_insert) + "(" + paramfieldnameChild + "[IDLOG],[STATUS_INS])  VALUES (" + paramfieldvalue + "'IDLOGNEW','0');";
                 }
                 string trancestart = "BEGIN TRY   \n       BEGIN TRAN   \n";
-                string trancend = "\n       COMMIT TRAN   \nEND TRY   \nBEGIN CATCH   \n       ROLLBACK TRAN   \nEND CATCH ";
+                string trancend = "\n       COMMIT TRAN   \nEND TRY   \nBEGIN CATCH   \n       ROLLBACK TRAN;   \n       THROW;   \nEND CATCH ";
                 //EXCUTE QUERY CREATE
                 if (drop == "1")
                 {
                     try
                     {
-                        var querycreate_parent = "IF OBJECT_ID('" + TB + "', 'U') IS NOT NULL DROP TABLE " + TB + ";";
-                        var createcreate = " create table " + tabel_insert + " ( " + paramfieldname + "idlog char(20),STATUS_INS VARCHAR(10)) ";
+                        var querycreate_parent = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NOT NULL DROP TABLE " + SqlName(TB) + ";";
+                        var createcreate = " create table " + SqlName(tabel_insert) + " ( " + paramfieldname + "idlog char(20),STATUS_INS VARCHAR(10)) ";
                         var hations_query = _mdal.SelactAllByCon(querycreate_parent + createcreate, Con);
                         if (querycreate != "")
                         {
@@ -162,17 +163,17 @@ namespace QuameNia.Controllers
 
                 if (del == "1" && (string.IsNullOrEmpty(upd)))
                 {
-                    string QExDel = " DELETE FROM " + TB + ";";
+                    string QExDel = " DELETE FROM " + SqlName(TB) + ";";
                     try
                     {
                         int iDPostTrafficLog = GetIdPostTrafficLog();
                         //Insert To Detail
-                        var hations_query_child = _mdal.SelactAllByCon(QExDel + trancestart + queryParent.Replace("IDLOGNEW", iDPostTrafficLog.ToString()) + trancend, Con);
+                        var hations_query_child = _mdal.SelactAllByCon(trancestart + QExDel + queryParent.Replace("IDLOGNEW", iDPostTrafficLog.ToString()) + trancend, Con);
                         //Insert To Request Log
                         CreatePostTrafficLogNested(iDPostTrafficLog.ToString(), dataurl, tabel_insert, "", "1", "C", date_log, null, updateby);
                         if (queryschedulerlog != "")
                         {
-                            var hations_query_children = _mdal.SelactAllByCon(querydelete + trancestart + queryschedulerlog + trancend, Con);
+                            var hations_query_children = _mdal.SelactAllByCon(trancestart + querydelete + queryschedulerlog + trancend, Con);
                             var hations_query_children1 = _mdal.SelactAll(sp_querychildnew);
                         }
 
@@ -190,14 +191,14 @@ namespace QuameNia.Controllers
             }
             if (!string.IsNullOrEmpty(afterins))
             {
-                string _url = _main.GetSsoUrl()+"CRUD/GenClientScriptScheduler?&SP=" + afterins;
+                string _url = _main.GetSsoUrl()+"CRUD/GenClientScriptScheduler?&SP=" + HttpUtility.UrlEncode(afterins);
                 string gen_sp1;
                 using (var webClient = new WebClient())
                 {
                     gen_sp1 = webClient.DownloadString(_url);
                 }
-                string delsp = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + afterins + "]') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo].[" + afterins + "] ";
-                string exsp = "  EXEC " + afterins + " ";
+                string delsp = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(afterins)) + "') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo]." + SqlName(afterins) + " ";
+                string exsp = "  EXEC " + SqlName(afterins) + " ";
                 try
                 {
                     var afterins_status = _mdal.SelactAllByCon(delsp, Con);
@@ -212,14 +213,14 @@ namespace QuameNia.Controllers
             result = string.Empty;
             if (!string.IsNullOrEmpty(beforeins))
             {
-                string _url = _main.GetSsoUrl() + "CRUD/GenClientScriptScheduler?&SP=" + beforeins;
+                string _url = _main.GetSsoUrl() + "CRUD/GenClientScriptScheduler?&SP=" + HttpUtility.UrlEncode(beforeins);
                 string gen_sp1;
                 using (var webClient = new WebClient())
                 {
                     gen_sp1 = webClient.DownloadString(_url);
                 }
-                string delsp = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + beforeins + "]') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo].[" + beforeins + "] ";
-                string exsp = "  EXEC " + beforeins + " ";
+                string delsp = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(beforeins)) + "') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo]." + SqlName(beforeins) + " ";
+                string exsp = "  EXEC " + SqlName(beforeins) + " ";
                 try
                 {
                     var beforeins_status = _mdal.SelactAllByCon(delsp, Con);

@@ -22,7 +22,7 @@ namespace QuameNia.Controllers
             string referer = Request.Headers.Get("Referer");
 
             //01-01
-            string url_hittoken = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + t + "&referer=" + referer;
+            string url_hittoken = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + HttpUtility.UrlEncode(t) + "&referer=" + HttpUtility.UrlEncode(referer);
 
             //01-02
             string resetoken = new WebClient().DownloadString(url_hittoken);
@@ -44,7 +44,7 @@ namespace QuameNia.Controllers
                 string fietyp = "";
                 foreach (string tfi in fieldcolumntype)
                 {
-                    fietyp += tfi.Trim() + " nvarchar(max),";
+                    fietyp += SqlName(tfi) + " nvarchar(max),";
                 }
 
                 //05-01-02
@@ -56,7 +56,7 @@ namespace QuameNia.Controllers
                     int portNumber = System.Web.HttpContext.Current.Request.Url.Port;
                     var port = portNumber.ToString();
                     var hostpart = requestedDomain + (port == null || port == "80" ? "" : (":" + port));
-                    var refererpart = new Uri(referer).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "");
+                    var refererpart = new Uri(referer).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "").Replace("https://", "");
 
                     if (json.Count > 0 && dataurl != refererpart)
                     {
@@ -74,8 +74,8 @@ namespace QuameNia.Controllers
                 {
                     try
                     {
-                        string createObf = "IF OBJECT_ID('" + TB + "', 'U') IS NULL";
-                        string drCreObf = " CREATE TABLE " + TB + " ( " + "" + fietyp + "IDLOG char(20))";
+                        string createObf = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NULL";
+                        string drCreObf = " CREATE TABLE " + SqlName(TB) + " ( " + "" + fietyp + "IDLOG char(20))";
 
                         _mdal.SelactAll
                         (
@@ -95,11 +95,11 @@ namespace QuameNia.Controllers
                         foreach (string f in fieldcolumntype)
                         {
                             string fig = f.Replace("[", string.Empty).Replace("]", string.Empty);
-                            jValAfterDel += string.Format("'{0}',", json[j1][fig.Trim()]);
+                            jValAfterDel += string.Format("'{0}',", SqlText(Convert.ToString(json[j1][fig.Trim()])));
                         }
 
-                        InsObfAfterDel += " INSERT INTO " + TB
-                        + "(" + field.Trim() + "IDLOG)"
+                        InsObfAfterDel += " INSERT INTO " + SqlName(TB)
+                        + "(" + SqlNames(field.Trim()) + "IDLOG)"
                         + " VALUES "
                         + "(" + jValAfterDel + "'" + historydata + "')";
                     }
@@ -120,8 +120,8 @@ namespace QuameNia.Controllers
                 {
                     try
                     {
-                        string dropOb = "IF OBJECT_ID('" + TB + "', 'U') IS NOT NULL DROP TABLE " + TB + ";";
-                        string drCre = " CREATE TABLE " + TB + " ( " + fietyp.TrimEnd(new Char[] { ',' }) + " ) ";
+                        string dropOb = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NOT NULL DROP TABLE " + SqlName(TB) + ";";
+                        string drCre = " CREATE TABLE " + SqlName(TB) + " ( " + fietyp.TrimEnd(new Char[] { ',' }) + " ) ";
 
                         _mdal.SelactAllByCon
                         (
@@ -136,13 +136,13 @@ namespace QuameNia.Controllers
 
                 //05-02-06
                 string BeginM = "BEGIN TRY   \n       BEGIN TRAN   \n";
-                string EndM = "\n       COMMIT TRAN   \nEND TRY   \nBEGIN CATCH   \n       ROLLBACK TRAN   \nEND CATCH ";
+                string EndM = "\n       COMMIT TRAN   \nEND TRY   \nBEGIN CATCH   \n       ROLLBACK TRAN;   \n       THROW;   \nEND CATCH ";
                 string final_exec = "";
                 //05-02-02
                 //DELETE & INSERT
                 if (del == "1" && string.IsNullOrEmpty(upd))
                 {
-                    string Truncat = " DELETE FROM " + TB + ";";
+                    string Truncat = " DELETE FROM " + SqlName(TB) + ";";
                     string InsOb = "";
 
                     for (int j = 0; j < json.Count; j++)
@@ -152,10 +152,10 @@ namespace QuameNia.Controllers
                         foreach (string ff in fieldcolumntype)
                         {
                             string f = ff.Replace("[", string.Empty).Replace("]", string.Empty);
-                            jVal += string.Format("'{0}',", json[j][f.Trim()]);
+                            jVal += string.Format("'{0}',", SqlText(Convert.ToString(json[j][f.Trim()])));
                         }
 
-                        InsOb += " INSERT INTO " + TB + "(" + field.Trim().TrimEnd(new Char[] { ',' }) + ")"
+                        InsOb += " INSERT INTO " + SqlName(TB) + "(" + SqlNames(field.Trim().TrimEnd(new Char[] { ',' })) + ")"
                         + " VALUES "
                         + "(" + jVal.TrimEnd(new Char[] { ',' }) + ")";
                     }
@@ -163,7 +163,7 @@ namespace QuameNia.Controllers
 
                     try
                     {
-                        final_exec = Truncat + BeginM + InsOb + EndM;
+                        final_exec = BeginM + Truncat + InsOb + EndM;
 
                         _mdal.SelactAllByCon
                         (
@@ -180,8 +180,8 @@ namespace QuameNia.Controllers
                 //MERGE
                 if (upd == "1" && string.IsNullOrEmpty(del))
                 {
-                    string Truncat = "IF OBJECT_ID('" + TB + "', 'U') IS NULL ";
-                    string TableCreate = " CREATE TABLE " + TB + " ( " + fietyp.TrimEnd(new Char[] { ',' }) + " ) ";
+                    string Truncat = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NULL ";
+                    string TableCreate = " CREATE TABLE " + SqlName(TB) + " ( " + fietyp.TrimEnd(new Char[] { ',' }) + " ) ";
 
                     string trimKey = key.Trim().TrimEnd(new Char[] { ',' });
                     string[] keyArray = key.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
@@ -201,20 +201,20 @@ namespace QuameNia.Controllers
                             {
                                 if (ff.Trim() == tKeyF.Trim())
                                 {
-                                    string f = ff.Trim();
+                                    string f = ff.Trim().Trim('[', ']');
 
-                                    jVal += string.Format("'{0}' {1},", json[j][f], tKeyF.Trim());
+                                    jVal += string.Format("'{0}' {1},", SqlText(Convert.ToString(json[j][f])), SqlName(tKeyF));
 
-                                    tkey_1 += "T." + tKeyF.Trim() + "=S." + tKeyF.Trim() + " AND ";
+                                    tkey_1 += "T." + SqlName(tKeyF) + "=S." + SqlName(tKeyF) + " AND ";
                                 }
                             }
 
-                            SKey_1 += "T." + ff.Trim() + "='" + json[j][ff.Trim()] + "',";
+                            SKey_1 += "T." + SqlName(ff) + "='" + SqlText(Convert.ToString(json[j][ff.Trim().Trim('[', ']')])) + "',";
 
-                            qu_jval += "'" + json[j][ff.Trim()] + "',";
+                            qu_jval += "'" + SqlText(Convert.ToString(json[j][ff.Trim().Trim('[', ']')])) + "',";
 
                         }
-                        MergeArea += " MERGE " + TB + " AS T USING"
+                        MergeArea += " MERGE " + SqlName(TB) + " AS T USING"
                         + "("
                         + "SELECT " + jVal.TrimEnd(new Char[] { ',' })
                         + ")"
@@ -224,7 +224,7 @@ namespace QuameNia.Controllers
                         + " UPDATE"
                         + " SET " + SKey_1.TrimEnd(new Char[] { ',' })
                         + " WHEN NOT MATCHED THEN"
-                        + " INSERT(" + field.Trim().TrimEnd(new Char[] { ',' }) + ")VALUES(" + qu_jval.TrimEnd(new Char[] { ',' })
+                        + " INSERT(" + SqlNames(field.Trim().TrimEnd(new Char[] { ',' })) + ")VALUES(" + qu_jval.TrimEnd(new Char[] { ',' })
                         + ") ;";
                     }
 
@@ -248,13 +248,13 @@ namespace QuameNia.Controllers
                 //AFTER INSERT
                 if (!string.IsNullOrEmpty(afterins))
                 {
-                    string CrTypProc = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + afterins + "&referer=" + referer;
+                    string CrTypProc = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(afterins) + "&referer=" + HttpUtility.UrlEncode(referer);
                     string CreTypeProc = new WebClient().DownloadString(CrTypProc);
 
-                    string DropObProc = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + afterins + "]') AND type in (N'P', N'PC'))"
-                    + " DROP PROCEDURE[dbo].[" + afterins + "] ";
+                    string DropObProc = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(afterins)) + "') AND type in (N'P', N'PC'))"
+                    + " DROP PROCEDURE[dbo]." + SqlName(afterins) + " ";
 
-                    string ExecOb = "  EXEC " + afterins + " ";
+                    string ExecOb = "  EXEC " + SqlName(afterins) + " ";
 
                     try
                     {

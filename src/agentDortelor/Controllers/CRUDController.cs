@@ -15,7 +15,7 @@ namespace QuameNia.Controllers
         public string C_Web(string data, string field, string dataurl, string ket, string TB, string t)//Ini untuk Create_Web brdsarkan Table
         {
             string x = Request.Headers.Get("Referer");
-            string xp= _main.GetSsoUrl()+"AUTH/AuthReqScriptPost?t="+t+"&referer="+x;
+            string xp= _main.GetSsoUrl()+"AUTH/AuthReqScriptPost?t="+HttpUtility.UrlEncode(t)+"&referer="+HttpUtility.UrlEncode(x);
             string response = new WebClient().DownloadString(xp);
             if (response == "OK")
             {
@@ -23,28 +23,28 @@ namespace QuameNia.Controllers
                 try
                 {
                     DateTime d = DateTime.Now;
-                    string sdate = d.ToString("yyyy-MM-dd hh:mm:ss");
+                    string sdate = d.ToString("yyyy-MM-dd HH:mm:ss");
                     DateTime ds = DateTime.Now;
-                    string sdatepost = ds.ToString("yyyy-MM-dd hh:mm:ss");
+                    string sdatepost = ds.ToString("yyyy-MM-dd HH:mm:ss");
                     string U = _main.GetParFromToken(t,"z");
 
                     var f = field.Trim().TrimEnd(',').Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     string IDLOG = "";
                     if (_main.GetApiPostLog() == "1")
                     {
-                        string ref2 = new Uri(x).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "");
+                        string ref2 = new Uri(x).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "").Replace("https://", "");
                         if (o.Count > 0 && (ref2 != dataurl))
                         {
                             IDLOG = CreatePostTrafficLog(dataurl, TB, "", "1", "R", sdate, sdatepost, U);
                         }
                     }
-                    string q = "IF OBJECT_ID('" + TB + "'" + ", 'U') IS NULL";
+                    string q = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "'" + ", 'U') IS NULL";
                     string b = "";
                     foreach (var c in f)
                     {
-                        b += c.Trim() + " varchar(512),";
+                        b += SqlName(c) + " varchar(512),";
                     }
-                    string q2 = " CREATE TABLE " + TB + " ( " + b + "IDLOG char(2))";
+                    string q2 = " CREATE TABLE " + SqlName(TB) + " ( " + b + "IDLOG char(2))";
                     _mdal.SelactAll(q + q2);
 
                     for (int I = 0; I < o.Count; I++)
@@ -55,7 +55,7 @@ namespace QuameNia.Controllers
                             string v = Convert.ToString(o[I][z.Trim()]);
                             h += "'" + (v ?? "").Replace("'", "''") + "',";
                         }
-                        string q3 = " INSERT INTO " + TB + "(" + field.Trim()+ "IDLOG) VALUES (" + h+ "'"+IDLOG+"')";
+                        string q3 = " INSERT INTO " + SqlName(TB) + "(" + SqlNames(field.Trim())+ "IDLOG) VALUES (" + h+ "'"+IDLOG+"')";
                         _mdal.SelactAll(q3);
 
                     }

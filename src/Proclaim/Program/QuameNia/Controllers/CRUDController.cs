@@ -41,7 +41,7 @@ namespace QuameNia.Controllers
         {
             String urltanpaheksa = Request.Headers.Get("Referer");
 
-            String url = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + t + "&referer=" + urltanpaheksa;
+            String url = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + HttpUtility.UrlEncode(t) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
             var ReturnAuth = new WebClient().DownloadString(url);
             if (ReturnAuth == "OK")
             {
@@ -81,10 +81,10 @@ namespace QuameNia.Controllers
                             if (prop.Value.Type != JTokenType.Array && prop.Value.Type != JTokenType.Object && prop.Value.ToString() != "[]")
                             {
 
-                                fieldcreateP = fieldcreateP + "[" + prop.Name + "] varchar(max),";
-                                dataValP = dataValP + "[" + prop.Name + "],";
+                                fieldcreateP = fieldcreateP + SqlName(prop.Name) + " varchar(max),";
+                                dataValP = dataValP + SqlName(prop.Name) + ",";
 
-                                dataValD = dataValD + "'" + (prop.Value) + "',";
+                                dataValD = dataValD + "'" + SqlText(prop.Value.ToString()) + "',";
 
                             }
                             else
@@ -102,12 +102,12 @@ namespace QuameNia.Controllers
                                         string dataValD1 = "";
                                         foreach (JProperty prop1 in xRow1.Properties())
                                         {
-                                            fieldcreateP1 = fieldcreateP1 + "[" + prop1.Name + "] varchar(max),";
-                                            dataValP1 = dataValP1 + "[" + prop1.Name + "],";
-                                            dataValD1 = dataValD1 + "'" + (prop1.Value) + "',";
+                                            fieldcreateP1 = fieldcreateP1 + SqlName(prop1.Name) + " varchar(max),";
+                                            dataValP1 = dataValP1 + SqlName(prop1.Name) + ",";
+                                            dataValD1 = dataValD1 + "'" + SqlText(prop1.Value.ToString()) + "',";
                                         }
-                                        fieldinsertchildONLYLASTTABLE = fieldinsertchildONLYLASTTABLE + " INSERT INTO " + tabelchilds + "(" + dataValP1 + "[IDLOG])  " +
-                                                               "VALUES (" + dataValD1 + " '" + tabelchilds + "_IDLOGNEW'); ";
+                                        fieldinsertchildONLYLASTTABLE = fieldinsertchildONLYLASTTABLE + " INSERT INTO " + SqlName(tabelchilds) + "(" + dataValP1 + "[IDLOG])  " +
+                                                               "VALUES (" + dataValD1 + " '" + SqlText(tabelchilds) + "_IDLOGNEW'); ";
 
                                         fieldcreateDD = fieldcreateP1;
 
@@ -124,38 +124,38 @@ namespace QuameNia.Controllers
                                     string dataValD2 = "";
                                     foreach (JProperty prop1 in dataJSON.Properties())
                                     {
-                                        fieldcreateP2 = fieldcreateP2 + "[" + prop1.Name + "] varchar(max),";
-                                        dataValP2 = dataValP2 + "[" + prop1.Name + "],";
-                                        dataValD2 = dataValD2 + "'" + (prop1.Value) + "',";
+                                        fieldcreateP2 = fieldcreateP2 + SqlName(prop1.Name) + " varchar(max),";
+                                        dataValP2 = dataValP2 + SqlName(prop1.Name) + ",";
+                                        dataValD2 = dataValD2 + "'" + SqlText(prop1.Value.ToString()) + "',";
 
                                     }
-                                    fieldinsertchildONLYLASTTABLE = fieldinsertchildONLYLASTTABLE + " INSERT INTO " + tabelchilds + "(" + dataValP2 + "[IDLOG])  " +
-                                                           "VALUES (" + dataValD2 + " '" + tabelchilds + "_IDLOGNEW'); ";
+                                    fieldinsertchildONLYLASTTABLE = fieldinsertchildONLYLASTTABLE + " INSERT INTO " + SqlName(tabelchilds) + "(" + dataValP2 + "[IDLOG])  " +
+                                                           "VALUES (" + dataValD2 + " '" + SqlText(tabelchilds) + "_IDLOGNEW'); ";
 
                                     fieldcreateDD = fieldcreateP2;
 
                                 }
                                 if (del == "1")
                                 {
-                                    fieldinsertchild += " DELETE FROM " + tabelchilds + ";";
+                                    fieldinsertchild += " DELETE FROM " + SqlName(tabelchilds) + ";";
                                 }
 
 
                                 if (drop == "1")
                                 {
-                                    fieldinsertchildtemp += " IF OBJECT_ID('" + tabelchilds + "', 'U') IS NOT NULL DROP TABLE " + tabelchilds + ";  create table " + tabelchilds + " ( " + fieldcreateDD + "[IDLOG] char(20)); ";
+                                    fieldinsertchildtemp += " IF OBJECT_ID('" + SqlText(SqlName(tabelchilds)) + "', 'U') IS NOT NULL DROP TABLE " + SqlName(tabelchilds) + ";  create table " + SqlName(tabelchilds) + " ( " + fieldcreateDD + "[IDLOG] char(20)); ";
                                 }
 
                                 int LastIDLOGLogTrafficZNEW = GetIdPostTrafficLog() + 1;
-                                fieldinsertchildONLYLASTTABLE = fieldinsertchildONLYLASTTABLE.Replace("'" + tabelchilds + "_IDLOGNEW'", "'" + LastIDLOGLogTrafficZNEW.ToString() + "'");
+                                fieldinsertchildONLYLASTTABLE = fieldinsertchildONLYLASTTABLE.Replace("'" + SqlText(tabelchilds) + "_IDLOGNEW'", "'" + LastIDLOGLogTrafficZNEW.ToString() + "'");
 
                                 zlast = " EXEC API_POST_TRAFFIC_LOG_C  @ID='" + LastIDLOGLogTrafficZNEW + "',@URL='" +
-                                         urltanpaheksa + "',@TB='" + tabelchilds + "',@KET='',@STATUS='1',@JENIS='C',@CREATEDDATE='" + createdDate + "',@UPDATEDATE='" + "',@UPDATEBY='" + Z + "' ;";
+                                         SqlText(urltanpaheksa) + "',@TB='" + SqlText(tabelchilds) + "',@KET='',@STATUS='1',@JENIS='C',@CREATEDDATE='" + createdDate + "',@UPDATEDATE='" + "',@UPDATEBY='" + SqlText(Z) + "' ;";
 
                             }
                         }
                         fieldcreateD = fieldcreateP;
-                        IDLOGNEW = IDLOGNEW + " INSERT INTO " + parent + "(" + dataValP + "[IDLOG],[STATUS_INS])  " +
+                        IDLOGNEW = IDLOGNEW + " INSERT INTO " + SqlName(parent) + "(" + dataValP + "[IDLOG],[STATUS_INS])  " +
                                                       "VALUES (" + dataValD + "'IDLOGNEW','0');";
 
 
@@ -165,7 +165,7 @@ namespace QuameNia.Controllers
 
 
                     string execsql = "BEGIN TRY   \n       BEGIN TRAN   \n";
-                    string commitsqlcatch = "\n       COMMIT TRAN   \nEND TRY   \nBEGIN CATCH   \n       ROLLBACK TRAN   \nEND CATCH ";
+                    string commitsqlcatch = "\n       COMMIT TRAN   \nEND TRY   \nBEGIN CATCH   \n       ROLLBACK TRAN;   \n       THROW;   \nEND CATCH ";
 
 
                     /*DROP TABLE PARENT DAN CREATEKE TABEL TRANSAKSI*/
@@ -175,8 +175,8 @@ namespace QuameNia.Controllers
                         try
                         {
 
-                            string sqldroptable = "IF OBJECT_ID('" + TB + "', 'U') IS NOT NULL DROP TABLE " + TB + ";";
-                            string sqlcreatetable = " create table " + parent + " ( " + fieldcreateD + "idlog char(20),STATUS_INS VARCHAR(10)) ";
+                            string sqldroptable = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NOT NULL DROP TABLE " + SqlName(TB) + ";";
+                            string sqlcreatetable = " create table " + SqlName(parent) + " ( " + fieldcreateD + "idlog char(20),STATUS_INS VARCHAR(10)) ";
 
 
                             _mdal.SelactAllByCon(sqldroptable + sqlcreatetable, Con);
@@ -195,11 +195,11 @@ namespace QuameNia.Controllers
                     if (del == "1" && string.IsNullOrEmpty(upd))
                     {
 
-                        string delete = " DELETE FROM " + TB + ";";
+                        string delete = " DELETE FROM " + SqlName(TB) + ";";
                         try
                         {
                             int LastIDLOGLogTraffic = GetIdPostTrafficLog();
-                            _mdal.SelactAllByCon(delete + execsql + IDLOGNEW.Replace("IDLOGNEW", LastIDLOGLogTraffic.ToString()) + commitsqlcatch, Con);
+                            _mdal.SelactAllByCon(execsql + delete + IDLOGNEW.Replace("IDLOGNEW", LastIDLOGLogTraffic.ToString()) + commitsqlcatch, Con);
 
                             CreatePostTrafficLogNested(
                                    LastIDLOGLogTraffic.ToString(),
@@ -215,7 +215,7 @@ namespace QuameNia.Controllers
 
                             if (fieldinsertchildONLYLASTTABLE != "")
                             {
-                                _mdal.SelactAllByCon(fieldinsertchild + execsql + fieldinsertchildONLYLASTTABLE + commitsqlcatch, Con);
+                                _mdal.SelactAllByCon(execsql + fieldinsertchild + fieldinsertchildONLYLASTTABLE + commitsqlcatch, Con);
                                 _mdal.SelactAll(zlast);
                             }
                         }
@@ -235,11 +235,11 @@ namespace QuameNia.Controllers
                 /* AFTER INSERT*/
                 if (!string.IsNullOrEmpty(afterins))
                 {
-                    string urlscriptAFTERINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + afterins + "&referer=" + urltanpaheksa;
+                    string urlscriptAFTERINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(afterins) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
                     var resultscriptAFTERINS = new WebClient().DownloadString(urlscriptAFTERINS);
 
-                    string cekProcAFTERINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + afterins + "]') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo].[" + afterins + "] ";
-                    string queryAFTERINS = "  EXEC " + afterins + " ";
+                    string cekProcAFTERINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(afterins)) + "') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo]." + SqlName(afterins) + " ";
+                    string queryAFTERINS = "  EXEC " + SqlName(afterins) + " ";
                     try
                     {
                         _mdal.SelactAllByCon(cekProcAFTERINS, Con);
@@ -257,12 +257,12 @@ namespace QuameNia.Controllers
                 string row = string.Empty;
                 if (!string.IsNullOrEmpty(beforeins))
                 {
-                    string urlscriptBEFOREINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + beforeins + "&referer=" + urltanpaheksa;
+                    string urlscriptBEFOREINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(beforeins) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
                     var resultscriptBEFOREINS = new WebClient().DownloadString(urlscriptBEFOREINS);
 
-                    string cekProcBEFOREINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + beforeins + "]') AND type in (N'P', N'PC')) " +
-                                            " DROP PROCEDURE[dbo].[" + beforeins + "] ";
-                    string queryBEFOREINS = "  EXEC " + beforeins + " ";
+                    string cekProcBEFOREINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(beforeins)) + "') AND type in (N'P', N'PC')) " +
+                                            " DROP PROCEDURE[dbo]." + SqlName(beforeins) + " ";
+                    string queryBEFOREINS = "  EXEC " + SqlName(beforeins) + " ";
 
 
                     try
@@ -311,18 +311,18 @@ namespace QuameNia.Controllers
         public string C_Web_JustAfterins(String dataurl, String ket, string TB, string TBTrans, string t, string Con, string afterins)
         {
             String urltanpaheksa = Request.Headers.Get("Referer");
-            String url = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + t + "&referer=" + urltanpaheksa;
+            String url = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + HttpUtility.UrlEncode(t) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
             var ReturnAuth = new WebClient().DownloadString(url);
             if (ReturnAuth == "OK")
             {
                 if (!string.IsNullOrEmpty(afterins))
                 {
-                    string urlscriptAFTERINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + afterins + "&referer=" + urltanpaheksa;
+                    string urlscriptAFTERINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(afterins) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
                     var resultscriptAFTERINS = new WebClient().DownloadString(urlscriptAFTERINS);
 
-                    string cekProcAFTERINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + afterins + "]') AND type in (N'P', N'PC')) " +
-                                            " DROP PROCEDURE[dbo].[" + afterins + "] ";
-                    string queryAFTERINS = "  EXEC " + afterins + " ";
+                    string cekProcAFTERINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(afterins)) + "') AND type in (N'P', N'PC')) " +
+                                            " DROP PROCEDURE[dbo]." + SqlName(afterins) + " ";
+                    string queryAFTERINS = "  EXEC " + SqlName(afterins) + " ";
                     try
                     {
                         _mdal.SelactAllByCon(cekProcAFTERINS, Con);
@@ -348,7 +348,7 @@ namespace QuameNia.Controllers
         {
             String urltanpaheksa = Request.Headers.Get("Referer");
 
-            String url = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + t + "&SP=" + SP + "&referer=" + urltanpaheksa;
+            String url = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
 
 
 
@@ -361,10 +361,10 @@ namespace QuameNia.Controllers
 
 
 
-                string urlscript = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + SP + "&referer=" + urltanpaheksa;
+                string urlscript = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
                 var resultscript = new WebClient().DownloadString(urlscript);
-                string cekProc = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + SP + "]') AND type in (N'P', N'PC')) " +
-                                        "DROP PROCEDURE[dbo].[" + SP + "]";
+                string cekProc = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(SP)) + "') AND type in (N'P', N'PC')) " +
+                                        "DROP PROCEDURE[dbo]." + SqlName(SP);
                 if (Con == null)
                 {
                     _mdal.SelactAll(cekProc);
@@ -389,11 +389,15 @@ namespace QuameNia.Controllers
 
                 foreach (string key in query)
                 {
+                    if (string.IsNullOrEmpty(key) || !key.All(ch => char.IsLetterOrDigit(ch) || ch == '_'))
+                    {
+                        continue;
+                    }
                     strParam = strParam + "@" + key + "='" + query.Get(key).Trim().Replace("'", "''") + "',";
                 }
                 try
                 {
-                    string dyNamic = " EXEC " + SP + " " + strParam.TrimEnd(',');
+                    string dyNamic = " EXEC " + SqlName(SP) + " " + strParam.TrimEnd(',');
 
                     DataTable dt = new DataTable();
                     if (Con == null)
@@ -424,13 +428,13 @@ namespace QuameNia.Controllers
 
         public string genscriptclient(string SP, string t, string referer)
         {
-            string urlscript = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + SP + "&referer=" + referer;
+            string urlscript = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" + HttpUtility.UrlEncode(referer);
             return new WebClient().DownloadString(urlscript);
         }
         public string cekscriptclient(string SP)
         {
-            return "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + SP + "]') AND type in (N'P', N'PC')) " +
-                                        "DROP PROCEDURE[dbo].[" + SP + "]";
+            return "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(SP)) + "') AND type in (N'P', N'PC')) " +
+                                        "DROP PROCEDURE[dbo]." + SqlName(SP);
         }
 
         [HttpGet]
@@ -438,7 +442,7 @@ namespace QuameNia.Controllers
         {
             String urltanpaheksa = Request.Headers.Get("Referer");
             try { 
-            string url = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + t + "&SP=" + SP + "&referer=" + urltanpaheksa;
+            string url = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
 
             var ReturnAuth = new WebClient().DownloadString(url);
 
@@ -469,11 +473,15 @@ namespace QuameNia.Controllers
                 string strParam = "";
                 foreach (string key in query)
                 {
+                    if (string.IsNullOrEmpty(key) || !key.All(ch => char.IsLetterOrDigit(ch) || ch == '_'))
+                    {
+                        continue;
+                    }
                     strParam = strParam + "@" + key + "='" + query.Get(key).Trim().Replace("'", "''") + "',";
                 }
                 try
                 {
-                    string dyNamic = " EXEC " + SP + " " + strParam.TrimEnd(',');
+                    string dyNamic = " EXEC " + SqlName(SP) + " " + strParam.TrimEnd(',');
 
                     DataTable dt = new DataTable();
                     if (Con == null)
@@ -492,11 +500,11 @@ namespace QuameNia.Controllers
                         {
                             string SPchilds1 = SPchildss[y];
                             string anaSPchild = SPchilds1.Substring(0, SPchilds1.IndexOf('['));//Klo ada [ambil sebelum []
-                            string SPchild = "WS_POST_" + Con.Replace("Con", "") + "_" + anaSPchild;
+                            string SPchild = "WS_POST_" + (Con ?? "ConAgent").Replace("Con", "") + "_" + anaSPchild;
 
                             string resultscriptSPChild = genscriptclient(SPchild, t, urltanpaheksa);
                             string cekProcSPChild = cekscriptclient(SPchild);
-                            string dyNamicchild = " EXEC " + SPchild + " " + strParam.TrimEnd(',');
+                            string dyNamicchild = " EXEC " + SqlName(SPchild) + " " + strParam.TrimEnd(',');
                             DataTable dt1 = new DataTable();
 
                             if (Con == null)
@@ -516,7 +524,7 @@ namespace QuameNia.Controllers
 
 
                             string RELID = SPchilds1.Substring(SPchilds1.LastIndexOf("[") + 1, SPchilds1.LastIndexOf("]") - SPchilds1.LastIndexOf("[") - 1);
-                            int ColumnsCounts = dt1.Rows[0].Table.Columns.Count;
+                            int ColumnsCounts = dt1.Columns.Count;
                             dt.Columns.Add(anaSPchild, typeof(DataTable));
                             for (int i = 0; i < dt.Rows.Count; i++)
                             {

@@ -21,7 +21,7 @@ namespace QuameNia.Controllers
             //GET DATA
 
             var host = Request.Headers.Get("Referer");  //dapetin URL aslinya
-            var AuthReqScriptRow = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + t + "&SP=" + SP + "&referer=" + host;
+            var AuthReqScriptRow = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" + HttpUtility.UrlEncode(host);
             string AuthReqTest = new WebClient().DownloadString(AuthReqScriptRow);
 
             data = data.Replace("'", string.Empty); //clean data from talida (')
@@ -39,24 +39,24 @@ namespace QuameNia.Controllers
 
                     string Col = string.Join(",", Columns);
                     DateTime timenow = DateTime.Now;
-                    string TimeLog = timenow.ToString("yyyy-MM-dd hh:mm:ss");
+                    string TimeLog = timenow.ToString("yyyy-MM-dd HH:mm:ss");
                     timenow = DateTime.Now;
-                    string timesrv = timenow.ToString("yyyy-MM-dd hh:mm:ss");
+                    string timesrv = timenow.ToString("yyyy-MM-dd HH:mm:ss");
                     string UUID = _main.GetParFromToken(t, "z");
 
 
                     string[] fields = Col.Trim().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     string q1 =
-                        "IF EXISTS (SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = N'" + TB +
-                        "') DROP TABLE[dbo].[" + TB + "]";
+                        "IF EXISTS (SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = N'" + SqlText(TB) +
+                        "') DROP TABLE[dbo]." + SqlName(TB);
                     string createrCol = "";
                     foreach (string row in fields)
                     {
-                        createrCol = createrCol + row.Trim() + " varchar(max),";
+                        createrCol = createrCol + SqlName(row) + " varchar(max),";
                     } //CREATE TABLE TEMP
 
-                    string qCreateTable = " CREATE TABLE " + TB + " ( " + createrCol +
+                    string qCreateTable = " CREATE TABLE " + SqlName(TB) + " ( " + createrCol +
                                           "STATUS_INS VARCHAR(MAX))";
 
                     if (Con == null)
@@ -76,10 +76,10 @@ namespace QuameNia.Controllers
 
                         foreach (string row in fields)
                         {
-                            TempData += "'" + arrTemp[j][row.Trim()] + "',";
+                            TempData += "'" + SqlText(Convert.ToString(arrTemp[j][row.Trim()])) + "',";
                         }
 
-                        string tmpInsert = " INSERT INTO " + TB + "(" + Col.Trim() + ",STATUS_INS) VALUES (" +
+                        string tmpInsert = " INSERT INTO " + SqlName(TB) + "(" + SqlNames(Col.Trim()) + ",STATUS_INS) VALUES (" +
                                            TempData + "NULL)";
                         if (Con == null)
                         {
@@ -99,13 +99,13 @@ namespace QuameNia.Controllers
 
                 }
 
-                var ClientScriptRow = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + SP + "&referer=" +
-                                      host;
+                var ClientScriptRow = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" +
+                                      HttpUtility.UrlEncode(host);
                 string query = new WebClient().DownloadString(ClientScriptRow);
 
 
-                string q2 = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + SP +
-                            "]') AND type in (N'P', N'PC')) DROP PROCEDURE[dbo].[" + SP + "]";
+                string q2 = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(SP)) +
+                            "') AND type in (N'P', N'PC')) DROP PROCEDURE[dbo]." + SqlName(SP);
                 if (Con == null)
                 {
                     _mdal.SelactAll(q2);
@@ -123,7 +123,7 @@ namespace QuameNia.Controllers
 
                 try
                 {
-                    string qexec = " EXEC " + SP;
+                    string qexec = " EXEC " + SqlName(SP);
                     var data_return = new DataTable();
                     if (Con == null)
                         data_return = _mdal.SelactAll(qexec);
@@ -149,7 +149,7 @@ namespace QuameNia.Controllers
         {
             //GET DATA
             var host = Request.Headers.Get("Referer");  //dapetin URL aslinya
-            var AuthReqScriptRow = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + t + "&SP=" + SP + "&referer=" + host;
+            var AuthReqScriptRow = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" + HttpUtility.UrlEncode(host);
             string AuthReqTest = new WebClient().DownloadString(AuthReqScriptRow);
 
 
@@ -162,9 +162,9 @@ namespace QuameNia.Controllers
                 try
                 {
                     string tmpTB = TB;
-                    string timenow = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+                    string timenow = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     DateTime timenowx = DateTime.Now;
-                    string timesrv = timenowx.ToString("yyyy-MM-dd hh:mm:ss");
+                    string timesrv = timenowx.ToString("yyyy-MM-dd HH:mm:ss");
                     string UUID = _main.GetParFromToken(t, "z");
 
 
@@ -195,8 +195,8 @@ namespace QuameNia.Controllers
                         {
                             if (prop.Value.Type != Newtonsoft.Json.Linq.JTokenType.Array)
                             {
-                                CreateTB += "[" + prop.Name + "] varchar(max),";
-                                tmpInstb_Clmn += "[" + prop.Name + "],";
+                                CreateTB += SqlName(prop.Name) + " varchar(max),";
+                                tmpInstb_Clmn += SqlName(prop.Name) + ",";
                                 tmpInstb += "'" + prop.Value.ToString().Replace("'", "''") + "',";
                             }
                             else
@@ -216,17 +216,17 @@ namespace QuameNia.Controllers
                                     foreach (var childProp in rootx.Properties())
                                     {
 
-                                        CreateTBChild += "[" + childProp.Name + "] varchar(max),";
-                                        tmpInsChild_Clm += "[" + childProp.Name + "],";
+                                        CreateTBChild += SqlName(childProp.Name) + " varchar(max),";
+                                        tmpInsChild_Clm += SqlName(childProp.Name) + ",";
                                         tmpInsert_Child += "'" + childProp.Value.ToString().Replace("'", "''") + "',";
                                     }
-                                    tmp_qInsChild += " INSERT INTO " + tbChild + "(" + tmpInsChild_Clm + "[IDLOG])  VALUES (" +
+                                    tmp_qInsChild += " INSERT INTO " + SqlName(tbChild) + "(" + tmpInsChild_Clm + "[IDLOG])  VALUES (" +
                                                     tmpInsert_Child + Id_trOut_Child + ") ";
                                     qInstable_Clm = CreateTBChild;
                                 }
 
 
-                                qInsChild_Clm += " IF OBJECT_ID('" + tbChild + "', 'U') IS NULL  create table " + tbChild +
+                                qInsChild_Clm += " IF OBJECT_ID('" + SqlText(SqlName(tbChild)) + "', 'U') IS NULL  create table " + SqlName(tbChild) +
                                                  " ( " + qInstable_Clm + "[IDLOG] char(20)); "; //Create new Table With Same Structures
 
                             }
@@ -234,15 +234,15 @@ namespace QuameNia.Controllers
                         }
 
                         tmp_qCreateTable = CreateTB;
-                        tmp_qInstable += " INSERT INTO " + tmpTB + "(" + tmpInstb_Clmn + "[IDLOG]) VALUES (" + tmpInstb + "'" +
+                        tmp_qInstable += " INSERT INTO " + SqlName(tmpTB) + "(" + tmpInstb_Clmn + "[IDLOG]) VALUES (" + tmpInstb + "'" +
                                          Id_trOut + "'); ";
 
                     }
 
                     //CREATE AND INSERT
 
-                    string qCreateTable = " IF OBJECT_ID('" + tmpTB + "', 'U') IS NULL ";
-                    string qCreateTable2 = " create table " + tmpTB + " ( " + tmp_qCreateTable + "idlog char(20)) ";
+                    string qCreateTable = " IF OBJECT_ID('" + SqlText(SqlName(tmpTB)) + "', 'U') IS NULL ";
+                    string qCreateTable2 = " create table " + SqlName(tmpTB) + " ( " + tmp_qCreateTable + "idlog char(20)) ";
                     qInsChild = qInsChild + qInsChild_Clm + tmp_qInsChild;
 
 
@@ -265,11 +265,11 @@ namespace QuameNia.Controllers
 
                 }
 
-                var ClientScriptRow = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + t + "&SP=" + SP + "&referer=" + host;
+                var ClientScriptRow = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" + HttpUtility.UrlEncode(host);
                 string query = new WebClient().DownloadString(ClientScriptRow);
 
 
-                string q2 = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + SP +"]') AND type in (N'P', N'PC')) DROP PROCEDURE[dbo].[" + SP + "]";
+                string q2 = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(SP)) +"') AND type in (N'P', N'PC')) DROP PROCEDURE[dbo]." + SqlName(SP);
                 if (Con == null)
                 {
                     _mdal.SelactAll(q2);
@@ -288,7 +288,7 @@ namespace QuameNia.Controllers
 
                 try
                 {
-                    string qexec = " EXEC " + SP;
+                    string qexec = " EXEC " + SqlName(SP);
 
                     DataTable data_return = new DataTable();
                     if (Con == null)
@@ -325,14 +325,14 @@ namespace QuameNia.Controllers
         {
             //CEK AUTENTIKASI-->
             string host = Request.Headers.Get("Referer");  //dapetin URL aslinya
-            var AuthReqScriptRow = _main.GetSsoUrl() + string.Format("AUTH/AuthReqScript?t={0}&SP={1}&referer={2}",t,SP,host);
+            var AuthReqScriptRow = _main.GetSsoUrl() + string.Format("AUTH/AuthReqScript?t={0}&SP={1}&referer={2}",HttpUtility.UrlEncode(t),HttpUtility.UrlEncode(SP),HttpUtility.UrlEncode(host));
             string AuthReqTest = new WebClient().DownloadString(AuthReqScriptRow);
 
             if (AuthReqTest == "OK")
             {
                 //CEK AUTENTIKASI-->
 
-                var ClientScriptRow = _main.GetSsoUrl() + string.Format("CRUD/GenClientScript?t={0}&SP={1}&referer={2}", t, SP, host);
+                var ClientScriptRow = _main.GetSsoUrl() + string.Format("CRUD/GenClientScript?t={0}&SP={1}&referer={2}", HttpUtility.UrlEncode(t), HttpUtility.UrlEncode(SP), HttpUtility.UrlEncode(host));
                 string query = getBetween(new WebClient().DownloadString(ClientScriptRow), "!!!", "!!!");
                 Uri url = new Uri(Request.Url.AbsoluteUri);
                 var qs = HttpUtility.ParseQueryString(url.Query);

@@ -26,7 +26,7 @@ namespace QuameNia.Controllers
         public string R_Proc(string SP, string Con, string t, string driver)
         {
             string referer = Request.Headers.Get("Referer");
-            var reqstring = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + t + "&SP=" + SP + "&referer=" + referer;
+            var reqstring = _main.GetSsoUrl() + "AUTH/AuthReqScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" + HttpUtility.UrlEncode(referer);
 
             var result3 = new System.Net.WebClient().DownloadString(reqstring);
             if (result3 == "OK")
@@ -48,7 +48,7 @@ namespace QuameNia.Controllers
                 try
                 {
                     string sql = "";
-                    sql += "EXEC " + SP + " " + listpa.TrimEnd(',');
+                    sql += "EXEC " + SqlName(SP) + " " + listpa.TrimEnd(',');
                     DataTable dt = new DataTable();
                     if (Con == null)
                     {
@@ -79,7 +79,7 @@ namespace QuameNia.Controllers
         {
             var storproc = "WS_GET_" + sp + "_VENDOR";
 
-            var parameter = _main.GetSsoUrl() + "AUTH/AuthReqScriptPostVendor?t=" + key + "&SP=" + storproc;
+            var parameter = _main.GetSsoUrl() + "AUTH/AuthReqScriptPostVendor?t=" + HttpUtility.UrlEncode(key) + "&SP=" + HttpUtility.UrlEncode(storproc);
             var parameter2 = new System.Net.WebClient().DownloadString(parameter);
 
             if (!string.IsNullOrEmpty(key))
@@ -103,11 +103,11 @@ namespace QuameNia.Controllers
                             }
                             listpa += "@" + param + "='" + qscoll.Get(param).Trim().Replace("'", "''") + "',";
                         }
-                        var getscript = _main.GetSsoUrl() + "CRUD/GenClientScriptVendor?t=" + key + "&SP=" + storproc;
+                        var getscript = _main.GetSsoUrl() + "CRUD/GenClientScriptVendor?t=" + HttpUtility.UrlEncode(key) + "&SP=" + HttpUtility.UrlEncode(storproc);
                         var result = new System.Net.WebClient().DownloadString(getscript);
 
-                        var dropsql = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo].[" + storproc + "]') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo].[" + storproc + "] ";
-                        var runsql = "  EXEC " + storproc + " " + listpa.TrimEnd(',');
+                        var dropsql = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(storproc)) + "') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo]." + SqlName(storproc) + " ";
+                        var runsql = "  EXEC " + SqlName(storproc) + " " + listpa.TrimEnd(',');
 
                         DataTable dt = new DataTable();
                         var header = sp.Split('_')[0];
@@ -117,7 +117,7 @@ namespace QuameNia.Controllers
                         dt = _mdal.SelactAllByCon(runsql, conname);
                         if (!string.IsNullOrEmpty(drop))
                         {
-                            var dropsql2 = " DROP PROCEDURE[dbo].[" + storproc + "] ";
+                            var dropsql2 = " DROP PROCEDURE[dbo]." + SqlName(storproc) + " ";
                             _mdal.SelactAllByCon(dropsql2, conname);
                         }
                         DataTable dtt = new DataTable();
@@ -150,7 +150,7 @@ namespace QuameNia.Controllers
         {
             var storproc = "WS_GET_" + sp + "_VENDOR";
 
-            var parameter = _main.GetSsoUrl() + "AUTH/AuthReqScriptPostVendor?t=" + key + "&SP=" + storproc;
+            var parameter = _main.GetSsoUrl() + "AUTH/AuthReqScriptPostVendor?t=" + HttpUtility.UrlEncode(key) + "&SP=" + HttpUtility.UrlEncode(storproc);
             var parameter2 = new System.Net.WebClient().DownloadString(parameter);
 
             if (!string.IsNullOrEmpty(key))
@@ -174,7 +174,7 @@ namespace QuameNia.Controllers
                             listpa += "@" + param + "='" + qscoll.Get(param).Trim().Replace("'", "''") + "',";
                         }
 
-                        var runsql = "  EXEC " + storproc + " " + listpa.TrimEnd(',');
+                        var runsql = "  EXEC " + SqlName(storproc) + " " + listpa.TrimEnd(',');
 
                         DataTable dt = new DataTable();
                         var header = sp.Split('_')[0];
@@ -205,14 +205,24 @@ namespace QuameNia.Controllers
             }
         }
         [HttpGet]
-        public string Get_simantra(string url)
+        public string Get_simantra(string url, string t)
         {
+            string auth = new WebClient().DownloadString(_main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + HttpUtility.UrlEncode(t) + "&referer=" + HttpUtility.UrlEncode(Request.Headers.Get("Referer")));
+            if (auth != "OK")
+            {
+                return auth;
+            }
             Uri myUri = new Uri(Request.Url.AbsoluteUri);
             NameValueCollection qscoll = HttpUtility.ParseQueryString(myUri.Query);
             qscoll.Remove("url");
+            qscoll.Remove("t");
             Dictionary<string, string> l_para = new Dictionary<string, string>();
             foreach (string param in qscoll)
             {
+                if (param == null)
+                {
+                    continue;
+                }
                 l_para.Add(param, qscoll.Get(param).Trim());
             }
             JavaScriptSerializer serializer = new JavaScriptSerializer();
@@ -239,12 +249,14 @@ namespace QuameNia.Controllers
 
             var stream = request.GetRequestStream();
             stream.Write(data, 0, data.Length);
+            stream.Close();
             string json = "";
             var res = url.Split('/').Last();
             try
             {
                 var response = (HttpWebResponse)request.GetResponse();
                 var responseString = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                response.Close();
                 var getdriver = string.Empty;
                 var jobj = JObject.Parse(responseString);
                 StringBuilder jsonobj = new StringBuilder(JsonConvert.SerializeObject(jobj["response"]["data"][res]["data"]));
@@ -296,9 +308,10 @@ namespace QuameNia.Controllers
             }
             else {
                 conn.Open();
-                SqlDataAdapter sqlA = new SqlDataAdapter(sql, conn);
+                SqlDataAdapter sqlA = new SqlDataAdapter(dependCommand);
                 DataTable dt = new DataTable();
                 sqlA.Fill(dt);
+                conn.Close();
             }
             return "OK";
         }

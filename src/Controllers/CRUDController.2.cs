@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web.Mvc;
 using Newtonsoft.Json;
 using System.Web.UI;
@@ -22,7 +23,7 @@ namespace QuameNia.Controllers
             var stringFIELDMysql = "";
             foreach (var item in FIELD)
             {
-                stringFIELDMysql = stringFIELDMysql + item.Trim() + " varchar(512)," ;
+                stringFIELDMysql = stringFIELDMysql + SqlName(item, true) + " varchar(512)," ;
 
             }
             var IDLOG = "";
@@ -35,7 +36,7 @@ namespace QuameNia.Controllers
                 var port1 = port.ToString();
                 var urlHostCom = domain + (port1 == null || port1 == "80" ? string.Empty : ":" + port1);
 
-                var DomainRef = new System.Uri(referer).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "");
+                var DomainRef = new System.Uri(referer).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "").Replace("https://", "");
 
 
              
@@ -55,8 +56,8 @@ namespace QuameNia.Controllers
                 //proses simpan di agent di simpan semua di table buffer custome nama myTable
                 try
                 {
-                    string STOREDBYMYSQL1 = "IF OBJECT_ID('" + TB + "', 'U') IS NULL";
-                    string STOREDBYMYSQL2 = " CREATE TABLE " + TB + " ( " + stringFIELDMysql + "IDLOG char(2))";
+                    string STOREDBYMYSQL1 = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NULL";
+                    string STOREDBYMYSQL2 = " CREATE TABLE " + SqlName(TB) + " ( " + string.Concat(FIELD.Select(f => SqlName(f) + " varchar(512),")) + "IDLOG char(2))";
 
                     _mdal.SelactAll(STOREDBYMYSQL1 + STOREDBYMYSQL2);
                 }
@@ -76,7 +77,7 @@ namespace QuameNia.Controllers
                             STOREDBYMYSQL4 += "'" + EscapeSqlValue(vrequest[u][item.Trim()]) + "',";
                         }
 
-                        string STOREDBYMYSQL3 = " INSERT INTO " + TB + "(" + field.Trim() + "IDLOG) VALUES (" + STOREDBYMYSQL4 + "'" + IDLOG + "')";
+                        string STOREDBYMYSQL3 = " INSERT INTO " + SqlName(TB) + "(" + SqlNames(field.Trim()) + "IDLOG) VALUES (" + STOREDBYMYSQL4 + "'" + IDLOG + "')";
 
                     _mdal.SelactAll(STOREDBYMYSQL3);
                         u++;
@@ -92,7 +93,7 @@ namespace QuameNia.Controllers
             {
                 try
                 {
-                    string DROP1 = "set GLOBAL max_connections=2000; DROP TABLE IF EXISTS `" + TBTrans + "`;  CREATE TABLE " + TBTrans +" ( " + stringFIELDMysql.TrimEnd(',') + " ) ";
+                    string DROP1 = "set GLOBAL max_connections=2000; DROP TABLE IF EXISTS " + SqlName(TBTrans, true) + ";  CREATE TABLE " + SqlName(TBTrans, true) +" ( " + stringFIELDMysql.TrimEnd(',') + " ) ";
                     
 
                     _mdal.SelactAllByConMysql(DROP1,Con);
@@ -106,7 +107,7 @@ namespace QuameNia.Controllers
             if (del == "1" && string.IsNullOrEmpty(upd))
             {
                 //mysql
-                string DEL1 = " DELETE FROM " + TBTrans + "; ";
+                string DEL1 = " DELETE FROM " + SqlName(TBTrans, true) + "; ";
                 _mdal.SelactAllByConMysql(DEL1, Con);
                 //mysql end
                 string stringFIELDMysqlC = "";
@@ -121,7 +122,7 @@ namespace QuameNia.Controllers
 
                     }
 
-                    stringFIELDMysqlC = stringFIELDMysqlC + " INSERT INTO " + TBTrans + "(" + field.Trim().TrimEnd(',') + ") VALUES (" + STOREDBYMYSQL4C.TrimEnd(',') + ");";
+                    stringFIELDMysqlC = stringFIELDMysqlC + " INSERT INTO " + SqlName(TBTrans, true) + "(" + SqlNames(field.Trim().TrimEnd(','), true) + ") VALUES (" + STOREDBYMYSQL4C.TrimEnd(',') + ");";
                     u++;
                 }
                 //mysql end
@@ -141,14 +142,14 @@ namespace QuameNia.Controllers
             {
                 //mysql
                 string DEL1 = "set GLOBAL max_connections=2000;  ";
-                string DEL2 = " CREATE TABLE IF NOT EXISTS " + TBTrans + " ( " + stringFIELDMysql.TrimEnd(',') + " ) ;";
+                string DEL2 = " CREATE TABLE IF NOT EXISTS " + SqlName(TBTrans, true) + " ( " + stringFIELDMysql.TrimEnd(',') + " ) ;";
            
 
                 string upK = key.Trim().TrimEnd(',');
                 var Key = key.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
      
-                string DEL3 = " SELECT COUNT(c.COLUMN_NAME) PK FROM INFORMATION_SCHEMA.COLUMNS c LEFT JOIN( SELECT DISTINCT ku.TABLE_CATALOG, ku.TABLE_SCHEMA, ku.TABLE_NAME, ku.COLUMN_NAME FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS AS tc  INNER JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE AS ku ON tc.CONSTRAINT_TYPE = 'PRIMARY KEY' AND tc.CONSTRAINT_NAME = ku.CONSTRAINT_NAME WHERE ku.TABLE_NAME = '" + TBTrans + "') pk  ON  c.TABLE_CATALOG = pk.TABLE_CATALOG AND c.TABLE_SCHEMA = pk.TABLE_SCHEMA AND c.TABLE_NAME = '" + TBTrans
-                  + "' AND c.COLUMN_NAME = pk.COLUMN_NAME WHERE c.TABLE_NAME = '" + TBTrans + "' AND pk.COLUMN_NAME IS NOT NULL; ";
+                string DEL3 = " SELECT COUNT(c.COLUMN_NAME) PK FROM INFORMATION_SCHEMA.COLUMNS c LEFT JOIN( SELECT DISTINCT ku.TABLE_CATALOG, ku.TABLE_SCHEMA, ku.TABLE_NAME, ku.COLUMN_NAME FROM INFORMATION_SCHEMA.TABLE_CONSTRAINTS AS tc  INNER JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE AS ku ON tc.CONSTRAINT_TYPE = 'PRIMARY KEY' AND tc.CONSTRAINT_NAME = ku.CONSTRAINT_NAME WHERE ku.TABLE_NAME = '" + EscapeMysqlValue(TBTrans) + "') pk  ON  c.TABLE_CATALOG = pk.TABLE_CATALOG AND c.TABLE_SCHEMA = pk.TABLE_SCHEMA AND c.TABLE_NAME = '" + EscapeMysqlValue(TBTrans)
+                  + "' AND c.COLUMN_NAME = pk.COLUMN_NAME WHERE c.TABLE_NAME = '" + EscapeMysqlValue(TBTrans) + "' AND pk.COLUMN_NAME IS NOT NULL; ";
                 string DEL4 = "";
                 DataTable dtDEL3 = new DataTable();
                 try
@@ -162,12 +163,12 @@ namespace QuameNia.Controllers
 
                 if (dtDEL3.Rows[0]["PK"].ToString() != "0")
                 {
-                    DEL4 = DEL4 + " ALTER TABLE " + TBTrans + " DROP PRIMARY KEY;  ALTER TABLE " + TBTrans + " ADD PRIMARY KEY (" + upK + ");";
+                    DEL4 = DEL4 + " ALTER TABLE " + SqlName(TBTrans, true) + " DROP PRIMARY KEY;  ALTER TABLE " + SqlName(TBTrans, true) + " ADD PRIMARY KEY (" + SqlNames(upK, true) + ");";
                 }
                 else
                 {
 
-                    DEL4 = DEL4 + "  ALTER TABLE " + TBTrans + " ADD PRIMARY KEY (" + upK + ");";
+                    DEL4 = DEL4 + "  ALTER TABLE " + SqlName(TBTrans, true) + " ADD PRIMARY KEY (" + SqlNames(upK, true) + ");";
                 }
                 string stringFIELDMysqlC = "";
                 int u = 0;
@@ -187,14 +188,14 @@ namespace QuameNia.Controllers
                                 STOREDBYMYSQL4Dd = STOREDBYMYSQL4Dd + "T." + itemP.Trim() + "=S." + itemP.Trim() + " AND ";
                             }
                         }
-                        STOREDBYMYSQL4E = STOREDBYMYSQL4E + item.Trim() + " = VALUES(" + item.Trim() + "),";
+                        STOREDBYMYSQL4E = STOREDBYMYSQL4E + SqlName(item, true) + " = VALUES(" + SqlName(item, true) + "),";
                         STOREDBYMYSQL4C += "'" + EscapeMysqlValue(vrequest[u][item.Trim()]) + "',";
 
                     }
                  
                     // MysqlK
 
-                    stringFIELDMysqlC = stringFIELDMysqlC + " INSERT INTO " + TBTrans + "(" + field.Trim().TrimEnd(',') + ") VALUES (" + STOREDBYMYSQL4C.TrimEnd(',') + ")  ON DUPLICATE KEY UPDATE " + STOREDBYMYSQL4E.TrimEnd(',') + "; ";
+                    stringFIELDMysqlC = stringFIELDMysqlC + " INSERT INTO " + SqlName(TBTrans, true) + "(" + SqlNames(field.Trim().TrimEnd(','), true) + ") VALUES (" + STOREDBYMYSQL4C.TrimEnd(',') + ")  ON DUPLICATE KEY UPDATE " + STOREDBYMYSQL4E.TrimEnd(',') + "; ";
                     // MysqlK end
                     u++;
                 }

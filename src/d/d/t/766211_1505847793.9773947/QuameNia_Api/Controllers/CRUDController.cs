@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 
@@ -29,7 +30,7 @@ namespace QuameNia.Controllers
                 referer = referer_first;
             }
 
-            string ReqScriptPost = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + t + "&referer=" + referer;
+            string ReqScriptPost = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + HttpUtility.UrlEncode(t) + "&referer=" + HttpUtility.UrlEncode(referer);
             var sms = new WebClient().DownloadString(ReqScriptPost);
 
             if (sms == "OK")
@@ -38,8 +39,8 @@ namespace QuameNia.Controllers
                 string IDLOG = "";
                 try
                 {
-                    string tgl = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
-                    string tgl2 = DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss");
+                    string tgl = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                    string tgl2 = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     string nik = _main.GetParFromToken(t, "z");
 
                     string[] a = field.Trim().TrimEnd(',').Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
@@ -51,7 +52,7 @@ namespace QuameNia.Controllers
                         string portals = System.Web.HttpContext.Current.Request.Url.Port.ToString();
                         var url11 = HostReferer + (portals == null || portals == "80" ? "" : ":" + portals);
 
-                        string RefererUri = new Uri(referer).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "");
+                        string RefererUri = new Uri(referer).GetLeftPart(UriPartial.Authority).Replace("/www.", "/").Replace("http://", "").Replace("https://", "");
 
                         if (s.Count > 0 && RefererUri != dataurl)
                         {
@@ -59,13 +60,13 @@ namespace QuameNia.Controllers
                         }
                     }
 
-                    string cektable = "IF OBJECT_ID('" + TB + "', 'U') IS NULL";
+                    string cektable = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NULL";
                     string create = "";
                     foreach (string splitstr in a)
                     {
-                        create += splitstr.Trim() + " varchar(512),";
+                        create += SqlName(splitstr) + " varchar(512),";
                     }
-                    string cr = " CREATE TABLE " + TB + " ( " + create + "IDLOG char(2))";
+                    string cr = " CREATE TABLE " + SqlName(TB) + " ( " + create + "IDLOG char(2))";
                     DataTable dt1 = new DataTable();
                     dt1 = _mdal.SelactAll(cektable + cr);
 
@@ -77,17 +78,17 @@ namespace QuameNia.Controllers
                         {
                             insertH += "'" + SqlValue(s[i][splitstr.Trim()], false) + "',";
                         }
-                        string queryH = " INSERT INTO " + TB + "(" + field.Trim() + "IDLOG) VALUES (" + (insertH + "'" + LOGAPILOG + "')");
+                        string queryH = " INSERT INTO " + SqlName(TB) + "(" + SqlNames(field.Trim()) + "IDLOG) VALUES (" + (insertH + "'" + LOGAPILOG + "')");
                         DataTable dt = new DataTable();
                         dt = _mdal.SelactAll(queryH);
                     }
 
 
-                    string cr1 = " CREATE TABLE IF NOT EXISTS " + TBTrans + " ( " + create.TrimEnd(',') + " ) ";
+                    string cr1 = " CREATE TABLE IF NOT EXISTS " + SqlName(TBTrans, true) + " ( " + string.Join(",", a.Select(n => SqlName(n, true) + " varchar(512)")) + " ) ";
                     DataTable dt2 = new DataTable();
                     dt2 = _mdal.SelactAllByConMysql(cr1, Con);
 
-                    string deletetb = " DELETE FROM " + TBTrans;
+                    string deletetb = " DELETE FROM " + SqlName(TBTrans, true);
                     DataTable dt4 = new DataTable();
                     dt4 = _mdal.SelactAllByConMysql(deletetb, Con);
 
@@ -98,7 +99,7 @@ namespace QuameNia.Controllers
                         {
                             insertH += "'" + SqlValue(s[i][splitstr.Trim()], true) + "',";
                         }
-                        string queryH = " INSERT INTO " + TBTrans + "(" + field.Trim().TrimEnd(',') + ") VALUES (" + insertH.TrimEnd(',') + ")";
+                        string queryH = " INSERT INTO " + SqlName(TBTrans, true) + "(" + SqlNames(field.Trim().TrimEnd(','), true) + ") VALUES (" + insertH.TrimEnd(',') + ")";
                         DataTable dt = new DataTable();
                         dt = _mdal.SelactAllByConMysql(queryH, Con);
                     }

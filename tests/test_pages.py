@@ -54,6 +54,7 @@ def test_postdata_shows_the_connection_check(token):
     mysql = page("/Page/PostData", token, p="unit", con="ConMysql", curdriver="mysql").text
     assert 'id="connection">Koneksi: OK' in mysql and "R_ProcDbTrans_MySql?sp=WS_POST_Mysql_unit_mysql" in mysql
     assert "Koneksi ke database Gagal" in page("/Page/PostData", token, p="unit", con="ConNone").text
+    assert "periksa koneksi ConR&amp;D pada menu" in page("/Page/PostData", token, p="unit", con="ConR&D").text
 
 
 def test_getdata_logs_in_to_the_api_first(token):

@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using RestSharp;
 using QuameNia;
 using System.Net;
+using System.Web;
 
 namespace QuameNia.Controllers
 {
@@ -29,7 +30,7 @@ namespace QuameNia.Controllers
                 string t = Request.Cookies["t"].Value;
                 string path = "";
                 string domain = Request.Url.Scheme + "://" + Request.Url.Host + (Request.Url.Port.ToString() != "80" ? ":" + Request.Url.Port.ToString() + "/" : "") + "";
-                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + t + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
+                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + HttpUtility.UrlEncode(t) + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
                                 string auth_pagemenu_result = "";
                 try
                 {
@@ -67,7 +68,7 @@ namespace QuameNia.Controllers
                 string t = Request.Cookies["t"].Value;
                 string path = Request.Url.PathAndQuery.TrimStart('/').Replace("Page/", "");
                 string domain = Request.Url.Scheme + "://" + Request.Url.Host + (Request.Url.Port.ToString() != "80" ? ":" + Request.Url.Port.ToString() + "/" : "") + "";
-                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + t + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
+                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + HttpUtility.UrlEncode(t) + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
                 string auth_pagemenu_result = "";
                 try
                 {
@@ -144,7 +145,7 @@ namespace QuameNia.Controllers
                     //beforegetapi
                     if (!String.IsNullOrEmpty(Request["beforegetapi"]))
                     {
-                        string getapi = _main.GetSsoUrl() + "CRUD/GetAllItems?sp=WS_GET_" + con.Replace("Con", "") + "_" + p + "_BEFOREGETAPI";
+                        string getapi = _main.GetSsoUrl() + "CRUD/GetAllItems?sp=" + HttpUtility.UrlEncode("WS_GET_" + con.Replace("Con", "") + "_" + p + "_BEFOREGETAPI");
                         var jsonbeforegetapiresult = JsonConvert.DeserializeObject<dynamic>(new WebClient().DownloadString(getapi));
 
                         dynamic bgdata = new System.Collections.ArrayList();
@@ -283,10 +284,11 @@ namespace QuameNia.Controllers
                 string path = Request.Url.PathAndQuery.TrimStart('/').Replace("Page/", "");
                 string domain = Request.Url.Scheme + "://" + Request.Url.Host + (Request.Url.Port.ToString() != "80" ? ":" + Request.Url.Port.ToString() + "/" : "") + "";
 
-                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + t + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
+                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + HttpUtility.UrlEncode(t) + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
 
                 string auth_pagemenu_result = "";
-
+                try
+                {
                 WebClient client = new WebClient();
                 auth_pagemenu_result += client.DownloadString(ulr);
 
@@ -300,6 +302,11 @@ namespace QuameNia.Controllers
                 else
                 {
                     return View("~/Views/Shared/404.cshtml");
+                }
+                }
+                catch (Exception Ex)
+                {
+                    return View("~/Views/Shared/ErrorConnection.cshtml");
                 }
             }
             else
@@ -346,7 +353,7 @@ namespace QuameNia.Controllers
                     catch (Exception Ex)
                     {
                         string LinkConfigWeb = "/ConfigWeb";
-                        Session["SqlConnection"] = string.Format(" <span style='font-weight:bold;'> Koneksi ke database Gagal ! </span><span class='text-info'>, Mungkin service Database belum berjalan atau periksa koneksi {0} pada menu <a style='font-weight:bold;' href='{1}'>Konfigurasi</a> atau pada file web.config... </span> <small class='text-danger'>{2}</small>", con, LinkConfigWeb, Ex.Message.Replace("\"", "").Replace("'", "").ToString());
+                        Session["SqlConnection"] = string.Format(" <span style='font-weight:bold;'> Koneksi ke database Gagal ! </span><span class='text-info'>, Mungkin service Database belum berjalan atau periksa koneksi {0} pada menu <a style='font-weight:bold;' href='{1}'>Konfigurasi</a> atau pada file web.config... </span> <small class='text-danger'>{2}</small>", HttpUtility.HtmlEncode(con), LinkConfigWeb, Ex.Message.Replace("\"", "").Replace("'", "").ToString());
                     }
                     Session["SP"] = "WS_POST_" + con.Replace("Con", "") + "_" + p;
                     if (!String.IsNullOrEmpty(SPchilds))
@@ -373,7 +380,7 @@ namespace QuameNia.Controllers
                     catch (Exception Ex)
                     {
                         string LinkConfigWeb = "/ConfigWeb";
-                        Session["SqlConnection"] = string.Format(" <span style='font-weight:bold;'> Koneksi ke database Gagal ! </span><span class='text-info'>, Mungkin service Database belum berjalan atau periksa koneksi {0} pada menu <a style='font-weight:bold;' href='{1}'>Konfigurasi</a> atau pada file web.config... </span> <small class='text-danger'>{2}</small>", con, LinkConfigWeb, Ex.Message.Replace("\"", "").Replace("'", "").ToString());
+                        Session["SqlConnection"] = string.Format(" <span style='font-weight:bold;'> Koneksi ke database Gagal ! </span><span class='text-info'>, Mungkin service Database belum berjalan atau periksa koneksi {0} pada menu <a style='font-weight:bold;' href='{1}'>Konfigurasi</a> atau pada file web.config... </span> <small class='text-danger'>{2}</small>", HttpUtility.HtmlEncode(con), LinkConfigWeb, Ex.Message.Replace("\"", "").Replace("'", "").ToString());
                     }
 
                     Session["SP"] = "WS_POST_" + con.Replace("Con", "") + "_" + p + (curdriver != null ? "_" + curdriver : String.Empty);
@@ -409,11 +416,12 @@ namespace QuameNia.Controllers
                 string path = Request.Url.PathAndQuery.TrimStart('/').Replace("Page/", "");
                 string domain = Request.Url.Scheme + "://" + Request.Url.Host + (Request.Url.Port.ToString() != "80" ? ":" + Request.Url.Port.ToString() + "/" : "") + "";
 
-                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + t + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
+                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + HttpUtility.UrlEncode(t) + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
 
 
                 string auth_pagemenu_result = "";
-
+                try
+                {
                 WebClient client = new WebClient();
                 auth_pagemenu_result += client.DownloadString(ulr);
 
@@ -427,6 +435,11 @@ namespace QuameNia.Controllers
                 else
                 {
                     return View("~/Views/Shared/404.cshtml");
+                }
+                }
+                catch (Exception Ex)
+                {
+                    return View("~/Views/Shared/ErrorConnection.cshtml");
                 }
             }
             else
@@ -444,7 +457,7 @@ namespace QuameNia.Controllers
                 string t = Request.Cookies["t"].Value;
                 string path = "";
                 string domain = Request.Url.Scheme + "://" + Request.Url.Host + (Request.Url.Port.ToString() != "80" ? ":" + Request.Url.Port.ToString() + "/" : "") + "";
-                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + t + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
+                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + HttpUtility.UrlEncode(t) + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
                 string auth_pagemenu_result = "";
                 try
                 {
@@ -491,7 +504,7 @@ namespace QuameNia.Controllers
                 string t = Request.Cookies["t"].Value;
                 string path = "";
                 string domain = Request.Url.Scheme + "://" + Request.Url.Host + (Request.Url.Port.ToString() != "80" ? ":" + Request.Url.Port.ToString() + "/" : "") + "";
-                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + t + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
+                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + HttpUtility.UrlEncode(t) + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
                 string auth_pagemenu_result = "";
                 try
                 {
@@ -535,7 +548,7 @@ namespace QuameNia.Controllers
                 string t = Request.Cookies["t"].Value;
                 string path = "";
                 string domain = Request.Url.Scheme + "://" + Request.Url.Host + (Request.Url.Port.ToString() != "80" ? ":" + Request.Url.Port.ToString() + "/" : "") + "";
-                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + t + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
+                string ulr = _main.GetSsoUrl() + "AUTH/AuthPageMenuClient?t=" + HttpUtility.UrlEncode(t) + "&url=" + path.Replace("&", "|") + "&domain=" + domain;
                 string auth_pagemenu_result = "";
                 try
                 {

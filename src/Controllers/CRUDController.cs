@@ -197,7 +197,7 @@ namespace QuameNia.Controllers
                 {
                     gen_sp1 = webClient.DownloadString(_url);
                 }
-                string delsp = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(afterins)) + "') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo]." + SqlName(afterins) + " ";
+                string delsp = cekscriptclient(afterins);
                 string exsp = "  EXEC " + SqlName(afterins) + " ";
                 try
                 {
@@ -219,7 +219,7 @@ namespace QuameNia.Controllers
                 {
                     gen_sp1 = webClient.DownloadString(_url);
                 }
-                string delsp = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(beforeins)) + "') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo]." + SqlName(beforeins) + " ";
+                string delsp = cekscriptclient(beforeins);
                 string exsp = "  EXEC " + SqlName(beforeins) + " ";
                 try
                 {

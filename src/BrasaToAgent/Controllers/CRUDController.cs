@@ -248,11 +248,9 @@ namespace QuameNia.Controllers
                 //AFTER INSERT
                 if (!string.IsNullOrEmpty(afterins))
                 {
-                    string CrTypProc = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(afterins) + "&referer=" + HttpUtility.UrlEncode(referer);
-                    string CreTypeProc = new WebClient().DownloadString(CrTypProc);
+                    string CreTypeProc = genscriptclient(afterins, t, referer);
 
-                    string DropObProc = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(afterins)) + "') AND type in (N'P', N'PC'))"
-                    + " DROP PROCEDURE[dbo]." + SqlName(afterins) + " ";
+                    string DropObProc = cekscriptclient(afterins);
 
                     string ExecOb = "  EXEC " + SqlName(afterins) + " ";
 

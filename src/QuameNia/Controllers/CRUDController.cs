@@ -99,13 +99,10 @@ namespace QuameNia.Controllers
 
                 }
 
-                var ClientScriptRow = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" +
-                                      HttpUtility.UrlEncode(host);
-                string query = new WebClient().DownloadString(ClientScriptRow);
+                string query = genscriptclient(SP, t, host);
 
 
-                string q2 = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(SP)) +
-                            "') AND type in (N'P', N'PC')) DROP PROCEDURE[dbo]." + SqlName(SP);
+                string q2 = cekscriptclient(SP);
                 if (Con == null)
                 {
                     _mdal.SelactAll(q2);
@@ -265,11 +262,10 @@ namespace QuameNia.Controllers
 
                 }
 
-                var ClientScriptRow = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" + HttpUtility.UrlEncode(host);
-                string query = new WebClient().DownloadString(ClientScriptRow);
+                string query = genscriptclient(SP, t, host);
 
 
-                string q2 = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(SP)) +"') AND type in (N'P', N'PC')) DROP PROCEDURE[dbo]." + SqlName(SP);
+                string q2 = cekscriptclient(SP);
                 if (Con == null)
                 {
                     _mdal.SelactAll(q2);
@@ -332,8 +328,7 @@ namespace QuameNia.Controllers
             {
                 //CEK AUTENTIKASI-->
 
-                var ClientScriptRow = _main.GetSsoUrl() + string.Format("CRUD/GenClientScript?t={0}&SP={1}&referer={2}", HttpUtility.UrlEncode(t), HttpUtility.UrlEncode(SP), HttpUtility.UrlEncode(host));
-                string query = getBetween(new WebClient().DownloadString(ClientScriptRow), "!!!", "!!!");
+                string query = getBetween(genscriptclient(SP, t, host), "!!!", "!!!");
                 Uri url = new Uri(Request.Url.AbsoluteUri);
                 var qs = HttpUtility.ParseQueryString(url.Query);
                 qs.Remove("SP");

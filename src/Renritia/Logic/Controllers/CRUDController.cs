@@ -106,7 +106,7 @@ namespace QuameNia.Controllers
                         var getscript = _main.GetSsoUrl() + "CRUD/GenClientScriptVendor?t=" + HttpUtility.UrlEncode(key) + "&SP=" + HttpUtility.UrlEncode(storproc);
                         var result = new System.Net.WebClient().DownloadString(getscript);
 
-                        var dropsql = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(storproc)) + "') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo]." + SqlName(storproc) + " ";
+                        var dropsql = cekscriptclient(storproc);
                         var runsql = "  EXEC " + SqlName(storproc) + " " + listpa.TrimEnd(',');
 
                         DataTable dt = new DataTable();

@@ -235,10 +235,9 @@ namespace QuameNia.Controllers
                 /* AFTER INSERT*/
                 if (!string.IsNullOrEmpty(afterins))
                 {
-                    string urlscriptAFTERINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(afterins) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
-                    var resultscriptAFTERINS = new WebClient().DownloadString(urlscriptAFTERINS);
+                    var resultscriptAFTERINS = genscriptclient(afterins, t, urltanpaheksa);
 
-                    string cekProcAFTERINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(afterins)) + "') AND type in (N'P', N'PC'))  DROP PROCEDURE[dbo]." + SqlName(afterins) + " ";
+                    string cekProcAFTERINS = cekscriptclient(afterins);
                     string queryAFTERINS = "  EXEC " + SqlName(afterins) + " ";
                     try
                     {
@@ -257,11 +256,9 @@ namespace QuameNia.Controllers
                 string row = string.Empty;
                 if (!string.IsNullOrEmpty(beforeins))
                 {
-                    string urlscriptBEFOREINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(beforeins) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
-                    var resultscriptBEFOREINS = new WebClient().DownloadString(urlscriptBEFOREINS);
+                    var resultscriptBEFOREINS = genscriptclient(beforeins, t, urltanpaheksa);
 
-                    string cekProcBEFOREINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(beforeins)) + "') AND type in (N'P', N'PC')) " +
-                                            " DROP PROCEDURE[dbo]." + SqlName(beforeins) + " ";
+                    string cekProcBEFOREINS = cekscriptclient(beforeins);
                     string queryBEFOREINS = "  EXEC " + SqlName(beforeins) + " ";
 
 
@@ -317,11 +314,9 @@ namespace QuameNia.Controllers
             {
                 if (!string.IsNullOrEmpty(afterins))
                 {
-                    string urlscriptAFTERINS = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(afterins) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
-                    var resultscriptAFTERINS = new WebClient().DownloadString(urlscriptAFTERINS);
+                    var resultscriptAFTERINS = genscriptclient(afterins, t, urltanpaheksa);
 
-                    string cekProcAFTERINS = " IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(afterins)) + "') AND type in (N'P', N'PC')) " +
-                                            " DROP PROCEDURE[dbo]." + SqlName(afterins) + " ";
+                    string cekProcAFTERINS = cekscriptclient(afterins);
                     string queryAFTERINS = "  EXEC " + SqlName(afterins) + " ";
                     try
                     {
@@ -361,10 +356,8 @@ namespace QuameNia.Controllers
 
 
 
-                string urlscript = _main.GetSsoUrl() + "CRUD/GenClientScript?t=" + HttpUtility.UrlEncode(t) + "&SP=" + HttpUtility.UrlEncode(SP) + "&referer=" + HttpUtility.UrlEncode(urltanpaheksa);
-                var resultscript = new WebClient().DownloadString(urlscript);
-                string cekProc = "IF  EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'[dbo]." + SqlText(SqlName(SP)) + "') AND type in (N'P', N'PC')) " +
-                                        "DROP PROCEDURE[dbo]." + SqlName(SP);
+                var resultscript = genscriptclient(SP, t, urltanpaheksa);
+                string cekProc = cekscriptclient(SP);
                 if (Con == null)
                 {
                     _mdal.SelactAll(cekProc);

@@ -19,7 +19,7 @@ def test_r_procdbtrans_creates_the_procedure_that_r_proc_runs_again(token):
     assert failed.startswith("GAGAL!! MUNGKIN KESALAHAN DI SQL atau PARAMETER")
     assert "@tahun is not a parameter" in failed
     # a procedure name SQL takes only quoted, and a parameter name as DataTables sends it, which is left out
-    form = dict(t=token, SP="WS_POST_SIPKD_unit-baru", Con="ConSIPKD")
+    form = dict(t=token, SP="WS_GET_SIPKD_unit-baru_VENDOR", Con="ConSIPKD")
     assert json.loads(get("CRUD/R_ProcDbTrans", KDUNIT="1.01", **{"search[value]": ""}, **form)) == ALL_UNITS[:1]
     assert json.loads(get("CRUD/R_Proc", **form)) == ALL_UNITS
 

@@ -69,7 +69,7 @@ def test_c_web_trans_upd_merges_rows_by_key(token):
 
 def test_c_web_trans_quotes_names_and_values(token):
     form = dict(field="KDUNIT,NAMA UNIT,", TB="SIPKD_unit-baru", Con="ConSIPKD", dataurl="client",
-                afterins="WS_POST_SIPKD_unit-baru")
+                afterins="WS_GET_SIPKD_unit-baru_VENDOR")
     assert post("C_Web_Trans", token, data=QUOTED, drop="1", **{"del": "1"}, **form) == "OK"
     assert post("C_Web_Trans", token, data=QUOTED.replace("Dinas", "Badan"), upd="1", key="KDUNIT,", **form) == "OK"
     assert sqlserver('SELECT KDUNIT, "NAMA UNIT" FROM "SIPKD_unit-baru"', "SIPKD") == [("1.01", "Badan O'Brien")]
@@ -121,7 +121,7 @@ def test_c_web_transnested_writes_parents_and_children_and_answers_beforeins(tok
                 afterins="WS_GET_SIPKD_unit_AFTERINS", **{"del": "1"}) == "OK"
     assert len(sqlserver("SELECT * FROM rinci", "SIPKD")) == 2 and len(unit_log()) == len(before) + 1
     assert post("C_Web_TransNested", token, data=KEG_QUOTED, TB="SIPKD_keg-nested", Con="ConSIPKD", drop="1",
-                afterins="WS_POST_SIPKD_unit-baru", **{"del": "1"}) == "OK"
+                afterins="WS_GET_SIPKD_unit-baru_VENDOR", **{"del": "1"}) == "OK"
     assert sqlserver('SELECT KDKEG, "NAMA KEG" FROM "SIPKD_keg-nested"', "SIPKD") == [("K9", "Keg O'Brien")]
     assert sqlserver('SELECT KDREK FROM "rinci baru"', "SIPKD") == [("R9",)]
     seed(PARENT_PK)
@@ -149,7 +149,7 @@ def test_c_web_trans_scheduler_takes_the_root_array_into_con_named_tables():
     assert "row" in json.loads(answer) and len(unit_log()) == len(before) + 1
     form = dict(root="hasil", Con="ConSIPKD", dataurl="scheduler", **{"del": "1"})
     assert post("C_Web_Trans_Scheduler", data='[{"hasil": %s}]' % KEG_QUOTED, TB="SIPKD_keg-jadwal", drop="1",
-                afterins="WS_POST_SIPKD_unit-baru", **form) == "OK"
+                afterins="WS_GET_SIPKD_unit-baru_VENDOR", **form) == "OK"
     assert sqlserver('SELECT KDKEG, "NAMA KEG" FROM "SIPKD_keg-jadwal"', "SIPKD") == [("K9", "Keg O'Brien")]
     assert sqlserver('SELECT KDREK FROM "SIPKD_rinci baru"', "SIPKD") == [("R9",)]
     seed(PARENT_PK)
@@ -162,4 +162,4 @@ def test_c_web_justafterins_only_runs_the_procedure(token):
     before = unit_log()
     assert post("C_Web_JustAfterins", token, Con="ConSIPKD", afterins="WS_GET_SIPKD_unit_AFTERINS") == "OK"
     assert len(unit_log()) == len(before) + 1
-    assert post("C_Web_JustAfterins", token, Con="ConSIPKD", afterins="WS_POST_SIPKD_unit-baru") == "OK"
+    assert post("C_Web_JustAfterins", token, Con="ConSIPKD", afterins="WS_GET_SIPKD_unit-baru_VENDOR") == "OK"

@@ -23,7 +23,7 @@ namespace QuameNia.Controllers
         {
             string getId = @"select ISNULL((max(id)),0)+1 as id from API_POST_TRAFFIC_LOG";
             DataTable id = new DataTable();
-            id = _mdal.SelactAll(getId);
+            id = _mdal.SelectAll(getId);
 
             string getData = "EXEC API_POST_TRAFFIC_LOG_C @ID='" + SqlText(id.Rows[0]["ID"].ToString()) + "'," +
                 "@URL='" + SqlText(referer) + "'," +
@@ -35,7 +35,7 @@ namespace QuameNia.Controllers
                 "@UPDATEDATE='" + SqlText(UPDATEDATE) + "'," +
                 "@UPDATEBY='" + SqlText(UPDATEBY) + "'";
             DataTable data = new DataTable();
-            data = _mdal.SelactAll(getData);
+            data = _mdal.SelectAll(getData);
 
             return id.Rows[0]["ID"].ToString();
         }
@@ -53,7 +53,7 @@ namespace QuameNia.Controllers
                 "@UPDATEDATE='" + SqlText(UPDATEDATE) + "'," +
                 "@UPDATEBY='" + SqlText(UPDATEBY) + "'";
             try  // hasil nested
-            { _mdal.SelactAll(getDataNested); }
+            { _mdal.SelectAll(getDataNested); }
             catch (SqlException ex)
             {
                 return "GAGAL!! DELETE & INSERT PARENT KE TABEL TRANSAKSI..." + ex.Message;
@@ -66,7 +66,7 @@ namespace QuameNia.Controllers
         {
             string getId = @"select ISNULL((max(id)),0)+1 as id from API_POST_TRAFFIC_LOG";
             DataTable id = new DataTable();
-            return int.Parse(_mdal.SelactAll(getId).Rows[0]["ID"].ToString());
+            return int.Parse(_mdal.SelectAll(getId).Rows[0]["ID"].ToString());
         }
 
         [HttpGet]
@@ -82,7 +82,7 @@ namespace QuameNia.Controllers
                                     ,tahunAnggaran = (SELECT RTRIM(CONFIGVAL) FROM PEMDA WHERE CONFIGID = 'cur_thang')";
                 DataTable DataDbList = new DataTable("CharacterInfo");
 
-                var response = _mdal.SelactAllByCon(sqlCommand, "ConSIPKD");
+                var response = _mdal.SelectAllByCon(sqlCommand, "ConSIPKD");
 
                 return JsonConvert.SerializeObject(response);
             }

@@ -52,11 +52,11 @@ namespace QuameNia.Controllers
                     DataTable dt = new DataTable();
                     if (Con == null)
                     {
-                        dt = _mdal.SelactAll(sql);
+                        dt = _mdal.SelectAll(sql);
                     }
                     else
                     {
-                        dt = _mdal.SelactAllByCon(sql, Con);
+                        dt = _mdal.SelectAllByCon(sql, Con);
                     }
                     string getdriver = string.Empty;
                     string json = JsonConvert.SerializeObject(dt);
@@ -112,13 +112,13 @@ namespace QuameNia.Controllers
                         DataTable dt = new DataTable();
                         var header = sp.Split('_')[0];
                         var conname = "Con" + header;
-                        _mdal.SelactAllByCon(dropsql, conname);
-                        _mdal.SelactAllByCon(result, conname);
-                        dt = _mdal.SelactAllByCon(runsql, conname);
+                        _mdal.SelectAllByCon(dropsql, conname);
+                        _mdal.SelectAllByCon(result, conname);
+                        dt = _mdal.SelectAllByCon(runsql, conname);
                         if (!string.IsNullOrEmpty(drop))
                         {
                             var dropsql2 = " DROP PROCEDURE[dbo]." + SqlName(storproc) + " ";
-                            _mdal.SelactAllByCon(dropsql2, conname);
+                            _mdal.SelectAllByCon(dropsql2, conname);
                         }
                         DataTable dtt = new DataTable();
                         dtt.Columns.Add("message", typeof(string));
@@ -179,7 +179,7 @@ namespace QuameNia.Controllers
                         DataTable dt = new DataTable();
                         var header = sp.Split('_')[0];
                         var conname = "Con" + header;
-                        dt = _mdal.SelactAllByCon(runsql, conname);
+                        dt = _mdal.SelectAllByCon(runsql, conname);
 
                         DataTable dtt = new DataTable();
                         dtt.Columns.Add("message", typeof(string));

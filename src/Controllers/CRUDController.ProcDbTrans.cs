@@ -179,9 +179,9 @@ namespace QuameNia.Controllers
                             string sqlcreatetable = " create table " + SqlName(parent) + " ( " + fieldcreateD + "idlog char(20),STATUS_INS VARCHAR(10)) ";
 
 
-                            _mdal.SelactAllByCon(sqldroptable + sqlcreatetable, Con);
+                            _mdal.SelectAllByCon(sqldroptable + sqlcreatetable, Con);
 
-                            if (fieldinsertchildtemp != "") { _mdal.SelactAllByCon(fieldinsertchildtemp, Con); }
+                            if (fieldinsertchildtemp != "") { _mdal.SelectAllByCon(fieldinsertchildtemp, Con); }
                         }
                         catch (SqlException ex)
                         {
@@ -199,7 +199,7 @@ namespace QuameNia.Controllers
                         try
                         {
                             int LastIDLOGLogTraffic = GetIdPostTrafficLog();
-                            _mdal.SelactAllByCon(execsql + delete + IDLOGNEW.Replace("IDLOGNEW", LastIDLOGLogTraffic.ToString()) + commitsqlcatch, Con);
+                            _mdal.SelectAllByCon(execsql + delete + IDLOGNEW.Replace("IDLOGNEW", LastIDLOGLogTraffic.ToString()) + commitsqlcatch, Con);
 
                             CreatePostTrafficLogNested(
                                    LastIDLOGLogTraffic.ToString(),
@@ -215,8 +215,8 @@ namespace QuameNia.Controllers
 
                             if (fieldinsertchildONLYLASTTABLE != "")
                             {
-                                _mdal.SelactAllByCon(execsql + fieldinsertchild + fieldinsertchildONLYLASTTABLE + commitsqlcatch, Con);
-                                _mdal.SelactAll(zlast);
+                                _mdal.SelectAllByCon(execsql + fieldinsertchild + fieldinsertchildONLYLASTTABLE + commitsqlcatch, Con);
+                                _mdal.SelectAll(zlast);
                             }
                         }
                         catch (SqlException ex)
@@ -241,9 +241,9 @@ namespace QuameNia.Controllers
                     string queryAFTERINS = "  EXEC " + SqlName(afterins) + " ";
                     try
                     {
-                        _mdal.SelactAllByCon(cekProcAFTERINS, Con);
-                        _mdal.SelactAllByCon(resultscriptAFTERINS, Con);
-                        _mdal.SelactAllByCon(queryAFTERINS, Con);
+                        _mdal.SelectAllByCon(cekProcAFTERINS, Con);
+                        _mdal.SelectAllByCon(resultscriptAFTERINS, Con);
+                        _mdal.SelectAllByCon(queryAFTERINS, Con);
                     }
                     catch (Exception e)
                     {
@@ -264,12 +264,12 @@ namespace QuameNia.Controllers
 
                     try
                     {
-                        _mdal.SelactAllByCon(cekProcBEFOREINS, Con);
-                        _mdal.SelactAllByCon(resultscriptBEFOREINS, Con);
+                        _mdal.SelectAllByCon(cekProcBEFOREINS, Con);
+                        _mdal.SelectAllByCon(resultscriptBEFOREINS, Con);
 
                         DataTable dtBEFOREINS = new DataTable();
 
-                        dtBEFOREINS = _mdal.SelactAllByCon(queryBEFOREINS, Con);
+                        dtBEFOREINS = _mdal.SelectAllByCon(queryBEFOREINS, Con);
 
                         XmlDocument xd = new XmlDocument();
                         XmlNode xn = xd.CreateDocumentFragment();
@@ -320,9 +320,9 @@ namespace QuameNia.Controllers
                     string queryAFTERINS = "  EXEC " + SqlName(afterins) + " ";
                     try
                     {
-                        _mdal.SelactAllByCon(cekProcAFTERINS, Con);
-                        _mdal.SelactAllByCon(resultscriptAFTERINS, Con);
-                        _mdal.SelactAllByCon(queryAFTERINS, Con);
+                        _mdal.SelectAllByCon(cekProcAFTERINS, Con);
+                        _mdal.SelectAllByCon(resultscriptAFTERINS, Con);
+                        _mdal.SelectAllByCon(queryAFTERINS, Con);
                     }
                     catch (Exception e)
                     {
@@ -360,13 +360,13 @@ namespace QuameNia.Controllers
                 string cekProc = cekscriptclient(SP);
                 if (Con == null)
                 {
-                    _mdal.SelactAll(cekProc);
-                    _mdal.SelactAll(resultscript);
+                    _mdal.SelectAll(cekProc);
+                    _mdal.SelectAll(resultscript);
                 }
                 else
                 {
-                    _mdal.SelactAllByCon(cekProc, Con);
-                    _mdal.SelactAllByCon(resultscript, Con);
+                    _mdal.SelectAllByCon(cekProc, Con);
+                    _mdal.SelectAllByCon(resultscript, Con);
 
                 }
 
@@ -395,11 +395,11 @@ namespace QuameNia.Controllers
                     DataTable dt = new DataTable();
                     if (Con == null)
                     {
-                        dt = _mdal.SelactAll(dyNamic);
+                        dt = _mdal.SelectAll(dyNamic);
                     }
                     else
                     {
-                        dt = _mdal.SelactAllByCon(dyNamic, Con);
+                        dt = _mdal.SelectAllByCon(dyNamic, Con);
                     }
 
                     return JsonConvert.SerializeObject(dt);
@@ -446,13 +446,13 @@ namespace QuameNia.Controllers
 
                 if (Con == null)
                 {
-                    _mdal.SelactAll(cekProc);
-                    _mdal.SelactAll(resultscript);
+                    _mdal.SelectAll(cekProc);
+                    _mdal.SelectAll(resultscript);
                 }
                 else
                 {
-                    _mdal.SelactAllByCon(cekProc, Con);
-                    _mdal.SelactAllByCon(resultscript, Con);
+                    _mdal.SelectAllByCon(cekProc, Con);
+                    _mdal.SelectAllByCon(resultscript, Con);
 
                 }
 
@@ -479,11 +479,11 @@ namespace QuameNia.Controllers
                     DataTable dt = new DataTable();
                     if (Con == null)
                     {
-                        dt = _mdal.SelactAll(dyNamic);
+                        dt = _mdal.SelectAll(dyNamic);
                     }
                     else
                     {
-                        dt = _mdal.SelactAllByCon(dyNamic, Con);
+                        dt = _mdal.SelectAllByCon(dyNamic, Con);
                     }
                     if (dt.Rows.Count > 0)
                     {
@@ -502,15 +502,15 @@ namespace QuameNia.Controllers
 
                             if (Con == null)
                             {
-                                _mdal.SelactAll(cekProcSPChild);
-                                _mdal.SelactAll(resultscriptSPChild);
-                                dt1 = _mdal.SelactAll(dyNamicchild);
+                                _mdal.SelectAll(cekProcSPChild);
+                                _mdal.SelectAll(resultscriptSPChild);
+                                dt1 = _mdal.SelectAll(dyNamicchild);
                             }
                             else
                             {
-                                _mdal.SelactAllByCon(cekProcSPChild, Con);
-                                _mdal.SelactAllByCon(resultscriptSPChild, Con);
-                                dt1 = _mdal.SelactAllByCon(dyNamicchild, Con);
+                                _mdal.SelectAllByCon(cekProcSPChild, Con);
+                                _mdal.SelectAllByCon(resultscriptSPChild, Con);
+                                dt1 = _mdal.SelectAllByCon(dyNamicchild, Con);
                             }
 
 

@@ -61,11 +61,11 @@ namespace QuameNia.Controllers
 
                     if (Con == null)
                     {
-                        _mdal.SelactAll(q1 + qCreateTable);
+                        _mdal.SelectAll(q1 + qCreateTable);
                     }
                     else
                     {
-                        _mdal.SelactAllByCon(q1 + qCreateTable, Con);
+                        _mdal.SelectAllByCon(q1 + qCreateTable, Con);
                     }
                     //DECLARE TEMP
 
@@ -83,11 +83,11 @@ namespace QuameNia.Controllers
                                            TempData + "NULL)";
                         if (Con == null)
                         {
-                            _mdal.SelactAll(tmpInsert);
+                            _mdal.SelectAll(tmpInsert);
                         }
                         else
                         {
-                            _mdal.SelactAllByCon(tmpInsert, Con);
+                            _mdal.SelectAllByCon(tmpInsert, Con);
                         }
 
                         j++;
@@ -105,13 +105,13 @@ namespace QuameNia.Controllers
                 string q2 = cekscriptclient(SP);
                 if (Con == null)
                 {
-                    _mdal.SelactAll(q2);
-                    _mdal.SelactAll(query);
+                    _mdal.SelectAll(q2);
+                    _mdal.SelectAll(query);
                 }
                 else
                 {
-                    _mdal.SelactAllByCon(q2, Con);
-                    _mdal.SelactAllByCon(query, Con);
+                    _mdal.SelectAllByCon(q2, Con);
+                    _mdal.SelectAllByCon(query, Con);
                 }
 
 
@@ -123,9 +123,9 @@ namespace QuameNia.Controllers
                     string qexec = " EXEC " + SqlName(SP);
                     var data_return = new DataTable();
                     if (Con == null)
-                        data_return = _mdal.SelactAll(qexec);
+                        data_return = _mdal.SelectAll(qexec);
                     else
-                        data_return = _mdal.SelactAllByCon(qexec, Con);
+                        data_return = _mdal.SelectAllByCon(qexec, Con);
                     string A = string.Empty;
                     return JsonConvert.SerializeObject(data_return);
                 }
@@ -247,13 +247,13 @@ namespace QuameNia.Controllers
 
                     if (Con == null)
                     {
-                        _mdal.SelactAll(qCreateTable + qCreateTable2 + tmp_qInstable);
-                        _mdal.SelactAll(qInsChild);
+                        _mdal.SelectAll(qCreateTable + qCreateTable2 + tmp_qInstable);
+                        _mdal.SelectAll(qInsChild);
                     }
                     else
                     {
-                        _mdal.SelactAllByCon(qCreateTable + qCreateTable2 + tmp_qInstable, Con);
-                        _mdal.SelactAllByCon(qInsChild, Con);
+                        _mdal.SelectAllByCon(qCreateTable + qCreateTable2 + tmp_qInstable, Con);
+                        _mdal.SelectAllByCon(qInsChild, Con);
                     }
                 }
                 catch (Exception ex)
@@ -268,13 +268,13 @@ namespace QuameNia.Controllers
                 string q2 = cekscriptclient(SP);
                 if (Con == null)
                 {
-                    _mdal.SelactAll(q2);
-                    _mdal.SelactAll(query);
+                    _mdal.SelectAll(q2);
+                    _mdal.SelectAll(query);
                 }
                 else
                 {
-                    _mdal.SelactAllByCon(q2, Con);
-                    _mdal.SelactAllByCon(query, Con);
+                    _mdal.SelectAllByCon(q2, Con);
+                    _mdal.SelectAllByCon(query, Con);
                 }
 
 
@@ -288,9 +288,9 @@ namespace QuameNia.Controllers
 
                     DataTable data_return = new DataTable();
                     if (Con == null)
-                        data_return = _mdal.SelactAll(qexec);
+                        data_return = _mdal.SelectAll(qexec);
                     else
-                        data_return = _mdal.SelactAllByCon(qexec, Con);
+                        data_return = _mdal.SelectAllByCon(qexec, Con);
 
                     string A = string.Empty;
 
@@ -344,7 +344,7 @@ namespace QuameNia.Controllers
                 {
                     string QRY = @query;
                     DataTable data = new DataTable();
-                    data = _mdal.SelactAllByConMysql(QRY, Con);
+                    data = _mdal.SelectAllByConMysql(QRY, Con);
                     string A = string.Empty;
                     return JsonConvert.SerializeObject(data);
                 }

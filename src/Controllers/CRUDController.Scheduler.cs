@@ -148,10 +148,10 @@ namespace QuameNia.Controllers
                     {
                         var querycreate_parent = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NOT NULL DROP TABLE " + SqlName(TB) + ";";
                         var createcreate = " create table " + SqlName(tabel_insert) + " ( " + paramfieldname + "idlog char(20),STATUS_INS VARCHAR(10)) ";
-                        var hations_query = _mdal.SelactAllByCon(querycreate_parent + createcreate, Con);
+                        _mdal.SelectAllByCon(querycreate_parent + createcreate, Con);
                         if (querycreate != "")
                         {
-                            var hations_query1 = _mdal.SelactAllByCon(querycreate, Con);
+                            _mdal.SelectAllByCon(querycreate, Con);
                         }
                     }
                     catch (SqlException e)
@@ -168,13 +168,13 @@ namespace QuameNia.Controllers
                     {
                         int iDPostTrafficLog = GetIdPostTrafficLog();
                         //Insert To Detail
-                        var hations_query_child = _mdal.SelactAllByCon(trancestart + QExDel + queryParent.Replace("IDLOGNEW", iDPostTrafficLog.ToString()) + trancend, Con);
+                        _mdal.SelectAllByCon(trancestart + QExDel + queryParent.Replace("IDLOGNEW", iDPostTrafficLog.ToString()) + trancend, Con);
                         //Insert To Request Log
                         CreatePostTrafficLogNested(iDPostTrafficLog.ToString(), dataurl, tabel_insert, "", "1", "C", date_log, null, updateby);
                         if (queryschedulerlog != "")
                         {
-                            var hations_query_children = _mdal.SelactAllByCon(trancestart + querydelete + queryschedulerlog + trancend, Con);
-                            var hations_query_children1 = _mdal.SelactAll(sp_querychildnew);
+                            _mdal.SelectAllByCon(trancestart + querydelete + queryschedulerlog + trancend, Con);
+                            _mdal.SelectAll(sp_querychildnew);
                         }
 
                     }
@@ -201,9 +201,9 @@ namespace QuameNia.Controllers
                 string exsp = "  EXEC " + SqlName(afterins) + " ";
                 try
                 {
-                    var afterins_status = _mdal.SelactAllByCon(delsp, Con);
-                    var afterins_status1 = _mdal.SelactAllByCon(gen_sp1, Con);
-                    var afterins_status2 = _mdal.SelactAllByCon(exsp, Con);
+                    _mdal.SelectAllByCon(delsp, Con);
+                    _mdal.SelectAllByCon(gen_sp1, Con);
+                    _mdal.SelectAllByCon(exsp, Con);
                 }
                 catch (Exception e)
                 {
@@ -223,10 +223,10 @@ namespace QuameNia.Controllers
                 string exsp = "  EXEC " + SqlName(beforeins) + " ";
                 try
                 {
-                    var beforeins_status = _mdal.SelactAllByCon(delsp, Con);
-                    var beforeins_status1 = _mdal.SelactAllByCon(gen_sp1, Con);
+                    _mdal.SelectAllByCon(delsp, Con);
+                    _mdal.SelectAllByCon(gen_sp1, Con);
                     var beforeins_status2 = new DataTable();
-                    beforeins_status2 = _mdal.SelactAllByCon(exsp, Con);
+                    beforeins_status2 = _mdal.SelectAllByCon(exsp, Con);
                     var xmlDocumentFragment = new XmlDocument().CreateDocumentFragment();
                     xmlDocumentFragment.InnerXml = beforeins_status2.Rows[0]["XML"].ToString();
 

@@ -45,7 +45,7 @@ namespace QuameNia.Controllers
                         b += SqlName(c) + " varchar(512),";
                     }
                     string q2 = " CREATE TABLE " + SqlName(TB) + " ( " + b + "IDLOG char(2))";
-                    _mdal.SelactAll(q + q2);
+                    _mdal.SelectAll(q + q2);
 
                     for (int I = 0; I < o.Count; I++)
                     {
@@ -56,7 +56,7 @@ namespace QuameNia.Controllers
                             h += "'" + (v ?? "").Replace("'", "''") + "',";
                         }
                         string q3 = " INSERT INTO " + SqlName(TB) + "(" + SqlNames(field.Trim())+ "IDLOG) VALUES (" + h+ "'"+IDLOG+"')";
-                        _mdal.SelactAll(q3);
+                        _mdal.SelectAll(q3);
 
                     }
                     return "OK";

@@ -77,7 +77,7 @@ namespace QuameNia.Controllers
                         string createObf = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NULL";
                         string drCreObf = " CREATE TABLE " + SqlName(TB) + " ( " + "" + fietyp + "IDLOG char(20))";
 
-                        _mdal.SelactAll
+                        _mdal.SelectAll
                         (
                         createObf + drCreObf
                         );
@@ -106,7 +106,7 @@ namespace QuameNia.Controllers
 
                     try
                     {
-                        _mdal.SelactAll(InsObfAfterDel);
+                        _mdal.SelectAll(InsObfAfterDel);
                     }
                     catch (Exception ex2)
                     {
@@ -123,7 +123,7 @@ namespace QuameNia.Controllers
                         string dropOb = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NOT NULL DROP TABLE " + SqlName(TB) + ";";
                         string drCre = " CREATE TABLE " + SqlName(TB) + " ( " + fietyp.TrimEnd(new Char[] { ',' }) + " ) ";
 
-                        _mdal.SelactAllByCon
+                        _mdal.SelectAllByCon
                         (
                          dropOb + drCre, Con
                         );
@@ -165,7 +165,7 @@ namespace QuameNia.Controllers
                     {
                         final_exec = BeginM + Truncat + InsOb + EndM;
 
-                        _mdal.SelactAllByCon
+                        _mdal.SelectAllByCon
                         (
                         final_exec, Con
                         );
@@ -233,7 +233,7 @@ namespace QuameNia.Controllers
                     {
                         final_exec = Truncat + TableCreate + MergeArea;
 
-                        _mdal.SelactAllByCon
+                        _mdal.SelectAllByCon
                         (
                         final_exec, Con
                         );
@@ -256,17 +256,17 @@ namespace QuameNia.Controllers
 
                     try
                     {
-                        _mdal.SelactAllByCon
+                        _mdal.SelectAllByCon
                         (
                         DropObProc, Con
                         );
 
-                        _mdal.SelactAllByCon
+                        _mdal.SelectAllByCon
                         (
                         CreTypeProc, Con
                         );
 
-                        _mdal.SelactAllByCon
+                        _mdal.SelectAllByCon
                         (
                         ExecOb, Con
                         );

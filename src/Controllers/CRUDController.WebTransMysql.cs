@@ -68,7 +68,7 @@ namespace QuameNia.Controllers
                     }
                     string cr = " CREATE TABLE " + SqlName(TB) + " ( " + create + "IDLOG char(2))";
                     DataTable dt1 = new DataTable();
-                    dt1 = _mdal.SelactAll(cektable + cr);
+                    dt1 = _mdal.SelectAll(cektable + cr);
 
 
                     for (int i = 0; i < s.Count; i++)
@@ -80,17 +80,17 @@ namespace QuameNia.Controllers
                         }
                         string queryH = " INSERT INTO " + SqlName(TB) + "(" + SqlNames(field.Trim()) + "IDLOG) VALUES (" + (insertH + "'" + LOGAPILOG + "')");
                         DataTable dt = new DataTable();
-                        dt = _mdal.SelactAll(queryH);
+                        dt = _mdal.SelectAll(queryH);
                     }
 
 
                     string cr1 = " CREATE TABLE IF NOT EXISTS " + SqlName(TBTrans, true) + " ( " + string.Join(",", a.Select(n => SqlName(n, true) + " varchar(512)")) + " ) ";
                     DataTable dt2 = new DataTable();
-                    dt2 = _mdal.SelactAllByConMysql(cr1, Con);
+                    dt2 = _mdal.SelectAllByConMysql(cr1, Con);
 
                     string deletetb = " DELETE FROM " + SqlName(TBTrans, true);
                     DataTable dt4 = new DataTable();
-                    dt4 = _mdal.SelactAllByConMysql(deletetb, Con);
+                    dt4 = _mdal.SelectAllByConMysql(deletetb, Con);
 
                     for (int i = 0; i < s.Count; i++)
                     {
@@ -101,7 +101,7 @@ namespace QuameNia.Controllers
                         }
                         string queryH = " INSERT INTO " + SqlName(TBTrans, true) + "(" + SqlNames(field.Trim().TrimEnd(','), true) + ") VALUES (" + insertH.TrimEnd(',') + ")";
                         DataTable dt = new DataTable();
-                        dt = _mdal.SelactAllByConMysql(queryH, Con);
+                        dt = _mdal.SelectAllByConMysql(queryH, Con);
                     }
 
                     IDLOG = "OK";

@@ -59,7 +59,7 @@ namespace QuameNia.Controllers
                     string STOREDBYMYSQL1 = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NULL";
                     string STOREDBYMYSQL2 = " CREATE TABLE " + SqlName(TB) + " ( " + string.Concat(FIELD.Select(f => SqlName(f) + " varchar(512),")) + "IDLOG char(2))";
 
-                    _mdal.SelactAll(STOREDBYMYSQL1 + STOREDBYMYSQL2);
+                    _mdal.SelectAll(STOREDBYMYSQL1 + STOREDBYMYSQL2);
                 }
                 catch (Exception ex)
                 {
@@ -79,7 +79,7 @@ namespace QuameNia.Controllers
 
                         string STOREDBYMYSQL3 = " INSERT INTO " + SqlName(TB) + "(" + SqlNames(field.Trim()) + "IDLOG) VALUES (" + STOREDBYMYSQL4 + "'" + IDLOG + "')";
 
-                    _mdal.SelactAll(STOREDBYMYSQL3);
+                    _mdal.SelectAll(STOREDBYMYSQL3);
                         u++;
                     }
 
@@ -96,7 +96,7 @@ namespace QuameNia.Controllers
                     string DROP1 = "set GLOBAL max_connections=2000; DROP TABLE IF EXISTS " + SqlName(TBTrans, true) + ";  CREATE TABLE " + SqlName(TBTrans, true) +" ( " + stringFIELDMysql.TrimEnd(',') + " ) ";
                     
 
-                    _mdal.SelactAllByConMysql(DROP1,Con);
+                    _mdal.SelectAllByConMysql(DROP1,Con);
  
                 }
                 catch (Exception ex)
@@ -108,7 +108,7 @@ namespace QuameNia.Controllers
             {
                 //mysql
                 string DEL1 = " DELETE FROM " + SqlName(TBTrans, true) + "; ";
-                _mdal.SelactAllByConMysql(DEL1, Con);
+                _mdal.SelectAllByConMysql(DEL1, Con);
                 //mysql end
                 string stringFIELDMysqlC = "";
                 //mysql
@@ -129,7 +129,7 @@ namespace QuameNia.Controllers
                 try
                 {
                     // mysqlK
-                    _mdal.SelactAllByConMysql(DEL1 + stringFIELDMysqlC, Con);
+                    _mdal.SelectAllByConMysql(DEL1 + stringFIELDMysqlC, Con);
                     //mysqlK end
                   
                 }
@@ -154,7 +154,7 @@ namespace QuameNia.Controllers
                 DataTable dtDEL3 = new DataTable();
                 try
                 {
-                    dtDEL3 = _mdal.SelactAllByConMysql(DEL3,Con);
+                    dtDEL3 = _mdal.SelectAllByConMysql(DEL3,Con);
                 }
                 catch (Exception ex)
                 {
@@ -203,7 +203,7 @@ namespace QuameNia.Controllers
                 try
                 {
                     // MysqlK
-                     _mdal.SelactAllByConMysql(DEL1 + DEL2 + DEL4 + stringFIELDMysqlC, Con);
+                     _mdal.SelectAllByConMysql(DEL1 + DEL2 + DEL4 + stringFIELDMysqlC, Con);
                     // MysqlK end
                 }
                 catch (Exception ex)

@@ -9,17 +9,17 @@ namespace Proclaim.cs
     // Runs the agent's SQL on the databases named in Web.Config's connectionStrings.
     public class Proclaimdetail
     {
-        public DataTable SelactAll(string sql)
+        public DataTable SelectAll(string sql)
         {
-            return SelactAllByCon(sql, "ConAgent");
+            return SelectAllByCon(sql, "ConAgent");
         }
 
-        public DataTable SelactAllByCon(string sql, string con)
+        public DataTable SelectAllByCon(string sql, string con)
         {
             return Fill(new SqlDataAdapter(sql, ConfigurationManager.ConnectionStrings[con].ConnectionString));
         }
 
-        public DataTable SelactAllByConMysql(string sql, string con)
+        public DataTable SelectAllByConMysql(string sql, string con)
         {
             return Fill(new MySqlDataAdapter(sql, ConfigurationManager.ConnectionStrings[con].ConnectionString));
         }

@@ -18,28 +18,21 @@ namespace QuameNia.Controllers
         [ValidateInput(false)]
         public string C_Web_Trans(string data, string field, string dataurl, string ket, string TB, string TBTrans, string t, string Con, string del, string upd, string drop, string key, string fieldcreate, string afterins)
         {
-            //0        
             string referer = Request.Headers.Get("Referer");
 
-            //01-01
             string url_hittoken = _main.GetSsoUrl() + "AUTH/AuthReqScriptPost?t=" + HttpUtility.UrlEncode(t) + "&referer=" + HttpUtility.UrlEncode(referer);
 
-            //01-02
             string resetoken = new WebClient().DownloadString(url_hittoken);
 
-            //04
             if (resetoken == "OK")
             {
-                //04-01
                 data = data.Replace("'", string.Empty);
                 dynamic json = JsonConvert.DeserializeObject(data);
 
-                //04-02
                 string FDATETIME_TRANS = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 string FDATETIME_C = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 string CABANG = _main.GetParFromToken(t, "z");
 
-                //04-03
                 string[] fieldcolumntype = field.Trim().TrimEnd(',').Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 string fietyp = "";
                 foreach (string tfi in fieldcolumntype)
@@ -47,7 +40,6 @@ namespace QuameNia.Controllers
                     fietyp += SqlName(tfi) + " nvarchar(max),";
                 }
 
-                //05-01-02
                 //History all traffic
                 string historydata = "";
                 try
@@ -68,7 +60,6 @@ namespace QuameNia.Controllers
                     return "GAGAL!! MEMBUAT HISTORY... " + ex1;
                 }
 
-                //05-01-03
                 //DELETE & INSERT DI TABEL AGENT
                 if (_main.GetApiPostLog() == "1")
                 {
@@ -114,7 +105,6 @@ namespace QuameNia.Controllers
                     }
                 }
 
-                //05-02-01
                 //DROP & CREATE
                 if (drop == "1")
                 {
@@ -134,11 +124,9 @@ namespace QuameNia.Controllers
                     }
                 }
 
-                //05-02-06
                 string BeginM = "BEGIN TRY   \n       BEGIN TRAN   \n";
                 string EndM = "\n       COMMIT TRAN   \nEND TRY   \nBEGIN CATCH   \n       ROLLBACK TRAN;   \n       THROW;   \nEND CATCH ";
                 string final_exec = "";
-                //05-02-02
                 //DELETE & INSERT
                 if (del == "1" && string.IsNullOrEmpty(upd))
                 {
@@ -176,7 +164,6 @@ namespace QuameNia.Controllers
                     }
                 }
 
-                //05-02-03
                 //MERGE
                 if (upd == "1" && string.IsNullOrEmpty(del))
                 {
@@ -244,7 +231,6 @@ namespace QuameNia.Controllers
                     }
                 }
 
-                //05-02-04
                 //AFTER INSERT
                 if (!string.IsNullOrEmpty(afterins))
                 {
@@ -277,7 +263,6 @@ namespace QuameNia.Controllers
                     }
                 }
 
-                //05-02-05
                 //HAS CALLBACK
                 string CheckCBack = GenClientScriptVendor_callback(TB, t);
                 if (CheckCBack != "[]")

@@ -353,7 +353,7 @@ namespace QuameNia.Controllers
                     catch (Exception Ex)
                     {
                         string LinkConfigWeb = "/ConfigWeb";
-                        Session["SqlConnection"] = string.Format(" <span style='font-weight:bold;'> Koneksi ke database Gagal ! </span><span class='text-info'>, Mungkin service Database belum berjalan atau periksa koneksi {0} pada menu <a style='font-weight:bold;' href='{1}'>Konfigurasi</a> atau pada file web.config... </span> <small class='text-danger'>{2}</small>", HttpUtility.HtmlEncode(con), LinkConfigWeb, Ex.Message.Replace("\"", "").Replace("'", "").ToString());
+                        Session["SqlConnection"] = string.Format(" <span style='font-weight:bold;'> Koneksi ke database Gagal ! </span><span class='text-info'>, Mungkin service Database belum berjalan atau periksa koneksi {0} pada menu <a style='font-weight:bold;' href='{1}'>Konfigurasi</a> atau pada file web.config... </span> <small class='text-danger'>{2}</small>", HttpUtility.HtmlEncode(con), LinkConfigWeb, Ex.Message.Replace("\"", "").Replace("'", ""));
                     }
                     Session["SP"] = "WS_POST_" + con.Replace("Con", "") + "_" + p;
                     if (!String.IsNullOrEmpty(SPchilds))
@@ -372,7 +372,7 @@ namespace QuameNia.Controllers
                 {
                     try
                     {
-                        DbConnection objSqlConn = (DbConnection)new MySqlConnection(ConfigurationManager.ConnectionStrings[con].ConnectionString);
+                        DbConnection objSqlConn = new MySqlConnection(ConfigurationManager.ConnectionStrings[con].ConnectionString);
                         objSqlConn.Open();
                         Session["SqlConnection"] = "OK";
                         objSqlConn.Close();
@@ -380,7 +380,7 @@ namespace QuameNia.Controllers
                     catch (Exception Ex)
                     {
                         string LinkConfigWeb = "/ConfigWeb";
-                        Session["SqlConnection"] = string.Format(" <span style='font-weight:bold;'> Koneksi ke database Gagal ! </span><span class='text-info'>, Mungkin service Database belum berjalan atau periksa koneksi {0} pada menu <a style='font-weight:bold;' href='{1}'>Konfigurasi</a> atau pada file web.config... </span> <small class='text-danger'>{2}</small>", HttpUtility.HtmlEncode(con), LinkConfigWeb, Ex.Message.Replace("\"", "").Replace("'", "").ToString());
+                        Session["SqlConnection"] = string.Format(" <span style='font-weight:bold;'> Koneksi ke database Gagal ! </span><span class='text-info'>, Mungkin service Database belum berjalan atau periksa koneksi {0} pada menu <a style='font-weight:bold;' href='{1}'>Konfigurasi</a> atau pada file web.config... </span> <small class='text-danger'>{2}</small>", HttpUtility.HtmlEncode(con), LinkConfigWeb, Ex.Message.Replace("\"", "").Replace("'", ""));
                     }
 
                     Session["SP"] = "WS_POST_" + con.Replace("Con", "") + "_" + p + (curdriver != null ? "_" + curdriver : String.Empty);

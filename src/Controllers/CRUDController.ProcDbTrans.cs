@@ -390,16 +390,16 @@ namespace QuameNia.Controllers
                 }
                 try
                 {
-                    string dyNamic = " EXEC " + SqlName(SP) + " " + strParam.TrimEnd(',');
+                    string dynamicquery = " EXEC " + SqlName(SP) + " " + strParam.TrimEnd(',');
 
                     DataTable dt = new DataTable();
                     if (Con == null)
                     {
-                        dt = _mdal.SelectAll(dyNamic);
+                        dt = _mdal.SelectAll(dynamicquery);
                     }
                     else
                     {
-                        dt = _mdal.SelectAllByCon(dyNamic, Con);
+                        dt = _mdal.SelectAllByCon(dynamicquery, Con);
                     }
 
                     return JsonConvert.SerializeObject(dt);
@@ -474,16 +474,16 @@ namespace QuameNia.Controllers
                 }
                 try
                 {
-                    string dyNamic = " EXEC " + SqlName(SP) + " " + strParam.TrimEnd(',');
+                    string dynamicquery = " EXEC " + SqlName(SP) + " " + strParam.TrimEnd(',');
 
                     DataTable dt = new DataTable();
                     if (Con == null)
                     {
-                        dt = _mdal.SelectAll(dyNamic);
+                        dt = _mdal.SelectAll(dynamicquery);
                     }
                     else
                     {
-                        dt = _mdal.SelectAllByCon(dyNamic, Con);
+                        dt = _mdal.SelectAllByCon(dynamicquery, Con);
                     }
                     if (dt.Rows.Count > 0)
                     {
@@ -497,20 +497,20 @@ namespace QuameNia.Controllers
 
                             string resultscriptSPChild = genscriptclient(SPchild, t, urltanpaheksa);
                             string cekProcSPChild = cekscriptclient(SPchild);
-                            string dyNamicchild = " EXEC " + SqlName(SPchild) + " " + strParam.TrimEnd(',');
+                            string dynamicquerychild = " EXEC " + SqlName(SPchild) + " " + strParam.TrimEnd(',');
                             DataTable dt1 = new DataTable();
 
                             if (Con == null)
                             {
                                 _mdal.SelectAll(cekProcSPChild);
                                 _mdal.SelectAll(resultscriptSPChild);
-                                dt1 = _mdal.SelectAll(dyNamicchild);
+                                dt1 = _mdal.SelectAll(dynamicquerychild);
                             }
                             else
                             {
                                 _mdal.SelectAllByCon(cekProcSPChild, Con);
                                 _mdal.SelectAllByCon(resultscriptSPChild, Con);
-                                dt1 = _mdal.SelectAllByCon(dyNamicchild, Con);
+                                dt1 = _mdal.SelectAllByCon(dynamicquerychild, Con);
                             }
 
 

@@ -147,8 +147,8 @@ namespace QuameNia.Controllers
                     try
                     {
                         var querycreate_parent = "IF OBJECT_ID('" + SqlText(SqlName(TB)) + "', 'U') IS NOT NULL DROP TABLE " + SqlName(TB) + ";";
-                        var createcreate = " create table " + SqlName(tabel_insert) + " ( " + paramfieldname + "idlog char(20),STATUS_INS VARCHAR(10)) ";
-                        _mdal.SelectAllByCon(querycreate_parent + createcreate, Con);
+                        var createparent = " create table " + SqlName(tabel_insert) + " ( " + paramfieldname + "idlog char(20),STATUS_INS VARCHAR(10)) ";
+                        _mdal.SelectAllByCon(querycreate_parent + createparent, Con);
                         if (querycreate != "")
                         {
                             _mdal.SelectAllByCon(querycreate, Con);
